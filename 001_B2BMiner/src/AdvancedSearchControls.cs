@@ -1,0 +1,165 @@
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Win32;
+namespace B2BMiner;
+/// <summary>
+/// Date input that keeps text the picker rejected, so Text reports what was typed instead of
+/// silently dropping it.
+/// </summary>
+public sealed class DateField : StackPanel
+{
+    public readonly DatePicker Picker = new()
+    {
+        Width=155, SelectedDateFormat=DatePickerFormat.Short, Margin=new(4),
+        Language=System.Windows.Markup.XmlLanguage.GetLanguage("en-GB")
+    };
+    readonly TextBlock error = new() { Foreground=System.Windows.Media.Brushes.Firebrick,
+        TextWrapping=TextWrapping.Wrap, MaxWidth=250, Margin=new(4,0,4,0) };
+    /// <summary>
+    /// invalid holds rejected text. setting silences the handlers during programmatic sets.
+    /// preservingInvalid silences them until the deferred restore has run.
+    /// </summary>
+    string invalid = ""; bool setting, preservingInvalid;
+    public event EventHandler? Changed;
+    public DateField()
+    {
+        var row = new WrapPanel(); row.Children.Add(Picker);
+        var clear = new Button { Content="Clear", Padding=new(6,2,6,2), Margin=new(2,4,2,4),
+            ToolTip="Remove this date limit" };
+        clear.Click += (_,_) => Text = "";
+        row.Children.Add(clear); Children.Add(row); Children.Add(error);
+        Picker.SelectedDateChanged += (_,_) =>
+        {
+            if (!setting && !preservingInvalid) { invalid = ""; error.Text=""; Changed?.Invoke(this,EventArgs.Empty); }
+        };
+        Picker.DateValidationError += (_,e) =>
+        {
+            // Stops the picker from throwing on unparseable text.
+            e.ThrowException = false; preservingInvalid = true; invalid = e.Text;
+            error.Text = "Use DD/MM/YYYY or choose a calendar date."; Changed?.Invoke(this,EventArgs.Empty);
+            // The WPF text box evaluates its pending edit after this event. Restore the
+            // rejected characters once, after that evaluation, so DD/MM remains visible.
+            var rejected = e.Text;
+            Dispatcher.BeginInvoke(() =>
+            {
+                // The finally block clears the guard even if the template lookup fails, so later
+                // edits are handled again.
+                try
+                {
+                    if (invalid == rejected && Picker.Template.FindName("PART_TextBox", Picker) is TextBox box) box.Text = rejected;
+                }
+                finally { preservingInvalid = false; }
+            });
+        };
+        Picker.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent,
+            new TextChangedEventHandler((_,_) =>
+        {
+            if (setting || preservingInvalid) return;
+            // Once the text is invalid, every edit re-checks it. Empty or parseable text clears
+            // the error message.
+            if (invalid.Length > 0)
+            {
+                invalid = Picker.Text.Trim();
+                if (invalid.Length == 0 || TryDate(invalid, out _)) { invalid = ""; error.Text = ""; }
+            }
+            Changed?.Invoke(this,EventArgs.Empty);
+        }));
+    }
+    /// <summary>
+    /// Accepts ISO and day-first forms with one- or two-digit day and month, culture-invariant, so
+    /// "3/7" plus a four-digit year reads as 3 July.
+    /// </summary>
+    static bool TryDate(string text, out DateTime date) =>
+        DateTime.TryParseExact(text.Trim(),
+            new[]{"yyyy-MM-dd","d/M/yyyy","dd/MM/yyyy","d/MM/yyyy","dd/M/yyyy"},
+            System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.None, out date);
+    /// <summary>
+    /// Rejected text is returned as typed. Parseable text is normalised to yyyy-MM-dd.
+    /// </summary>
+    public string Text
+    {
+        get
+        {
+            if (invalid.Length > 0) return invalid.Trim();
+            var s=Picker.Text.Trim(); if (s.Length==0) return ""; return TryDate(s,out var d) ? d.ToString("yyyy-MM-dd",
+                System.Globalization.CultureInfo.InvariantCulture) : s;
+        }
+        set
+        {
+            setting=true;
+            try
+            {
+                invalid=""; error.Text="";
+                if (string.IsNullOrWhiteSpace(value)) { Picker.SelectedDate=null; Picker.Text=""; return; }
+                if (TryDate(value,out var d)) { Picker.SelectedDate=d; Picker.Text=d.ToString("dd/MM/yyyy",System.Globalization.CultureInfo.InvariantCulture); }
+                else { invalid = value; Picker.Text = value; error.Text = "Use DD/MM/YYYY or choose a calendar date."; }
+            }
+            finally { setting=false; }
+            // Raised once per assignment after the guard is cleared, even when the value did not
+            // change.
+            Changed?.Invoke(this,EventArgs.Empty);
+        }
+    }
+}
+
+/// <summary>
+/// Only Selected raises change notifications; Code and Description are plain properties.
+/// </summary>
+public sealed class SicCode : System.ComponentModel.INotifyPropertyChanged
+{
+    bool selected;
+    public bool Selected { get => selected; set { selected=value; PropertyChanged?.Invoke(this,new System.ComponentModel.PropertyChangedEventArgs(nameof(Selected))); } }
+    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public string Code{get;set;}=""; public string Description{get;set;}="";
+}
+
+public static class SicCatalogue
+{
+    public static List<SicCode> Read()
+    {
+        using var d=JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory,"Data","sic-codes.json")));
+        // The file must have a top-level "rows" array, or GetProperty throws.
+        return JsonSerializer.Deserialize<List<SicCode>>(d.RootElement.GetProperty("rows"),Files.Json)!;
+    }
+    public static IEnumerable<SicCode> Filter(IEnumerable<SicCode> rows,string text)
+    {
+        // Every space-separated term must appear in the code or the description, in any order.
+        // Empty text gives no terms, so every row matches.
+        var terms=text.Split(' ',StringSplitOptions.RemoveEmptyEntries|StringSplitOptions.TrimEntries);
+        return rows.Where(r=>terms.All(t=>(r.Code+" "+r.Description).Contains(t,StringComparison.OrdinalIgnoreCase)));
+    }
+    /// <summary>
+    /// For example, "25110 OR 25120". An empty string results when nothing is selected.
+    /// </summary>
+    public static string Expression(IEnumerable<SicCode> rows)=>string.Join(" OR ",rows.Where(r=>r.Selected).Select(r=>r.Code));
+}
+
+public static class SelectionPositions
+{
+    public static async Task<int> Ensure(Database db,SearchSpec search,IProgress<Work> progress,CancellationToken token)
+    {
+        // Returns 0 with no lookups when there are no areas, the data is the example set, or the
+        // areas are already covered.
+        if (search.Areas.Count==0||(db.Current?.Example??false)||AreaPostcodes.Covered(db,search.Areas)) return 0;
+        progress.Report(new Work("Checking missing positions for this company profile",0,0));
+        // Areas are cleared so the query also returns companies that have no position yet, which
+        // an area filter would leave out.
+        var profile=Files.Clone(search); profile.Areas=[];
+        var rows=await Task.Run(()=>db.Query(profile,100000,token),token);
+        var codes=rows.Rows.Where(c=>!c.Latitude.HasValue&&ValidGbPostcode(c.Postcode))
+            .Select(c=>c.Postcode).Distinct().ToArray();
+        // Individual postcodes are positioned only when the full result fits: not truncated and at
+        // most 25000 codes. Otherwise positions are loaded by area.
+        if (!rows.Truncated&&codes.Length<=25000)
+            return await Sources.PositionCodes(db,codes,25000,progress,token);
+        return await AreaPostcodes.Load(db,search.Areas,progress,token);
+    }
+    /// <summary>
+    /// BT postcodes are excluded. The pattern needs uppercase with no spaces, such as "LS11AA".
+    /// </summary>
+    public static bool ValidGbPostcode(string pc)=>!pc.StartsWith("BT",StringComparison.OrdinalIgnoreCase)&&
+        System.Text.RegularExpressions.Regex.IsMatch(pc,@"^(?:[A-Z]{1,2}[0-9][A-Z0-9]?[0-9][A-Z]{2}|GIR0AA)$");
+}
