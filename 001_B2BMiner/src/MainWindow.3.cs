@@ -19,7 +19,11 @@ namespace B2BMiner;
 
 public sealed partial class MainWindow : Window
 {
-    Dictionary<string, (string, object)> receipts = new Dictionary<string, (string, object)>();
+    /// <summary>
+    /// Results of save and export calls, keyed by requestId and paired with the call signature.
+    /// Repeating a call therefore never writes the file a second time.
+    /// </summary>
+    readonly Dictionary<string, (string Signature, object Result)> receipts = new Dictionary<string, (string Signature, object Result)>();
     string updateError = "";
     string checkedAt = "";
     Project project = new Project();
@@ -81,7 +85,7 @@ public sealed partial class MainWindow : Window
     DispatcherTimer drawDelay = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(40) };
     MapPoint[] mapPoints = Array.Empty<MapPoint>();
     DispatcherTimer tileDelay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-    List<(Image, int, int, int)> tileSlots = new List<(Image, int, int, int)>();
+    List<(Image Image, int Zoom, int X, int Y)> tileSlots = new List<(Image Image, int Zoom, int X, int Y)>();
     DispatcherTimer rollingClock = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
     string rollingStatus = "Waiting for the local Companies House feed.";
     string rollingRevision = "";

@@ -17,22 +17,13 @@ using System.Windows.Threading;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Results of save and export calls, keyed by requestId and paired with the call signature.
-    /// Repeating a call therefore never writes the file a second time.
-    /// </summary>
-    private readonly Dictionary<string, (string Signature, object Result)> receipts;
     private CompanyEmailWindow? companyEmail;
     private bool renewing;
-    private string? updateError;
-    private string? checkedAt;
     private LeafletRoundWindow? leafletWindow;
     private LeafletPlan? leafletMap;
     private readonly string profile;
     private readonly Database realDb;
     private Database db;
-    private Project project;
-    private string? path;
     private bool dirty;
     private bool busy;
     private bool loading;
@@ -40,71 +31,26 @@ public sealed partial class MainWindow : Window
     private int revisionClock;
     private int workGeneration;
     private CancellationTokenSource work;
-    private readonly List<UIElement> guardedPanels;
-    private readonly ProjectHistory undo;
-    private readonly ProjectHistory redo;
-    private readonly DataGrid results;
-    private readonly TextBox words;
-    private readonly TextBox sic;
-    private readonly TextBox addressLimit;
-    private readonly TextBox location;
-    private readonly TextBox radius;
-    private readonly TextBox areaName;
-    private readonly TextBox notes;
-    private readonly DateField from;
-    private readonly DateField to;
-    private readonly ComboBox status;
-    private readonly CheckBox autoPositions;
-    private readonly ComboBox drawMode;
-    private readonly ComboBox background;
-    private readonly ComboBox pinMode;
-    private readonly ListBox areas;
-    private readonly TextBlock notice;
-    private readonly TextBlock dataAge;
-    private readonly TextBlock counts;
-    private readonly TextBlock details;
-    private readonly TextBlock title;
-    private readonly TextBlock mapInfo;
-    private readonly ProgressBar progress;
     private readonly SharedDesktop.DesktopSettings settings;
     private Release? latest;
     private Automation? automation;
-    private readonly DispatcherTimer clock;
-    private readonly DispatcherTimer recovery;
     private bool aiEnabled;
-    private string? lastRequest;
-    private readonly MenuItem aiSwitch;
-    private readonly List<SelectedMapGroup> selectedMapGroups;
-    private readonly TextBlock selectedClustersText;
-    private readonly List<Button> clusterSelectionButtons;
     private int clusterSelectionSequence;
-    private string? selectedMapProject;
-    private readonly Canvas map;
-    private Point centre;
-    private int zoom;
     private Point? start;
     private Point? last;
     private Area? draft;
     private string? resizeId;
     private CancellationTokenSource? tilesWork;
     private int generation;
-    private readonly DispatcherTimer drawDelay;
     private List<Company> mapRows;
-    private MapPoint[] mapPoints;
     private bool preparingPins;
-    private readonly DispatcherTimer tileDelay;
-    private List<(Image Image, int Zoom, int X, int Y)> tileSlots;
     private TileCache tileCache;
     private bool closeAllowed;
     private bool closePending;
     private bool recoverySaving;
-    private readonly DispatcherTimer rollingClock;
     private RollingSource? rollingSource;
-    private string? rollingStatus;
-    private string? rollingRevision;
     private bool startingCollector;
     private DateTimeOffset nextRegistrationCheck;
-    private string? rollingCollectorNotice;
     private TerritoryWindow? territoryWindow;
 
     private async Task LoadAreaPostcodes()
