@@ -139,7 +139,7 @@ public static class SicCatalogue
 
 public static class SelectionPositions
 {
-    public static async Task<int> Ensure(Database db,SearchSpec search,IProgress<Work> progress,CancellationToken token)
+    public static async Task<int> Ensure(Database db,SearchSpec search,IProgress<Work> progress,CancellationToken token=default)
     {
         // Returns 0 with no lookups when there are no areas, the data is the example set, or the
         // areas are already covered.

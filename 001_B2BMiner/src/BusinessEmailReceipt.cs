@@ -17,7 +17,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using MimeKit;
 using HtmlAgilityPack;
-using static SiteChecker.SiteChecker;
 
 namespace B2BMiner
 {

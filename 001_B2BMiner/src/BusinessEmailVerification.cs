@@ -164,7 +164,7 @@ public static class BusinessEmailVerification
                 try { await composer.VerifyNative(checks, profile); }
                 finally { composer.Close(); }
                 Check(receipts.Count == 0, "Composer checks opened no external mail app and sent no message");
-                var research = new TerritoryWindow(owner, Path.Combine(profile, "research"), "Warning and call fixture", [new Company { Number = "16611769", Name = "TIAN HUA TAKEAWAY LIMITED", Postcode = "WF10 3JJ" }], "Isolated fixture");
+                var research = new TerritoryWindow(owner, Path.Combine(profile, "research"), "Warning and call fixture", [new Company { Number = "16611769", Name = "TIAN HUA TAKEAWAY LIMITED", Postcode = "WF10 3JJ" }], "Isolated fixture", false);
                 research.Show();
                 try { research.VerifyEntityCalling(checks, profile); }
                 finally { research.Close(); }

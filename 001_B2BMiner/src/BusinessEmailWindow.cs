@@ -416,7 +416,7 @@ Preferences control hover help and automatic draft recovery. Closing always save
   }
   void SaveWording()
   {
-    var wording=ReadEditor();BusinessEmailContent.Check(wording,recipient:false);
+    var wording=ReadEditor();BusinessEmailContent.Check(wording,delivery:false);
     // On a failed write the in-memory wording map is rolled back so it keeps matching disk. The
     // rethrow surfaces the error in the status line.
     var previous=store.Wording.GetValueOrDefault(selected.Id);
@@ -505,7 +505,7 @@ Preferences control hover help and automatic draft recovery. Closing always save
     if(contactReviewed.IsChecked!=true)
       throw new InvalidOperationException("Review this email address and tick the contact-check box before preparing or sending.");
     validateContact(to,send);
-    var wording=ReadEditor();BusinessEmailContent.Check(wording,recipient:true);
+    var wording=ReadEditor();BusinessEmailContent.Check(wording,delivery:true);
     SaveDraft();return (to,wording);
   }
   async Task Perform(Func<Task> operation)
@@ -521,8 +521,7 @@ Preferences control hover help and automatic draft recovery. Closing always save
   Task Classic()
   {
     var(to,wording)=Delivery();
-    CompanyMail.OutlookMessage(wording.Subject,BusinessEmailContent.Html(wording),draft:true,new(new(""
-      ,to)),attachments);
+    CompanyMail.OutlookMessage(wording.Subject,BusinessEmailContent.Html(wording),draft:true,[new("",to)],attachments);
     record(new("Opened Outlook draft",to,wording.Subject));info.Text="Formatted draft opened in Classic Outlook. Sending is unconfirmed.";
     return Task.CompletedTask;
   }
@@ -537,7 +536,7 @@ Preferences control hover help and automatic draft recovery. Closing always save
   }
   Task CopyBody()
   {
-    var wording=ReadEditor();BusinessEmailContent.Check(wording,recipient:false);CopyFormatted(wording);info.Text="Formatted body copied. This does not send email.";
+    var wording=ReadEditor();BusinessEmailContent.Check(wording,delivery:false);CopyFormatted(wording);info.Text="Formatted body copied. This does not send email.";
     return Task.CompletedTask;
   }
   Task NewOutlook()
@@ -593,8 +592,7 @@ Preferences control hover help and automatic draft recovery. Closing always save
     // The onLaunch callback sets attempted only once the transport actually starts. A failure
     // before that point does not trigger the "check Outbox/Sent" warning. Dispatcher.Invoke
     // marshals the journal write and the flag onto the UI thread.
-    if(account.Transport=="Outlook")CompanyMail.OutlookMessage(w.Subject,BusinessEmailContent.Html(w),draft:true,new(new(""
-      ,to)),attachments,launch:true,onLaunch:()=>Dispatcher.Invoke(()=>{state("Submission started; delivery unconfirmed");attempted=true;record(new("Email submission started",to,w.Subject));}));
+    if(account.Transport=="Outlook")CompanyMail.OutlookMessage(w.Subject,BusinessEmailContent.Html(w),draft:true,[new("",to)],attachments,launch:true,onLaunch:()=>Dispatcher.Invoke(()=>{state("Submission started; delivery unconfirmed");attempted=true;record(new("Email submission started",to,w.Subject));}));
     else await CompanyMail.SendSmtp(account,message,()=>Dispatcher.Invoke(()=>{state("Submission started; delivery unconfirmed");attempted=true;record(new("Email submission started",to,w.Subject));}),deadline.Token);
     // accepted is set only after the transport call returns without throwing.
     accepted=true;
@@ -603,7 +601,7 @@ Preferences control hover help and automatic draft recovery. Closing always save
   }
   async Task SaveEmail()
   {
-    var w=ReadEditor();BusinessEmailContent.Check(w,recipient:false);string to=fields["To"].Text.Trim();
+    var w=ReadEditor();BusinessEmailContent.Check(w,delivery:false);string to=fields["To"].Text.Trim();
     if(to.Length>0)CompanyMail.ValidateContact("",to);
     var picker=new SaveFileDialog{Filter="Email draft|*.eml",FileName="Business email.eml"};
     if(picker.ShowDialog(this)!=true)return;

@@ -106,8 +106,8 @@ public sealed class CompanyEmailWindow:Window
   preview.Children.Add(new TextBlock{Text=introduction.Text,TextWrapping=TextWrapping.Wrap,Margin=new(0,6,0,12)});
   if(list.Round!=null)preview.Children.Add(new TextBlock{Text=$"{list.Round.Summary}\n\n{list.Round.Quality}",TextWrapping=TextWrapping.Wrap,Margin=new(0,0,0,12)});
   foreach(var entry in list.Entries.Take(100)){
-   var panel=new StackPanel();Label(panel,entry.Name);
-   panel.Children.Add(new TextBlock{Text=string.Join("\n",entry.Lines),TextWrapping=TextWrapping.Wrap});
+   var panel=new StackPanel();Label(panel,entry.Company);
+   panel.Children.Add(new TextBlock{Text=string.Join("\n",entry.Details),TextWrapping=TextWrapping.Wrap});
    preview.Children.Add(new Border{Child=panel,Padding=new(14),Margin=new(0,0,0,12),Background=Brushes.White});}
   // The preview is capped at 100 entries to keep the UI responsive. This note makes clear that the
   // sent files are not cut short.

@@ -6,6 +6,8 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
+using Style = DocumentFormat.OpenXml.Wordprocessing.Style;
+using Color = DocumentFormat.OpenXml.Wordprocessing.Color;
 
 namespace B2BMiner;
 

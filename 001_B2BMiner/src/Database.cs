@@ -148,7 +148,7 @@ public sealed class Database
             Files.Write(Path.Combine(work,"incomplete.json"),new{rows,source,date,interruptedUtc=DateTimeOffset.UtcNow});throw;
         }
     }
-    public SearchResult Query(SearchSpec spec, int limit, CancellationToken token)
+    public SearchResult Query(SearchSpec spec, int limit, CancellationToken token = default)
     {
         spec.Validate(); token.ThrowIfCancellationRequested();
         var snap = Current ?? throw new InvalidOperationException("No snapshot installed.");

@@ -15,6 +15,9 @@ namespace B2BMiner;
 public sealed class LeafletRoads : IDisposable
 {
     private readonly HttpClient http;
+    // The engine listens on 18989, the port the installer's check rewrites in config.yml. A leg may
+    // take up to 150 seconds, so the client never times out before the per-call limits below.
+    public LeafletRoads() => http = new HttpClient(new HttpClientHandler { UseProxy = false }) { BaseAddress = new Uri("http://127.0.0.1:18989/"), Timeout = Timeout.InfiniteTimeSpan };
     public double LastMiles { get; private set; }
     public string DataNote { get; private set; } = "";
 

@@ -18,7 +18,7 @@ namespace B2BMiner;
 
 public sealed class LeafletRoundWindow : Window{
     private readonly string profile;
-    private readonly Action<LeafletPlan> showMap;
+    private readonly Action<LeafletPlan?> showMap;
     private LeafletRound round=new();
     private string path="", saved="";
     private readonly TextBox name=Box(), area=Box();
@@ -44,7 +44,7 @@ public sealed class LeafletRoundWindow : Window{
     private static TextBox Box()=>new(){MinWidth=120,Margin=new(4),Padding=new(4)};
     private static ComboBox Pick(string[] choices)=>new(){ItemsSource=choices,MinWidth=220,Margin=new(4),SelectedIndex=0};
 
-    public LeafletRoundWindow(Window owner,string profile,Action<LeafletPlan> showMap){
+    public LeafletRoundWindow(Window owner,string profile,Action<LeafletPlan?> showMap){
         // WPF does not accept an owner window that has never been shown.
         if(owner.IsVisible)Owner=owner;
         this.profile=profile;this.showMap=showMap;Title="Leaflet round";Width=1150;Height=820;MinWidth=850;MinHeight=600;

@@ -7,10 +7,6 @@ using System.Windows;
 using Microsoft.Data.Sqlite;
 using HtmlAgilityPack;
 using MimeKit;
-using B2BMiner.Livestock;
-using B2BMiner.ProspectResearch;
-using B2BMiner.Registration;
-using B2BMiner.Signing;
 using SharedDesktop;
 using Microsoft.Win32;
 using System.Windows.Controls;
@@ -62,15 +58,16 @@ public sealed partial class MainWindow : Window
     async Task Download()
     {
         if (!await CanLeave()) return;
-        // Downloads always target the real database, even while an example is loaded.
-        db = realDb;
         // CheckUpdates rethrows on failure, so latest is set past this point.
         if (latest == null) await CheckUpdates();
-        var installed = db.Current;
+        var installed = realDb.Current;
         // An installed synthetic example never blocks a download. A real snapshot dated the same
         // or later does.
         if (installed is { Example: false } && string.CompareOrdinal(latest!.Date, installed.Date) <= 0) { Tell("The latest advertised monthly snapshot is already installed."); return; }
-        if (ReviewInteraction.Show(this, $"Download and import the {latest!.Date} full Companies House snapshot?\nThe ZIP and database are stored in:\n{db.Root}\nAllow several GB for staging, original data and previous snapshots. Saved lists in the program SavedLists folder will be refreshed after installation.", "Download monthly data", System.Windows.MessageBoxButton.OKCancel) != System.Windows.MessageBoxResult.OK) return;
+        if (ReviewInteraction.Show(this, $"Download and import the {latest!.Date} full Companies House snapshot?\nThe ZIP and database are stored in:\n{realDb.Root}\nAllow several GB for staging, original data and previous snapshots. Saved lists in the program SavedLists folder will be refreshed after installation.", "Download monthly data", System.Windows.MessageBoxButton.OKCancel) != System.Windows.MessageBoxResult.OK) return;
+        // Downloads always target the real database, even while an example is loaded; it is
+        // bound only once the user has confirmed.
+        db = realDb;
         var zip = await Sources.Download(latest, db.Root, Progress(), work!.Token);
         await Install(zip, latest.Date);
     }

@@ -115,37 +115,37 @@ public sealed partial class MainWindow : Window
         AddTop(header);
         var menu = new Menu(); AddTop(menu);
         var file = Menu(menu, "File");
-        Item(file, "New research", NewProject); Item(file, "Open saved search + data…", OpenProject); Item(file, "Save search + data", SaveProject); Item(file, "Save as…", SaveAs);
+        Item(file, "New research", () => _ = Run(New)); Item(file, "Open saved search + data…", () => _ = Run(Open)); Item(file, "Save search + data", () => _ = Run(() => Save())); Item(file, "Save as…", () => _ = Run(() => Save(true)));
         Item(file, "Saved lists…", SavedLists);
-        Item(file, "Export companies…", Export); Item(file, "Export research feed…", ExportResearchFeed); Item(file, "Company-status request…", ExportStatusRequest);
+        Item(file, "Export companies…", () => _ = Run(Export)); Item(file, "Export research feed…", () => _ = Run(Feed)); Item(file, "Company-status request…", () => _ = Run(StatusRequest));
         if (!App.Rolling) Item(file, "Saved research and CRM…", OpenSavedContactResearch);
         var edit = Menu(menu, "Edit");
         Item(edit, "Undo", Undo); Item(edit, "Redo", Redo);
         var chMenu = Menu(menu, "Companies House");
         // Rolling-feed and monthly-snapshot commands are mutually exclusive; only one set is
         // added, depending on App.Rolling.
-        if (App.Rolling) { Item(chMenu, "Refresh rolling feed", RefreshMonthlyCheck); Item(chMenu, "Pause / resume rolling catch-up", ToggleRollingCollection); }
-        else { Item(chMenu, "Check for new monthly data", CheckMonthlyData); Item(chMenu, "Download and install latest…", DownloadMonthlyData); Item(chMenu, "Import monthly ZIP or CSV…", ImportMonthly); }
-        Item(chMenu, "Import postcode coordinates…", ImportPostcodes); Item(chMenu, "Load postcode centres for drawn areas", GeocodeAreaPostcodes); Item(chMenu, "Position matching postcodes (up to 1000)", GeocodeCurrentSearchPostcodes);
+        if (App.Rolling) { Item(chMenu, "Refresh rolling feed", () => _ = Run(RefreshRolling)); Item(chMenu, "Pause / resume rolling catch-up", ToggleRollingCollection); }
+        else { Item(chMenu, "Check for new monthly data", () => _ = Run(CheckUpdates)); Item(chMenu, "Download and install latest…", () => _ = Run(Download)); Item(chMenu, "Import monthly ZIP or CSV…", () => _ = Run(Import)); }
+        Item(chMenu, "Import postcode coordinates…", () => _ = Run(ImportCoordinates)); Item(chMenu, "Load postcode centres for drawn areas", () => _ = Run(LoadAreaPostcodes)); Item(chMenu, "Position matching postcodes (up to 1000)", () => _ = Run(Position));
         Item(chMenu, "Open program data folder", OpenDataFolder);
         var examples = Menu(menu, "Examples");
-        Item(examples, "Accountant · two circles and an oval", LoadExample); Item(examples, "Suppliers · rectangle and square", LoadSuppliersExample);
+        Item(examples, "Accountant · two circles and an oval", () => _ = Run(() => Example(0))); Item(examples, "Suppliers · rectangle and square", () => _ = Run(() => Example(1)));
         menu.Items.Add(SharedDesktop.DesktopLanguage.Menu(this));
         if (App.Rolling) Item(Menu(menu, "Developer registration"), "Check or activate…", ShowRegistration);
         else menu.Items.Add(SharedRegistration.Brand.Menu(this));
-        if (!App.Rolling) { var ai = Menu(menu, "AI automation"); ai.Items.Add(aiSwitch); aiSwitch.ToolTip = "Allow current-user local clients to inspect and edit this open search, using the same Undo and validation. Off revokes access."; aiSwitch.Click += ToggleAi; Item(ai, "Connection and API…", AiConnection); }
+        if (!App.Rolling) { var ai = Menu(menu, "AI automation"); ai.Items.Add(aiSwitch); aiSwitch.ToolTip = "Allow current-user local clients to inspect and edit this open search, using the same Undo and validation. Off revokes access."; aiSwitch.Click += (_, _) => SetAutomation(aiSwitch.IsChecked); Item(ai, "Connection and API…", AiConnection); }
         var help = Menu(menu, "Help");
-        Item(help, "Operator guide", OpenGuide); Item(help, "Developer API & integrations", OpenApiGuide); Item(help, "Data sources & licences", OpenLicences); Item(help, "If it only did…", Feedback); Item(help, "About", About);
+        Item(help, "Operator guide", () => Guide(App.Rolling ? "ROLLING-HELP.txt" : "HELP.txt")); Item(help, "Developer API & integrations", () => Guide("API.md")); Item(help, "Data sources & licences", OpenLicences); Item(help, "If it only did…", Feedback); Item(help, "About", About);
         var toolbar = new WrapPanel { Margin = new Thickness(8,5,8,2) }; AddTop(toolbar);
-	        Btn(toolbar, "Find / refresh", RunSearch, "Apply the current criteria and all shapes; companies inside ANY shape are included once. The sidebar choice controls automatic missing-postcode lookup; turn it off for cached/offline searches.");
-	        Btn(toolbar, "Save search + data", SaveProject, "Save both editable criteria and the current company data in one .b2bsearch file.");
-	        Btn(toolbar, "Open…", OpenProject, "Open saved criteria together with their retained results.");
-	        if (App.Rolling) Btn(toolbar, "Refresh rolling feed", RefreshMonthlyCheck, "Read the latest saved Companies House events and catch-up records.");
-	        else { Btn(toolbar, "Check data updates", CheckMonthlyData, "Read the official monthly download page; keep the installed snapshot until a new one is validated."); Btn(toolbar, "Download latest…", DownloadMonthlyData, "Download the official all-in-one archive to this program's data folder, validate and import it."); }
-	        Btn(toolbar, "Load area postcodes", GeocodeAreaPostcodes, "Load official ONS postcode centres for every drawn area, then refresh. Great Britain coverage; separately licensed Northern Ireland data can be imported.");
-	        Btn(toolbar, "Position postcodes", GeocodeCurrentSearchPostcodes, "Send only matching postcode strings to Postcodes.io in batches. Up to 1000 uncached postcodes per click; no company names sent.");
+	        Btn(toolbar, "Find / refresh", () => _ = Run(Find), "Apply the current criteria and all shapes; companies inside ANY shape are included once. The sidebar choice controls automatic missing-postcode lookup; turn it off for cached/offline searches.");
+	        Btn(toolbar, "Save search + data", () => _ = Run(() => Save()), "Save both editable criteria and the current company data in one .b2bsearch file.");
+	        Btn(toolbar, "Open…", () => _ = Run(Open), "Open saved criteria together with their retained results.");
+	        if (App.Rolling) Btn(toolbar, "Refresh rolling feed", () => _ = Run(RefreshRolling), "Read the latest saved Companies House events and catch-up records.");
+	        else { Btn(toolbar, "Check data updates", () => _ = Run(CheckUpdates), "Read the official monthly download page; keep the installed snapshot until a new one is validated."); Btn(toolbar, "Download latest…", () => _ = Run(Download), "Download the official all-in-one archive to this program's data folder, validate and import it."); }
+	        Btn(toolbar, "Load area postcodes", () => _ = Run(LoadAreaPostcodes), "Load official ONS postcode centres for every drawn area, then refresh. Great Britain coverage; separately licensed Northern Ireland data can be imported.");
+	        Btn(toolbar, "Position postcodes", () => _ = Run(Position), "Send only matching postcode strings to Postcodes.io in batches. Up to 1000 uncached postcodes per click; no company names sent.");
 	        if (App.Rolling) { Btn(toolbar, "UK road data…", RoadPack, "Install or check the separate offline UK road pack for this PC."); Btn(toolbar, "Leaflet round…", CreateLeafletRound, "Build a saved leaflet round from selected companies or map clusters, with optional travel modes and estimated costs."); Btn(toolbar, "Add highlighted to round", AddHighlightedToLeafletRound, "Add highlighted result rows to the leaflet round. Repeated companies are ignored."); }
-	        Btn(toolbar, "Export…", Export, "Export the retained result rows to CSV or a real Excel XLSX workbook.");
+	        Btn(toolbar, "Export…", () => _ = Run(Export), "Export the retained result rows to CSV or a real Excel XLSX workbook.");
 	        Btn(toolbar, "If it only did…", Feedback, "Save feature wishes locally and optionally review an email handoff to programmers.");
 	        Btn(toolbar, "Stop", Cancel, "Cancel a download/search/import. A database indexing phase may finish before stopping; previous complete snapshot remains available.");
 	        var age = new Border { Background = new SolidColorBrush(Color.FromRgb(227,241,236)), Child = dataAge }; AddTop(age);
@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
             var button = new RepeatButton { Content = delta > 0 ? "▲" : "▼", Padding = new Thickness(7,0,7,0), ToolTip = delta > 0 ? "Increase radius by one mile" : "Decrease radius by one mile" };
             // The foreach variable is fresh on each pass, so each button keeps its own +1 or -1
             // mile step.
-            button.Click += (_, _) => ChangeSelectedRadius(delta); spin.Children.Add(button);
+            button.Click += (_, _) => StepRadius(delta); spin.Children.Add(button);
         }
         radiusPanel.Children.Add(spin);
 	        Field(sidebar, "Circle radius · miles", radiusPanel, "Type an exact decimal radius and press Enter, or use the number spinner. Applies to the selected circle or the next click-centred circle.");
@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
         if (!App.Rolling) Btn(sidebar, "Research selected area…", ResearchSelectedArea, "Open every available company in this saved shape using the current results. You can also click the shape on the map in Pan mode.");
         Label(sidebar, "LOCATION / RESEARCH");
         Field(sidebar, "Find postcode", location, "Enter a full UK postcode. Lookup is approximate to the postcode centroid and needs internet.");
-        Btn(sidebar, "Locate postcode", LocatePostcode, "Centre the map on this postcode; choose Circle and drag or click to add a radius.");
+        Btn(sidebar, "Locate postcode", () => _ = Run(Jump), "Centre the map on this postcode; choose Circle and drag or click to add a radius.");
         Field(sidebar, "Research notes", notes, "Notes are saved with this research project; retained during data refresh.");
 
         var resultsPane = new Grid(); Grid.SetColumn(resultsPane, 2); layout.Children.Add(resultsPane);
@@ -224,14 +224,14 @@ public sealed partial class MainWindow : Window
         // applied on Enter or focus loss, and both handlers read radius.Text, which already holds
         // the mirrored value.
         viewRadiusBox.SetBinding(TextBox.TextProperty, new Binding("Text") { Source = radius, Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-        viewRadiusBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) { ApplyRadiusText(radius.Text); e.Handled = true; Keyboard.ClearFocus(); } };
-        viewRadiusBox.LostKeyboardFocus += (_,_) => ApplyRadiusText(radius.Text);
+        viewRadiusBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Safe(ApplyRadius); e.Handled = true; Keyboard.ClearFocus(); } };
+        viewRadiusBox.LostKeyboardFocus += (_,_) => Safe(ApplyRadius);
         var viewRadius = new WrapPanel(); viewRadius.Children.Add(viewRadiusBox);
         var viewSpin = new StackPanel();
         foreach (var delta in new[] { 1, -1 })
         {
             var button = new RepeatButton { Content = delta > 0 ? "▲" : "▼", Padding = new Thickness(6,0,6,0), ToolTip = delta > 0 ? "Increase circle radius by one mile" : "Decrease circle radius by one mile" };
-            button.Click += (_, _) => ChangeSelectedRadius(delta); viewSpin.Children.Add(button);
+            button.Click += (_, _) => StepRadius(delta); viewSpin.Children.Add(button);
         }
         viewRadius.Children.Add(viewSpin);
         Field(view, "Radius · miles", viewRadius, "Type an exact radius and Enter, or use the spinner. Select a saved circle to resize it.");
@@ -269,7 +269,7 @@ public sealed partial class MainWindow : Window
             results.Columns.Add(new DataGridTextColumn { Header=spec.Item1, Binding=new Binding(spec.Item2), Width=spec.Item3 });
         results.SelectionChanged += (_,_) => ShowSelected();
         var menu0 = new ContextMenu(); results.ContextMenu = menu0;
-        Context(menu0, "Copy company", CopySelected); Context(menu0, "Open official company record", OpenOfficial); Context(menu0, "Show companies sharing this address", ShowSharedAddress); Context(menu0, "Show selected company on map", ShowSelectedOnMap);
+        Context(menu0, "Copy company", CopySelected); Context(menu0, "Open official company record", OpenOfficial); Context(menu0, "Show companies sharing this address", () => _ = Run(SharedAddress)); Context(menu0, "Show selected company on map", ShowSelectedOnMap);
         // Each menu item captures its own tag, so "Mark selected as Supplier" always marks
         // Supplier.
         foreach (var tag in new[]{"Supplier","Competitor","Customer","Professional services","Unclassified"}) { string chosen = tag; Context(menu0, "Mark selected as " + chosen, () => MarkSelected(chosen)); }
@@ -277,32 +277,32 @@ public sealed partial class MainWindow : Window
         // the row that was right-clicked.
         results.PreviewMouseRightButtonDown += (_,e) => { Focus(); if (RowAt(e.OriginalSource) is { } row) row.IsSelected = true; };
         areas.SelectionChanged += (_,_) => LoadSelectedArea();
-        areaName.LostKeyboardFocus += (_,_) => RenameSelectedArea(); areaName.KeyDown += (_,e) => { if (e.Key == Key.Enter) { RenameSelectedArea(); e.Handled = true; Keyboard.ClearFocus(); } };
-        radius.LostKeyboardFocus += (_,_) => ApplyRadiusText(radius.Text); radius.KeyDown += (_,e) => { if (e.Key == Key.Enter) { ApplyRadiusText(radius.Text); e.Handled = true; Keyboard.ClearFocus(); } };
+        areaName.LostKeyboardFocus += (_,_) => RenameArea(); areaName.KeyDown += (_,e) => { if (e.Key == Key.Enter) { RenameArea(); e.Handled = true; Keyboard.ClearFocus(); } };
+        radius.LostKeyboardFocus += (_,_) => Safe(ApplyRadius); radius.KeyDown += (_,e) => { if (e.Key == Key.Enter) { Safe(ApplyRadius); e.Handled = true; Keyboard.ClearFocus(); } };
         // Only criteria and notes go through Changed. The background and pin style combos only
         // trigger a redraw.
-        foreach (var text in new[] { words, sic, addressLimit, notes }) text.TextChanged += Changed;
-        foreach (var date in new[] { from, to }) date.Changed += Changed;
-        status.SelectionChanged += Changed; background.SelectionChanged += (_,_) => DrawMapSoon(); pinMode.SelectionChanged += (_,_) => DrawMapSoon();
+        foreach (var text in new[] { words, sic, addressLimit, notes }) text.TextChanged += CheckpointSetting;
+        foreach (var date in new[] { from, to }) date.Changed += CheckpointSetting;
+        status.SelectionChanged += CheckpointSetting; background.SelectionChanged += Refresh; pinMode.SelectionChanged += Refresh;
 	        // View preferences carry their own ranges: background and pin style 0 to 2 (three
 	        // entries each), zoom 3 to 17, centre X and Y 0 to 256, sidebar width 160 to 700. An
 	        // unselected combo (index -1) is reported as 0, and restored values are rounded to
 	        // whole indices and zoom levels.
-	        settings = new SharedDesktop.DesktopSettings(this, "B2B Contact Miner", Path.Combine(profile, "Desktop"), ".b2bworkspace", Tell, new SharedDesktop.ViewPreference("Map background", () => background.SelectedIndex < 0 ? 0 : background.SelectedIndex, value => background.SelectedIndex = (int)Math.Round(value), 0,2,true), new SharedDesktop.ViewPreference("Pin appearance", () => pinMode.SelectedIndex < 0 ? 0 : pinMode.SelectedIndex, value => pinMode.SelectedIndex = (int)Math.Round(value), 0,2,true), new SharedDesktop.ViewPreference("Zoom", () => zoom, value => { zoom = (int)Math.Round(value); DrawMapSoon(); },3,17,true), new SharedDesktop.ViewPreference("Map centre X", () => centre.X, value => { centre.X = value; DrawMapSoon(); },0,256,false), new SharedDesktop.ViewPreference("Map centre Y", () => centre.Y, value => { centre.Y = value; DrawMapSoon(); },0,256,false), new SharedDesktop.ViewPreference("Sidebar width", () => layout.ColumnDefinitions[0].ActualWidth, value => layout.ColumnDefinitions[0].Width = new GridLength(value), 160,700,false));
+	        settings = new SharedDesktop.DesktopSettings(this, "B2B Contact Miner", Path.Combine(profile, "Desktop"), ".b2bworkspace", Tell, new SharedDesktop.ViewPreference("Map background", () => background.SelectedIndex < 0 ? 0 : background.SelectedIndex, value => background.SelectedIndex = (int)Math.Round(value), 0,2,true), new SharedDesktop.ViewPreference("Pin appearance", () => pinMode.SelectedIndex < 0 ? 0 : pinMode.SelectedIndex, value => pinMode.SelectedIndex = (int)Math.Round(value), 0,2,true), new SharedDesktop.ViewPreference("Zoom", () => zoom, value => { zoom = (int)Math.Round(value); Draw(); },3,17,true), new SharedDesktop.ViewPreference("Map centre X", () => centre.X, value => { centre.X = value; Draw(); },0,256,false), new SharedDesktop.ViewPreference("Map centre Y", () => centre.Y, value => { centre.Y = value; Draw(); },0,256,false), new SharedDesktop.ViewPreference("Sidebar width", () => layout.ColumnDefinitions[0].ActualWidth, value => layout.ColumnDefinitions[0].Width = new GridLength(value), 160,700,false));
 	        // Load runs only after every preference, the map and the zoom handlers exist, because
 	        // applying saved values calls DrawMapSoon and sets the combo indices.
 	        Item(Menu(menu, "Desktop"), "Settings and workspaces…", ShowSettings); settings.Load();
-        clock.Tick += (_,_) => RefreshDataStatus(); clock.Start();
-	        recovery.Tick += (_,_) => CompleteInterruptedImport(); recovery.Start();
+        clock.Tick += AgeTick; clock.Start();
+	        recovery.Tick += RecoveryTick; recovery.Start();
 	        // The one-minute rolling panel refresh is not started in verification mode.
-	        if (App.Rolling && !verify) { rollingClock.Tick += (_,_) => RefreshRollingPanel(); rollingClock.Start(); }
-        // The servers may never have been created, hence the null checks. The database created in
-        // the constructor is disposed last, after the servers and the rolling service have been
-        // shut down.
-        Closing += ConfirmClose; Closed += (_,_) => { aiServer?.Dispose(); contactServer?.Dispose(); rollingService?.Stop(); realDb.Dispose(); }; PreviewKeyDown += MainKey;
-        // Verification mode only runs VerifyPanels and starts nothing else. In normal mode the
-        // timer stops on its first tick, so the update, disk and feedback checks run once, 12
+	        if (App.Rolling && !verify) { rollingClock.Tick += RollingTick; rollingClock.Start(); }
+        // WindowClosed stops the timers, the owned road engine and the AI channel. The database
+        // needs no disposal: it opens a connection per call.
+        Closing += ConfirmClose; Closed += WindowClosed; PreviewKeyDown += Keys; areaName.KeyDown += RenameOnKey;
+        // Startup runs the verification (and nothing else) in verification mode; otherwise it does
+        // the recovery prompt, --open, the data checks and registration renewal. In normal mode the
+        // timer stops on its first tick, so the program update and disk checks run once, 12
         // seconds after load, one after another.
-        Loaded += (_,_) => { if (verify) VerifyPanels(); else{ RefreshDataStatus(); NewProject(); _=AutoCheckMonthlyDataAsync(); _=BootstrapRollingAsync(); _=LoadRemoteNoticeAsync(); DispatcherTimer delay = new(); delay.Interval=TimeSpan.FromSeconds(12); delay.Tick+= async (_,_) => { delay.Stop(); await StreamAutomaticUpdateAsync(); await StreamLowDiskAlertsAsync(); await FindAvailableFeedbackPatchAsync(); }; delay.Start(); CompleteInterruptedArchiveReplacement(); } };
+        Loaded += (_,_) => { _ = Startup(profile, verify); if (!verify) { DispatcherTimer delay = new(); delay.Interval=TimeSpan.FromSeconds(12); delay.Tick+= async (_,_) => { delay.Stop(); await AutomaticUpdateCheck(); LowDiskAlert(); }; delay.Start(); } };
     }
 }

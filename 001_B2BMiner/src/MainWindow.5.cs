@@ -115,6 +115,18 @@ public sealed partial class MainWindow : Window
         if (selectedMapGroups.Count == 0) throw new ArgumentException("Hold Ctrl and click the blue map clusters first.");
         LeafletWindow().AddCompanyGroups([.. selectedMapGroups.Select(g => (g.Name, (IReadOnlyList<Company>)g.Companies))]);
     }
+    /// <summary>
+    /// Only one list email window exists at a time; closing it clears the field. The rows are the
+    /// highlighted ones when "Selected companies only" is ticked, otherwise the whole list.
+    /// </summary>
+    void EmailCluster(Window owner, DataGrid grid, CheckBox selectedOnly, List<Company> snapshot, DateTimeOffset captured, string sourceDate)
+    {
+        if (companyEmail?.IsVisible == true) { companyEmail.Activate(); return; }
+        List<Company> rows = selectedOnly.IsChecked == true ? grid.SelectedItems.Cast<Company>().ToList() : snapshot;
+        companyEmail = new CompanyEmailWindow(owner, profile, new CompanyList(owner.Title, captured, sourceDate, rows));
+        companyEmail.Closed += (_, _) => companyEmail = null;
+        companyEmail.Show();
+    }
 
     async void PreparePins(List<Company> rows)
     {
@@ -142,9 +154,10 @@ public sealed partial class MainWindow : Window
         // gives x 256. Latitude is clamped to ±85 because at ±90 the log term divides by zero.
         return new((lon + 180) / 360 * 256, (.5 - Math.Log((1 + s) / (1 - s)) / (4 * Math.PI)) * 256);
     }
-    Point Pixel(double lat, double lon)
+    Point Pixel(double lat, double lon) => Pixel(World(lat, lon));
+    Point Pixel(Point p)
     {
-        var p = World(lat, lon); var scale = Math.Pow(2, zoom);
+        var scale = Math.Pow(2, zoom);
         return new((p.X - centre.X) * scale + map.ActualWidth / 2, (p.Y - centre.Y) * scale + map.ActualHeight / 2);
     }
     (double Lat, double Lon) Location(Point p)

@@ -170,15 +170,6 @@ public sealed partial class MainWindow : System.Windows.Window
         row.Children.Add(stack); return row;
     }
 
-    /// <summary>
-    /// Companies missing either coordinate are never included. Duplicate numbers differing only in
-    /// case keep their first occurrence, and input order is preserved.
-    /// </summary>
-    internal static List<Company> CompaniesInArea(IEnumerable<Company> rows, Area area) =>
-        rows.Where(c => c.Latitude is double latitude && c.Longitude is double longitude &&
-            area.Contains(latitude, longitude)).DistinctBy(c => c.Number,
-                StringComparer.OrdinalIgnoreCase).ToList();
-
     private void OpenTerritory(System.Windows.Window owner, string name,
         IReadOnlyList<Company> rows, string scope = "")
     {
@@ -194,8 +185,9 @@ public sealed partial class MainWindow : System.Windows.Window
         }
         // Research is flagged as an example when the project has an example index or any row's
         // position source starts with "Synthetic ".
-        var example = this.project.ExampleIndex.HasValue || rows.Any(r =>
-            r.PositionSource.StartsWith("Synthetic ", StringComparison.OrdinalIgnoreCase));
+        // Saved research always reads the real store, even while an example project is open.
+        var example = name != "Saved research and CRM" && (this.project.ExampleIndex.HasValue || rows.Any(r =>
+            r.PositionSource.StartsWith("Synthetic ", StringComparison.OrdinalIgnoreCase)));
         this.territoryWindow = new TerritoryWindow(owner, this.profile, name, rows, scope, example);
         // Clearing the field on close is what lets the next OpenTerritory call proceed.
         this.territoryWindow.Closed += (_, _) => this.territoryWindow = null;
@@ -251,7 +243,7 @@ public sealed partial class MainWindow : System.Windows.Window
         void Research(Area area) => Run(() => ResearchArea(area));
         // Overlapping areas offer a menu, a single area opens directly, and a click outside every
         // area does nothing.
-        var areas = this.project.Search.Areas.Where(a => a.Contains(location.Latitude, location.Longitude)).ToArray();
+        var areas = this.project.Search.Areas.Where(a => a.Contains(location.Lat, location.Lon)).ToArray();
         if (areas.Length == 0) return;
         if (areas.Length == 1) { Research(areas[0]); return; }
         var menu = new System.Windows.Controls.ContextMenu
@@ -260,6 +252,13 @@ public sealed partial class MainWindow : System.Windows.Window
             Context(menu, "Research " + item.Label, () => Research(item));
         menu.IsOpen = true;
     }
+
+    // The cluster window's frozen list opens at once, so the research window exists when the
+    // click returns.
+    private void ResearchCluster(System.Windows.Window owner, List<Company> snapshot,
+        DateTimeOffset captured, string sourceDate) =>
+        OpenTerritory(owner, "Map cluster", snapshot,
+            $"{snapshot.Count:N0} companies at this map cluster, listed {captured:dd MMM yyyy HH:mm} from the {sourceDate} snapshot.");
 
     private void OpenSavedContactResearch()
     {
@@ -297,7 +296,7 @@ public sealed partial class MainWindow : System.Windows.Window
             // Order matters here: the window must list exactly these numbers, in the order
             // CompaniesInArea returned them.
             if (this.territoryWindow is null || !this.territoryWindow.IsVisible ||
-                !System.Linq.Enumerable.Cast<Company>(Named(this.territoryWindow, "Companies in territory").Items)
+                !System.Linq.Enumerable.Cast<Company>(FindGrid(this.territoryWindow, "Companies in territory").Items)
                     .Select(c => c.Number)
                     .SequenceEqual(selectedRows.Select(c => c.Number)))
                 throw new System.Exception("Research selected area did not show the exact company list.");
@@ -310,7 +309,7 @@ public sealed partial class MainWindow : System.Windows.Window
                 .RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
             // The cluster holds the first five companies, or fewer when the area has fewer.
             if (this.territoryWindow is null ||
-                Named(this.territoryWindow, "Companies in territory").Items.Count != Math.Min(5, selectedRows.Count))
+                FindGrid(this.territoryWindow, "Companies in territory").Items.Count != Math.Min(5, selectedRows.Count))
                 throw new System.Exception("Cluster action did not transfer all cluster companies.");
             var territory = this.territoryWindow;
             // Controls only join the visual tree after layout, so the walk below runs after
@@ -343,7 +342,7 @@ public sealed partial class MainWindow : System.Windows.Window
             await territory.PickBrowserSite(new("https://www.browser-picked.example/"),
                 "Chosen in browser", "Brave");
             territory.UpdateLayout();
-            var existing = Named(territory, "Possible websites and social profiles");
+            var existing = FindGrid(territory, "Possible websites and social profiles");
             // The browser pick must be inserted at the top, selected, and labelled as chosen in
             // the browser.
             if (tabs.SelectedIndex != 0 || existing.Items.Count != 2 || existing.SelectedIndex != 0 ||

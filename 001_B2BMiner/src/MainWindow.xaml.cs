@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using B2BMiner.Models;
-using B2BMiner.Services;
 using MimeKit;
 using System.Text.Encodings.Web;
 
@@ -32,12 +30,25 @@ public sealed partial class MainWindow : Window
                 line.Points.Add(Pixel(p.Latitude, p.Longitude));
             map.Children.Add(line);
         }
-        // Stops in mode Ready get no marker, and only the first 150 other stops are numbered.
-        foreach (var step in leafletMap.Steps.Where(s => s.Mode != "Ready").Take(150))
+        // Only leaflet drops get a marker, showing the drop number, and only the first 150 of them.
+        foreach (var step in leafletMap.Steps.Where(s => s.Drop > 0).Take(150))
         {
             var p = Pixel(step.Point.Latitude, step.Point.Longitude);
             var marker = new System.Windows.Controls.TextBlock { Text = step.Drop.ToString(), Foreground = System.Windows.Media.Brushes.White, Background = System.Windows.Media.Brushes.DarkViolet, Padding = new Thickness(3), FontWeight = FontWeights.Bold, IsHitTestVisible = false };
             Place(marker, p.X + 9, p.Y - 20);
         }
+    }
+    void RoadPack() => new RoadDataWindow(this).ShowDialog();
+    void CreateLeafletRound() => LeafletWindow();
+    void AddHighlightedToLeafletRound() => AddToLeafletRound([.. results.SelectedItems.Cast<Company>()], project.Name);
+    /// <summary>
+    /// Ticking "Selected companies only" adds just the highlighted rows. Companies from several map
+    /// clusters keep their cluster as the round area; a single cluster is named by its postcode.
+    /// </summary>
+    void AddClusterToRound(Window window, DataGrid grid, CheckBox selectedOnly, List<Company> snapshot, IReadOnlyDictionary<string, string>? routeAreas)
+    {
+        List<Company> rows = selectedOnly.IsChecked == true ? [.. grid.SelectedItems.Cast<Company>()] : snapshot;
+        if (routeAreas is null || rows.Count == 0) AddToLeafletRound(rows, rows.Select(c => c.Postcode).FirstOrDefault(p => p.Length > 0) ?? "Map cluster");
+        else LeafletWindow().AddCompanyGroups([.. rows.GroupBy(c => routeAreas[c.Number]).Select(g => (g.Key, (IReadOnlyList<Company>)[.. g]))]);
     }
 }

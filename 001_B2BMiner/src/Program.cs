@@ -13,7 +13,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
-using B2BContactMiner.Registration;
 using Path = System.IO.Path;
 
 namespace B2BMiner;
@@ -123,7 +122,7 @@ public sealed partial class MainWindow : Window
         // The 2-pixel margin keeps pins that sit on the edge. A NaN X marks a position that could
         // not be projected.
         List<(Company Company, Point Position)> list = mapPoints
-            .Select(p => (Company: p.Company, Position: Pixel(p.Latitude, p.Longitude)))
+            .Select(p => (Company: p.Company, Position: Pixel(p.World)))
             .Where(x => !double.IsNaN(x.Position.X) && x.Position.Y >= -2.0 && x.Position.Y <= map.ActualHeight + 2.0 && x.Position.X >= -2.0 && x.Position.X <= map.ActualWidth + 2.0)
             .ToList();
         HashSet<string> selectedNumbers = SelectedMapNumbers();

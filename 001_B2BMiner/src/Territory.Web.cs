@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 using SiteChecker;
+using Page = SiteChecker.Page;
 
 namespace B2BMiner;
 

@@ -10,6 +10,15 @@ sealed class TerritorySearchSettings
     public string[] Engines { get; private set; }
     public HashSet<string> Blocked { get; private set; }
 
+    public TerritorySearchSettings(string profile)
+    {
+        path = Path.Combine(profile, "TerritoryResearch", "search-settings.json");
+        // Without a saved file only Brave is ticked and no domain is blocked.
+        var saved = File.Exists(path) ? JsonSerializer.Deserialize<Preferences>(File.ReadAllText(path), json) : null;
+        Engines = saved?.Engines ?? ["Brave"];
+        Blocked = new HashSet<string>(saved?.Blocked ?? [], StringComparer.OrdinalIgnoreCase);
+    }
+
     public void Save(string[] engines, IEnumerable<string> blocked)
     {
         // Every line is normalized before anything is written, so one bad entry throws and leaves
@@ -100,6 +109,11 @@ sealed class TerritoryDiscovery
             stopped ? 1 : repeated.Count, "", false);
     }
 }
+
+public sealed record TerritorySearchHit(string Url,string Title,string Snippet,string Engine="");
+public sealed record TerritorySearchPage(string Status,TerritorySearchHit[] Hits,bool NoResults=false,int Unresolved=0,string Query="",bool Rewritten=false)
+{ public bool NeedsReview=>Unresolved>0 || Rewritten || (!NoResults && Hits.Length==0); }
+public sealed record TerritoryCandidate(string Url,string Title,string SourceType,string Match,string Engines="");
 
 public sealed record TerritoryFinding(
     string Source, DateTimeOffset Observed, string Status, string Identity, string[] Phones,

@@ -229,7 +229,7 @@ SELECT EXISTS(SELECT 1 FROM blocks
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
         return contacts.Length;
     }
-    public void Export(string file, HashSet<string>? selected)
+    public void Export(string file, HashSet<string>? selected = null)
     {
         var contacts = Contacts().Where(c => selected == null || selected.Contains(c.Company.Number)).ToArray();
         var blocks = Blocks();

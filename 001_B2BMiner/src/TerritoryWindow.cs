@@ -638,7 +638,7 @@ public sealed class TerritoryWindow : Window
                 searchPageLoaded = false;
             }
         };
-        core.NavigationCompleted += async (_, e) =>
+        core.NavigationCompleted += async (sender, e) =>
         {
             if (closing) return;
             loadedBrowserPage = browser.Source;
@@ -788,9 +788,10 @@ public sealed class TerritoryWindow : Window
     async Task SearchTimeout(TerritoryDiscovery batch, Uri destination)
     {
         await Task.Delay(TimeSpan.FromSeconds(24));
-        // The timeout only acts if the same batch is still waiting on the same search URL.
-        // Otherwise a later pass or a cancelled search has already moved on.
-        if (closing || discovery != batch || activeSearch != destination) return;
+        // The timeout only acts if the same batch is still waiting on the same search URL and
+        // that page never loaded. Otherwise a later pass or a cancelled search has already moved
+        // on, or the loaded page stays open for the analyst to review.
+        if (closing || discovery != batch || activeSearch != destination || searchPageLoaded) return;
         try { await CompletePass(new("The search engine did not finish loading.", [], false, 0, "", false)); }
         catch (Exception exception)
         {

@@ -2,10 +2,6 @@ using System.IO;
 using System.Net.Http;
 
 namespace B2BMiner;
-public sealed record TerritorySearchHit(string Url,string Title,string Snippet,string Engine="");
-public sealed record TerritorySearchPage(string Status,TerritorySearchHit[] Hits,bool NoResults=false,int Unresolved=0,string Query="",bool Rewritten=false)
-{ public bool NeedsReview=>Unresolved>0 || Rewritten || (!NoResults && Hits.Length==0); }
-public sealed record TerritoryCandidate(string Url,string Title,string SourceType,string Match,string Engines="");
 public static class Verification
 {
     /// <summary>

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Text;
 using System.Net.Http;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace SiteChecker;
 

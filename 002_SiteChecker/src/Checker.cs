@@ -274,7 +274,7 @@ public sealed class Checker : IDisposable
         f.Notes += "\nPages inspected: " + string.Join(", ", pages.Select(p => p.Url));
     }
     public Task<Finding> Check(string input, int seconds, CancellationToken cancel) => Check(input, seconds, 30, cancel);
-    public async Task<Finding> Check(string input, int seconds, int crawlSeconds, CancellationToken cancel)
+    public async Task<Finding> Check(string input, int seconds, int crawlSeconds, CancellationToken cancel = default)
     {
         var f = new Finding { Input = input, CheckedAt = DateTimeOffset.Now.ToString("O") };
         var timer = Stopwatch.StartNew();

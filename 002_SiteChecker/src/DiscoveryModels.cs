@@ -9,6 +9,8 @@ namespace SiteChecker;
 /// </summary>
 public sealed record DiscoveryQuery(string Trade, string Area) { public string Text => Trade + " " + Area; }
 public sealed record SearchHit(string Website, string Title, string ResultUrl);
+/// <summary>Unsaved box text of the discovery window, restored only for the run it belongs to.</summary>
+public sealed record DiscoveryDraft(string RunId, string Trades, string Areas, string Pages, string Budget);
 public sealed class DiscoveryPage
 {
     public string Id { get; set; } = Guid.NewGuid().ToString("N");

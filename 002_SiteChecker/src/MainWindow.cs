@@ -260,7 +260,8 @@ public sealed class MainWindow : Window
             // lease, if any, is left as it is.
             if(LicensingClient.ReadCache().RefreshToken.Length>0)
             {
-                var lease=LicensingClient.Current();
+                // An expired or unreadable lease makes Current throw; it is renewed like a missing one.
+                LicenceLease? lease;try{lease=LicensingClient.Current();}catch(ArgumentException){lease=null;}
                 // Refresh when there is no lease or less than 900 s (15 minutes) is left. With a
                 // 5-minute timer, a lease that expires in 14 minutes is refreshed on the next
                 // tick.

@@ -36,6 +36,8 @@ public static class PdfText
             try { await p.WaitForExitAsync(cts.Token); } catch(Exception ex) { if(!p.HasExited) { p.Kill(true); await p.WaitForExitAsync(); } ExceptionDispatchInfo.Capture(ex).Throw(); }
             if(p.ExitCode==3) throw new IOException("PDF unsearched: exceeds 20 pages or 200,000 text characters."); if(p.ExitCode!=0) throw new IOException("PDF unsearched: unreadable or protected document."); var text=await File.ReadAllTextAsync(output,cts.Token); if(string.IsNullOrWhiteSpace(text)) throw new IOException("PDF unsearched: no embedded text; OCR is disabled."); return text;
         } catch(OperationCanceledException) when(!token.IsCancellationRequested) { throw new IOException("PDF unsearched: five-second text processing allowance expired."); }
+        // A helper that cannot start fails this document only, like any other unreadable PDF.
+        catch(System.ComponentModel.Win32Exception ex) { throw new IOException("PDF unsearched: text helper could not start.", ex); }
         finally { try { File.Delete(input); File.Delete(output);} catch(IOException){} if(entered) Slots.Release(); }
     }
 }

@@ -11,6 +11,42 @@ using System.Text.Json;
 
 namespace SiteChecker;
 
+/// <summary>
+/// The in-app self-tests (--test and --verify) and the offline example rows.
+/// </summary>
+public static class Tests
+{
+    /// <summary>
+    /// Runs every engine self-test in turn; the first failure propagates and the later tests do
+    /// not run. Each test writes its own PASS file beside the executable.
+    /// </summary>
+    public static async Task Run()
+    {
+        MiningTests.Run(); BrowserMiningTests.Run(); IdentityRuleTests.Run(); ContextPrecedenceTests.Run(); ResearchOutputTests.Run();
+        await RegistryTests.Run(); await ReviewFixTests.Run(); await ConcurrencyTests.Run();
+    }
+    /// <summary>
+    /// Kind 1 gives two rows with company and contact evidence; kind 2 gives rows without a company
+    /// or with partial checks. Every FetchStatus starts with "Synthetic", so the rows are never
+    /// classified and show in every output view.
+    /// </summary>
+    public static IEnumerable<Finding> Examples(int kind)
+    {
+        var at = DateTimeOffset.Now.ToString("O");
+        const string note = "Synthetic example: offline data, no request was sent.";
+        if (kind == 1)
+        {
+            yield return new() { Input = "https://acorn-print.example", CheckedAt = at, FinalUrl = "https://acorn-print.example/", FetchStatus = "Synthetic — loaded", Company = "Company evidence found", Names = "Acorn Print Ltd", Numbers = "00123456", Emails = "sales@acorn-print.example", Phones = "0113 496 0000", ContactPages = "https://acorn-print.example/contact", Addresses = "1 Example Street, Leeds LS1 1AA", About = "Commercial printing services for local businesses.\nSource: https://acorn-print.example/about", Evidence = "https://acorn-print.example/contact — company mention: Acorn Print Ltd [Contact; footer; Operator candidate; weight 10]", RegistryStatus = "Synthetic — Number matched in example data", Notes = note, HasOperatorEvidence = true };
+            yield return new() { Input = "00654321", CheckedAt = at, FinalUrl = "https://birch-labels.example/", FetchStatus = "Synthetic — registry loaded", Company = "Company number matched on candidate", Names = "BIRCH LABELS LIMITED", Numbers = "00654321", Emails = "info@birch-labels.example", ContactPages = "https://birch-labels.example/contact-us", About = "Label printing and finishing.\nSource: https://birch-labels.example/", Evidence = "https://find-and-update.company-information.service.gov.uk/company/00654321", RegistryStatus = "Synthetic — Number matched in example data", Notes = note };
+        }
+        else
+        {
+            yield return new() { Input = "https://no-company.example", CheckedAt = at, FinalUrl = "https://no-company.example/", FetchStatus = "Synthetic — loaded", Company = "No company", About = "A site that names no company.\nSource: https://no-company.example/", RegistryStatus = "Synthetic — No match in example data", Notes = note };
+            yield return new() { Input = "https://partial.example", CheckedAt = at, FinalUrl = "https://partial.example/", FetchStatus = "Synthetic — partial", Company = "Inconclusive — partial check", FailureReasons = "https://partial.example/contact: Connection/response headers exceeded 5s", RegistryStatus = "Synthetic — not assessed", Notes = note };
+        }
+    }
+}
+
 public static class ConcurrencyTests
 {
     public static async Task Run()
