@@ -105,7 +105,7 @@ public sealed class EmailTests : IDisposable
         string path = Path.Combine(profile, "draft.eml"); await message.WriteToAsync(path);
         using var read = await MimeMessage.LoadAsync(path);
         Assert.Equal(("1", "draft1@bradelin.local", "ann@example.com", 0), (read.Headers["X-Unsent"], read.MessageId, read.To.Mailboxes.Single().Address, read.From.Count));
-        Assert.Equal("Company list.html", read.Attachments.Single().ContentDisposition.FileName);
+        Assert.Equal("Company list.html", read.Attachments.Single().ContentDisposition?.FileName);
         Assert.Contains("ALPHA LIMITED", read.TextBody); Assert.Contains("Here are the companies.", read.TextBody); Assert.Contains(CompanyList.SourceNote, read.TextBody);
         Assert.NotNull(read.HtmlBody);
     }
@@ -139,7 +139,7 @@ public sealed class EmailTests : IDisposable
         await CompanyMail.SendSmtp(account, message, () => { Assert.Empty(store.Messages); launched++; }, CancellationToken.None, (_, _, _, _) => true);
         var received = Assert.Single(store.Messages);
         Assert.Equal((1, "ann@example.com", "bob@example.com", "send1@bradelin.local", "1 companies from the map"), (launched, received.From.Mailboxes.Single().Address, received.To.Mailboxes.Single().Address, received.MessageId, received.Subject));
-        Assert.Equal("Company list.html", received.Attachments.Single().ContentDisposition.FileName);
+        Assert.Equal("Company list.html", received.Attachments.Single().ContentDisposition?.FileName);
         // A wrong password fails before the callback, so nothing counts as submitted.
         account.Password = "wrong";
         await Assert.ThrowsAnyAsync<Exception>(() => CompanyMail.SendSmtp(account, message, () => launched++, CancellationToken.None, (_, _, _, _) => true));

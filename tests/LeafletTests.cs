@@ -6,7 +6,11 @@ using Xunit;
 namespace ProjectTests;
 
 // Leaflet rounds and the offline road data (001_B2BMiner: Leaflet*.cs, RoadPack*.cs). The offline
-// test changes where LocalApplicationData points, so these tests run one at a time.
+// test points LocalApplicationData (on Linux, XDG_DATA_HOME) at a temporary folder, so these tests
+// run apart from all others.
+[CollectionDefinition("Leaflet rounds", DisableParallelization = true)]
+public class LeafletCollection;
+
 [Collection("Leaflet rounds")]
 public class LeafletTests
 {
@@ -29,7 +33,7 @@ public class LeafletTests
         Assert.True(plan.DrivingMiles + plan.LocalMiles <= plan.StartingDrivingMiles + plan.StartingLocalMiles + 1e-7);
         Assert.Equal((1.35m, 30m), (plan.LeafletCost, plan.PostalCost));
         Assert.Equal(plan.VehicleCost + plan.LabourCost + 1.35m, plan.Total);
-        Assert.Equal(Math.Round((decimal)(plan.Hours * (driver ? 2 : 1) * 12), 2), plan.LabourCost);
+        Assert.Equal(Math.Round((decimal)(plan.Hours * (driver ? 2 : 1) * 12), 2, MidpointRounding.AwayFromZero), plan.LabourCost);
         Assert.Equal(("Return to base", "S1 2HE"), (plan.Steps[^1].Action, plan.Steps[^1].Place));
         Assert.EndsWith("&travelmode=" + (driver ? "driving" : "bicycling"), plan.Steps[1].NavigateUrl);
     }

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using B2BMiner;
+using Xunit;
 
 namespace ProjectTests;
 

@@ -69,9 +69,14 @@ public sealed class Automation : IDisposable
         using var client = new NamedPipeClientStream(".", PipeName(profile), PipeDirection.InOut, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
         try { await client.ConnectAsync(3000); }
         catch (Exception error) when (error is TimeoutException or IOException) { throw new InvalidOperationException("No open B2B Contact Miner window with AI automation enabled for this profile."); }
-        var writer = new StreamWriter(client) { AutoFlush = true };
-        await writer.WriteLineAsync(JsonSerializer.Serialize(new { name, arguments = args, probe }));
-        string line = await new StreamReader(client).ReadLineAsync() ?? throw new InvalidOperationException("The window closed the connection without a reply.");
+        string? line;
+        try
+        {
+            await new StreamWriter(client) { AutoFlush = true }.WriteLineAsync(JsonSerializer.Serialize(new { name, arguments = args, probe }));
+            line = await new StreamReader(client).ReadLineAsync();
+        }
+        catch (IOException) { line = null; }
+        if (line is null) throw new InvalidOperationException("The window closed the connection without a reply.");
         using var reply = JsonDocument.Parse(line);
         if (!reply.RootElement.GetProperty("ok").GetBoolean()) throw new InvalidOperationException(reply.RootElement.GetProperty("error").GetString());
         return reply.RootElement.GetProperty("result").Clone();

@@ -23,7 +23,7 @@ public static partial class CompanyMail
     public static MailContact ValidateContact(string name, string address)
     {
         name = name.Trim(); address = address.Trim();
-        if (!MailboxAddress.TryParse(new ParserOptions { AllowAddressesWithoutDomain = false }, address, out var mailbox) || mailbox.Address != address || name.Length > 200)
+        if (!MailboxAddress.TryParse(new ParserOptions { AllowAddressesWithoutDomain = false }, address, out var mailbox) || mailbox.Address != address)
             throw new ArgumentException("Enter a valid email address" + (name.Length > 0 ? " for " + name : "") + ": " + address);
         return new(name, address);
     }

@@ -1,8 +1,10 @@
+using System.Text.Json;
+
 namespace B2BMiner;
 
 /// <summary>
 /// The window-free part of the main window that the self-checks also use: the synthetic example
-/// data.
+/// data and the atomic write of a saved search.
 /// </summary>
 public sealed partial class MainWindow
 {
@@ -31,5 +33,35 @@ public sealed partial class MainWindow
         // The 40 postcode centres form an 8×5 grid, 0.045° of latitude by 0.18° of longitude
         // apart. For example, i=9 is placed at 53.345, -1.47.
         db.PutPositions(Enumerable.Range(0, 40).Select(i => ($"ZZ{i:00} 1AA", 53.30 + (i % 8) * .045, -1.65 + (i / 8) * .18, "Synthetic postcode centre · example only")));
+    }
+
+    internal static Task WriteSearch(string destination, Project snapshot, CancellationToken token = default(CancellationToken))
+    {
+        return Task.Run(delegate
+        {
+            string path = destination + "." + Guid.NewGuid().ToString("N") + ".pending";
+            try
+            {
+                token.ThrowIfCancellationRequested();
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination)));
+                using (FileStream stream = File.Create(path))
+                {
+                    JsonSerializer.Serialize(stream, snapshot, Files.Json);
+                }
+                token.ThrowIfCancellationRequested();
+                // The JSON is written to a unique pending file and then moved over the
+                // destination, so a failed or cancelled write never leaves a half-written
+                // destination. After a successful move the pending path no longer exists, so the
+                // finally block deletes only leftovers.
+                File.Move(path, destination, overwrite: true);
+            }
+            finally
+            {
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+        });
     }
 }

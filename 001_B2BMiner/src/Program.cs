@@ -408,36 +408,6 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private static Task WriteSearch(string destination, Project snapshot, CancellationToken token = default(CancellationToken))
-    {
-        return Task.Run(delegate
-        {
-            string path = destination + "." + Guid.NewGuid().ToString("N") + ".pending";
-            try
-            {
-                token.ThrowIfCancellationRequested();
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(destination)));
-                using (FileStream stream = File.Create(path))
-                {
-                    JsonSerializer.Serialize(stream, snapshot, Files.Json);
-                }
-                token.ThrowIfCancellationRequested();
-                // The JSON is written to a unique pending file and then moved over the
-                // destination, so a failed or cancelled write never leaves a half-written
-                // destination. After a successful move the pending path no longer exists, so the
-                // finally block deletes only leftovers.
-                File.Move(path, destination, overwrite: true);
-            }
-            finally
-            {
-                if (File.Exists(path))
-                {
-                    File.Delete(path);
-                }
-            }
-        });
-    }
-
     private async Task SaveRecovery()
     {
         // Nothing is saved when there is nothing new, while busy, while another save is running,

@@ -123,7 +123,7 @@ public static class TerritoryWeb
     /// The warning applies only to an inspected page that showed neither the company number nor the
     /// legal name. NoFields results carry a different identity text and get no warning.
     /// </summary>
-    internal static string EntityWarning(TerritoryFinding finding) =>
+    internal static string EntityWarning(TerritoryFinding? finding) =>
         finding is { Identity: "Source identity needs review" }
         ? "RED FLAG — Possible non-limited entity / company match unconfirmed. The page has not established the selected company's legal identity. You can phone to clarify; this is a suspicion, not a confirmed classification."
         : "";

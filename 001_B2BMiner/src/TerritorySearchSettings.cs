@@ -56,7 +56,7 @@ sealed class TerritoryDiscovery
     readonly bool useLocal;
     bool googleRewritten;
 
-    public TerritorySearchPass Pass { get; private set; }
+    public TerritorySearchPass? Pass { get; private set; }
     public Company Company { get; }
     public int EngineCount { get; }
     public int Finished { get; private set; }
@@ -125,7 +125,7 @@ public sealed record TerritoryEvent(
 public sealed class TerritoryContact
 {
     public Company Company { get; set; } = new();
-    public TerritoryFinding Finding { get; set; }
+    public TerritoryFinding? Finding { get; set; }
     public bool Reviewed { get; set; }
     public string Phone { get; set; } = "";
     public string Email { get; set; } = "";

@@ -5,7 +5,8 @@ namespace SiteChecker;
 /// <summary>Connects the Chrome extension to this app through Chrome Native Messaging.</summary>
 public static class BrowserBridge
 {
-    public const string ExtensionId = "YOUR_EXTENSION_ID";
+    /// <summary>The id of the unpacked extension, read from its identity.json <c>{"id":…}</c>, as the mining bridge does.</summary>
+    public static string ExtensionId => JsonSerializer.Deserialize<JsonElement>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "BrowserExtension", "identity.json"))).GetProperty("id").GetString()!;
     public static void Prepare(string profile, List<DiscoveryQuery> queries, int pages)
     {
         // An empty query list is rejected as well as an oversized one.
@@ -20,8 +21,8 @@ public static class BrowserBridge
         string host = Path.Combine(AppContext.BaseDirectory, "BrowserHost", "SiteCheckerBrowserHost.exe");
         if (!File.Exists(host)) throw new FileNotFoundException("Browser bridge is missing from this package. Use the complete 0.1.20 release.");
         string manifest = Path.Combine(ext, "native-host.json");
-        // Chrome starts the host only for origins listed here, so only the extension built from
-        // ExtensionId can reach it.
+        // Chrome starts the host only for origins listed here, so only the extension named in
+        // identity.json can reach it.
         File.WriteAllText(manifest, JsonSerializer.Serialize(new { name = "com.qualanix.sitechecker", description = "Local Site Checker research bridge", path = host, type = "stdio", allowed_origins = new[] { "chrome-extension://" + ExtensionId + "/" } }, new JsonSerializerOptions{WriteIndented=true}));
         // The default value of this per-user key tells Chrome where the manifest is, so no
         // administrator rights are needed.
