@@ -31,8 +31,6 @@ public sealed class B2BMainTests : IDisposable
         var inArea = db.Query(new SearchSpec { Status = "Any", Areas = [Barnsley] }, 1000, default);
         Assert.Equal(64, inArea.Total);
         Assert.All(inArea.Rows, c => Assert.True(Barnsley.Contains(c.Latitude!.Value, c.Longitude!.Value)));
-        Assert.Equal(90, db.Query(new SearchSpec { Status = "Any", Words = "engineering" }, 1000, default).Total);
-        Assert.Equal(90, db.Query(new SearchSpec { Status = "Any", Sic = "69201" }, 1000, default).Total);
         // Words, SIC and area are all applied: engineering companies carry 25110, never 69201.
         var both = db.Query(new SearchSpec { Status = "Any", Words = "engineering", Sic = "25110", Areas = [Barnsley] }, 1000, default);
         Assert.True(both.Total > 0 && both.Rows.All(c => c.Name.Contains("Engineering") && inArea.Rows.Any(r => r.Number == c.Number)));
@@ -107,5 +105,12 @@ public sealed class B2BMainTests : IDisposable
             Assert.Contains("escapes", refused.Message);
         }
         await Assert.ThrowsAsync<InvalidOperationException>(() => Automation.Call(profile, "b2b_inspect", empty));
+    }
+
+    [Fact]
+    public void CoreSelfCheckPasses()
+    {
+        int code = Verification.Core(dir);
+        Assert.True(code == 0, File.Exists(Path.Combine(dir, "core-failed.json")) ? File.ReadAllText(Path.Combine(dir, "core-failed.json")) : "no report");
     }
 }

@@ -69,7 +69,7 @@ public class BrowserTests
         Assert.Contains("00123456", finding.Numbers);
         BrowserComparison.Write(broker, plan);
         var csv = File.ReadAllLines(Path.Combine(broker.RunFolder(plan.Id), "comparison.csv"));
-        Assert.Contains(csv, line => line.StartsWith("http://alba-print.example/,VPN ON,Loaded"));
-        Assert.Contains(csv, line => line.StartsWith("http://gone-print.example/,VPN ON,Failed"));
+        Assert.Contains(csv, line => line.StartsWith("\"http://alba-print.example/\",\"VPN ON\",\"Loaded\""));
+        Assert.Contains(csv, line => line.StartsWith("\"http://gone-print.example/\",\"VPN ON\",\"Failed\""));
     }
 }

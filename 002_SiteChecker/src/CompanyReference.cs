@@ -12,34 +12,32 @@ namespace SiteChecker;
 /// </summary>
 public sealed class CompanyReference
 {
-    readonly SqliteConnection connection;
+    readonly string connection;
     readonly Dictionary<string, List<string>> names = new(StringComparer.Ordinal);
     public string Source { get; }
     public CompanyReference(string sqlitePath)
     {
         if (!File.Exists(sqlitePath)) throw new FileNotFoundException("Companies House reference not found.", sqlitePath);
-        connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = sqlitePath, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
-        connection.Open();
-        try
+        connection = new SqliteConnectionStringBuilder { DataSource = sqlitePath, Mode = SqliteOpenMode.ReadOnly }.ToString();
+        using (var c = new SqliteConnection(connection))
         {
-            using var read = connection.CreateCommand(); read.CommandText = "SELECT number,name FROM companies";
-            using (var r = read.ExecuteReader()) while (r.Read()) { var key = EquivalentNameKey(r.IsDBNull(1) ? "" : r.GetString(1)); if (key.Length == 0) continue; if (!names.TryGetValue(key, out var numbers)) names[key] = numbers = []; numbers.Add(r.GetString(0)); }
-            if (names.Count == 0) throw new InvalidDataException("The Companies House reference holds no companies.");
-            // Fails now, rather than during a batch, when a column the lookups read is missing.
-            Row("");
-            Source = $"Saved Companies House snapshot: {Path.GetFileNameWithoutExtension(sqlitePath)}, dated {File.GetLastWriteTime(sqlitePath):yyyy-MM-dd}, {names.Values.Sum(n => n.Count):N0} companies";
+            c.Open(); using var read = c.CreateCommand(); read.CommandText = "SELECT number,name FROM companies";
+            using var r = read.ExecuteReader();
+            while (r.Read()) { var key = EquivalentNameKey(r.IsDBNull(1) ? "" : r.GetString(1)); if (key.Length == 0) continue; if (!names.TryGetValue(key, out var numbers)) names[key] = numbers = []; numbers.Add(r.GetString(0)); }
         }
-        catch { connection.Dispose(); throw; }
+        if (names.Count == 0) throw new InvalidDataException("The Companies House reference holds no companies.");
+        // Fails now, rather than during a batch, when a column the lookups read is missing.
+        Row("");
+        Source = $"Saved Companies House snapshot: {Path.GetFileNameWithoutExtension(sqlitePath)}, dated {File.GetLastWriteTime(sqlitePath):yyyy-MM-dd}, {names.Values.Sum(n => n.Count):N0} companies";
     }
+    /// <summary>Each lookup uses its own pooled connection, so parallel workers share nothing.</summary>
     RegistryCompany? Row(string number, string match = "")
     {
-        lock (connection)
-        {
-            using var q = connection.CreateCommand(); q.CommandText = "SELECT number,name,status,address,postcode,sic FROM companies WHERE number=$n"; q.Parameters.AddWithValue("$n", number);
-            using var r = q.ExecuteReader(); if (!r.Read()) return null;
-            string Text(int i) => r.IsDBNull(i) ? "" : r.GetString(i);
-            return new(Text(0), Text(1), Text(2), Text(3), Text(4), match, Text(5), Sector(Text(5)));
-        }
+        using var c = new SqliteConnection(connection); c.Open();
+        using var q = c.CreateCommand(); q.CommandText = "SELECT number,name,status,address,postcode,sic FROM companies WHERE number=$n"; q.Parameters.AddWithValue("$n", number);
+        using var r = q.ExecuteReader(); if (!r.Read()) return null;
+        string Text(int i) => r.IsDBNull(i) ? "" : r.GetString(i);
+        return new(Text(0), Text(1), Text(2), Text(3), Text(4), match, Text(5), Sector(Text(5)));
     }
     /// <summary>
     /// A stated number that is found wins over every name. Names count only when no number is found;

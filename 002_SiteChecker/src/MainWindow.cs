@@ -311,7 +311,7 @@ public sealed class MainWindow : Window
             throw new InvalidOperationException("Pause Chrome mining and let active tabs finish before running HTTP checks.");
         int connect=Seconds,budget=CrawlSeconds,maximum=MaxWorkers;
         var list=mining?.Pending ?? SiteQueue.Unique(input.Text.Split('\n'));if(list.Length==0){if(mining!=null){MiningSummary();status.Text="All queued websites have been checked. Send and load new browser candidates to add more.";return;}throw new ArgumentException("Enter at least one website or company number.");}
-        int registryLimit=LicensingClient.Current()==null?25:50_000;if(list.Length>registryLimit)throw new ArgumentException($"This registration state allows {registryLimit} inputs per batch. Reduce the list or open Registration & trials.");
+        int registryLimit=LicensingClient.HasActive()?50_000:25;if(list.Length>registryLimit)throw new ArgumentException($"This registration state allows {registryLimit} inputs per batch. Reduce the list or open Registration & trials.");
         if(companyReference==null)throw new InvalidOperationException("Choose a Companies House reference before starting. This run retains matched businesses only.");
         // The input box is rewritten with the deduplicated list that is about to be checked.
         CleanOutput();input.Text=string.Join("\n",list);
@@ -476,7 +476,7 @@ public sealed class MainWindow : Window
             }
             // The batch limit is checked against the finished job list: 25 without a current
             // lease, 50,000 with one.
-            int limit=LicensingClient.Current()==null?25:50_000;if(plan.Jobs.Count>limit)throw new InvalidOperationException($"This registration state allows {limit} inputs per batch.");
+            int limit=LicensingClient.HasActive()?50_000:25;if(plan.Jobs.Count>limit)throw new InvalidOperationException($"This registration state allows {limit} inputs per batch.");
             broker.Prepare(plan);Summary();status.Text="Chrome mining prepared and saved. In the Website Miner extension, refresh status, confirm the connection and Start.";
         }
         void Summary(){var p=broker.Current();info.Text=p==null?"No Chrome mining run prepared.":$"Saved run: {p.Connection}; {p.Jobs.Count(j=>j.Done)}/{p.Jobs.Count} websites completed; {(p.Paused?"paused":"running")}.\nEvidence folder: {broker.RunFolder(p.Id)}";}

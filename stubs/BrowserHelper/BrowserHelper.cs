@@ -86,11 +86,11 @@ public sealed class BrowserHelper(Uri? route = null) : IDisposable {
                 var (status, html, url) = await Get(queue[i], claim.GetProperty("PageSeconds").GetInt32(), crawl.Token);
                 // The broker takes only pages of the leased website, each at most 350,000 characters.
                 if (url.Host.Replace("www.", "") != queue[0].Host.Replace("www.", "") || !BrowserMiningBroker.Allowed(url.AbsoluteUri, noMine)) throw new InvalidDataException("Redirected away from the website: " + url);
+                // A homepage error is reported without its page, so it counts as a failed attempt on import.
+                if (i == 0 && status is < 200 or > 299) { result.Outcome = "Failed"; result.Error = "HTTP " + status; break; }
                 result.Pages.Add(new BrowserPage(url.AbsoluteUri, html.Length > 350_000 ? html[..350_000] : html, status, clock.Elapsed.TotalSeconds - started, Regex.Match(html, "<title[^>]*>([^<]*)", RegexOptions.IgnoreCase).Groups[1].Value.Trim()));
-                if (i == 0) {
-                    if (status is < 200 or > 299) { result.Outcome = "Failed"; result.Error = "HTTP " + status; break; }
+                if (i == 0)
                     queue.AddRange(Checker.Links(new Page(url, html)).Where(u => HtmlEvidence.PageType(u) is "Contact" or "Legal" or "About").OrderBy(u => HtmlEvidence.PageType(u) == "Contact" ? 0 : HtmlEvidence.PageType(u) == "Legal" ? 1 : 2).Take(5));
-                }
             }
             if (result.Outcome == "") result.Outcome = "Loaded";
         } catch (Exception error) when (error is HttpRequestException or OperationCanceledException or InvalidDataException) { result.Outcome = result.Pages.Count > 0 ? "Partial" : "Failed"; result.Error = error.Message; }
