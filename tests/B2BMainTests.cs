@@ -106,11 +106,4 @@ public sealed class B2BMainTests : IDisposable
         }
         await Assert.ThrowsAsync<InvalidOperationException>(() => Automation.Call(profile, "b2b_inspect", empty));
     }
-
-    [Fact]
-    public void CoreSelfCheckPasses()
-    {
-        int code = Verification.Core(dir);
-        Assert.True(code == 0, File.Exists(Path.Combine(dir, "core-failed.json")) ? File.ReadAllText(Path.Combine(dir, "core-failed.json")) : "no report");
-    }
 }

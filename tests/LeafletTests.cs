@@ -41,6 +41,8 @@ public class LeafletTests
     [Fact]
     public async Task OfflineRoundRoutesThroughTheEngine()
     {
+        // Elsewhere XDG_DATA_HOME does not move LocalApplicationData, and the test would replace the user's road manifest.
+        if (!OperatingSystem.IsLinux()) return;
         string home = Temp(), dataset = Path.Combine(home, "dataset"), before = Environment.GetEnvironmentVariable("XDG_DATA_HOME") ?? "";
         Directory.CreateDirectory(Path.Combine(dataset, "graph"));
         File.WriteAllText(Path.Combine(dataset, "validated.json"), "{}");

@@ -8,8 +8,9 @@ public sealed partial class App : System.Windows.Application
     public static int Main(string[] args)
     {
         // The edition is chosen at start: --rolling runs the rolling live intake, otherwise the
-        // monthly snapshot edition runs. It is set before anything reads it.
-        Rolling = args.Contains("--rolling");
+        // monthly snapshot edition runs. It is set before anything reads it. The live rolling
+        // self-check reads the collected feed as the rolling edition, behind the developer registration.
+        Rolling = args.Contains("--rolling") || args.Contains("--test-rolling") && args.Contains("--live");
         SharedRegistration.Brand.Configure(Rolling ? "b2b-contact-miner-rolling" : "b2b-contact-miner", Rolling ? "B2B Contact Miner Rolling" : "B2B Contact Miner", "0.1.10");
         string? Value(string name) { int at = Array.IndexOf(args, name); return at >= 0 && at + 1 < args.Length ? args[at + 1] : null; }
         // Self-checks run before profile, mutex and language setup. Each takes its folder after the

@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     DispatcherTimer clock = new DispatcherTimer { Interval = TimeSpan.FromHours(1) };
     /// <summary>
-    /// Tries every 30 seconds to complete an import that was interrupted.
+    /// Writes unsaved research to the recovery file every 30 seconds.
     /// </summary>
     DispatcherTimer recovery = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
     string lastRequest = "No client request received this session.";
@@ -94,8 +94,7 @@ public sealed partial class MainWindow : Window
     public MainWindow(string profile, bool verify = false)
     {
 	        this.profile = profile;
-	        // realDb keeps the instance created here; it is the one disposed when the window
-	        // closes.
+	        // realDb keeps the instance created here.
 	        realDb = db = new Database(Path.Combine(profile, "Data"), App.Rolling);
 	        // Replaces the field's default Project with the result of EmptyProject.
 	        project = EmptyProject();
@@ -290,7 +289,7 @@ public sealed partial class MainWindow : Window
 	        // whole indices and zoom levels.
 	        settings = new SharedDesktop.DesktopSettings(this, "B2B Contact Miner", Path.Combine(profile, "Desktop"), ".b2bworkspace", Tell, new SharedDesktop.ViewPreference("Map background", () => background.SelectedIndex < 0 ? 0 : background.SelectedIndex, value => background.SelectedIndex = (int)Math.Round(value), 0,2,true), new SharedDesktop.ViewPreference("Pin appearance", () => pinMode.SelectedIndex < 0 ? 0 : pinMode.SelectedIndex, value => pinMode.SelectedIndex = (int)Math.Round(value), 0,2,true), new SharedDesktop.ViewPreference("Zoom", () => zoom, value => { zoom = (int)Math.Round(value); Draw(); },3,17,true), new SharedDesktop.ViewPreference("Map centre X", () => centre.X, value => { centre.X = value; Draw(); },0,256,false), new SharedDesktop.ViewPreference("Map centre Y", () => centre.Y, value => { centre.Y = value; Draw(); },0,256,false), new SharedDesktop.ViewPreference("Sidebar width", () => layout.ColumnDefinitions[0].ActualWidth, value => layout.ColumnDefinitions[0].Width = new GridLength(value), 160,700,false));
 	        // Load runs only after every preference, the map and the zoom handlers exist, because
-	        // applying saved values calls DrawMapSoon and sets the combo indices.
+	        // applying saved values calls Draw and sets the combo indices.
 	        Item(Menu(menu, "Desktop"), "Settings and workspaces…", ShowSettings); settings.Load();
         clock.Tick += AgeTick; clock.Start();
 	        recovery.Tick += RecoveryTick; recovery.Start();

@@ -8,7 +8,7 @@ public static class ReviewInteraction {
     public static MessageBoxResult Show(Window? owner, string text, string caption, MessageBoxButton buttons = MessageBoxButton.OK) {
         var answers = buttons switch { MessageBoxButton.OKCancel => new[] { MessageBoxResult.OK, MessageBoxResult.Cancel }, MessageBoxButton.YesNo => [MessageBoxResult.Yes, MessageBoxResult.No], MessageBoxButton.YesNoCancel => [MessageBoxResult.Yes, MessageBoxResult.No, MessageBoxResult.Cancel], _ => [MessageBoxResult.OK] };
         var result = answers.Contains(MessageBoxResult.Cancel) ? MessageBoxResult.Cancel : answers[^1];
-        var window = Window(owner is { IsLoaded: true } ? owner : null, caption, 460, 220); window.SizeToContent = SizeToContent.Height; window.ResizeMode = ResizeMode.NoResize; window.ShowInTaskbar = owner is null;
+        var window = Window(owner is { IsLoaded: true } ? owner : null, caption, 460, 220); window.SizeToContent = SizeToContent.Height; window.ResizeMode = ResizeMode.NoResize; window.ShowInTaskbar = window.Owner is null;
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         foreach (var answer in answers) { var button = new Button { Content = answer.ToString(), MinWidth = 80, Margin = new Thickness(4), Padding = new Thickness(10, 4, 10, 4), IsDefault = answer == answers[0], IsCancel = answer == result }; button.Click += (_, _) => { result = answer; window.Close(); }; row.Children.Add(button); }
         var panel = new StackPanel { Margin = new Thickness(14) }; panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) }); panel.Children.Add(row);
