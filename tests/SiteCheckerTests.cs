@@ -120,6 +120,14 @@ public class SiteCheckerTests
     }
 
     [Fact]
+    public void LatestRowIsTheNewestInstantAcrossTheClockChange()
+    {
+        // When the clocks go back, 01:30 BST (00:30 UTC) comes before 01:10 GMT.
+        var before = new Finding { Input = "printer.example", CheckedAt = "2026-10-25T01:30:00+01:00" }; var after = new Finding { Input = "printer.example", CheckedAt = "2026-10-25T01:10:00+00:00" };
+        Assert.Same(after, ResearchOutput.Latest([before, after]).Single());
+    }
+
+    [Fact]
     public void CompaniesHouseBrowserResultsImportAndExport()
     {
         var folder = Folder(); CHMasterTests.Run(folder);

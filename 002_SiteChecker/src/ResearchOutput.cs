@@ -60,11 +60,11 @@ public static class ResearchOutput
      f.OutputReason="No target-sector evidence established; retained outside the Research list.";
     }
     /// <summary>
-    /// One row per input, trimmed and case-insensitive. The greatest CheckedAt by ordinal
-    /// comparison wins, which orders correctly only for ISO-style dates. The newest row wins
-    /// whatever its outcome.
+    /// One row per input, trimmed and case-insensitive. The latest CheckedAt instant wins, so a
+    /// local time written with its offset orders correctly across a clock change. The newest row
+    /// wins whatever its outcome.
     /// </summary>
-    public static IEnumerable<Finding> Latest(IEnumerable<Finding> rows)=>rows.GroupBy(f=>f.Input.Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>g.OrderByDescending(f=>f.CheckedAt,StringComparer.Ordinal).First());
+    public static IEnumerable<Finding> Latest(IEnumerable<Finding> rows)=>rows.GroupBy(f=>f.Input.Trim(),StringComparer.OrdinalIgnoreCase).Select(g=>g.OrderByDescending(f=>DateTimeOffset.TryParse(f.CheckedAt,System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out var at)?at:DateTimeOffset.MinValue).First());
 }
 /// <summary>
 /// Any failing check throws, so the pass file is written only when every check passes.
