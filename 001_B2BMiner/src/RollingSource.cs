@@ -30,11 +30,7 @@ public sealed class RollingSource(string profile, string collection)
     /// The live collection of the rolling edition's default profile.
     /// </summary>
     public static RollingSource Load() => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorvaRa", "DesktopPOCs", "B2BContactMinerRolling"), "");
-    static readonly Lazy<Dictionary<string, string>> Sic = new(() =>
-    {
-        using var d = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "sic-codes.json")));
-        return d.RootElement.GetProperty("rows").EnumerateArray().ToDictionary(r => r.GetProperty("Code").GetString()!, r => r.GetProperty("Description").GetString()!);
-    });
+    static readonly Lazy<Dictionary<string, string>> Sic = new(() => SicCatalogue.Read().ToDictionary(c => c.Code, c => c.Description));
     SqliteConnection Open()
     {
         if (!File.Exists(Collection)) throw new InvalidOperationException("No local Companies House collection yet at " + Collection + ". The shared live-stream collector creates it.");
