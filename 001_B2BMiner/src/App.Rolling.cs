@@ -15,5 +15,9 @@ public partial class App
     /// The single-instance lock of version 0.1.0 for a profile, named by the SHA-256 hex of the
     /// profile's full path. It is still taken at start, so an older copy and this one exclude each other.
     /// </summary>
-    public static string LegacyMutexName(string profile) => @"Local\B2BContactMiner-0.1.0-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(profile))));
+    public static string LegacyMutexName(string profile) => @"Local\B2BContactMiner-0.1.0-" + ProfileKey(profile);
+    /// <summary>
+    /// The SHA-256 hex of the profile's full path, which names the single-instance locks.
+    /// </summary>
+    static string ProfileKey(string profile) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Path.GetFullPath(profile))));
 }

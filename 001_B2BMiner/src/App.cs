@@ -45,7 +45,7 @@ public sealed partial class App : System.Windows.Application
 
         // One instance per profile, named by the SHA-256 hex of its full path. The 0.1.0 lock is
         // held as well, so an older copy on the same profile and this one exclude each other.
-        using var mutex = new Mutex(false, @"Local\B2BContactMiner-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(profile))));
+        using var mutex = new Mutex(false, @"Local\B2BContactMiner-" + ProfileKey(profile));
         using var legacy = new Mutex(false, LegacyMutexName(profile));
         bool Take(Mutex m) { try { return m.WaitOne(0); } catch (AbandonedMutexException) { return true; } }
         if (!Take(mutex)) { System.Windows.MessageBox.Show("B2B Contact Miner is already open for this profile. Use its existing window."); return 0; }
