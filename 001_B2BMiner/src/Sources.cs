@@ -67,9 +67,8 @@ public static class Sources
     /// </summary>
     public static async Task<int> PositionCandidates(Database db, SearchSpec search, IProgress<Work> progress, CancellationToken token)
     {
-        var profile = Files.Clone(search); profile.Areas = [];
-        var rows = await Task.Run(() => db.Query(profile, 100000, token), token);
-        return await PositionCodes(db, rows.Rows.Where(c => !c.Latitude.HasValue && SelectionPositions.ValidGbPostcode(c.Postcode)).Select(c => c.Postcode).Distinct().ToArray(), 1000, progress, token);
+        var (_, codes) = await SelectionPositions.Unlocated(db, search, token);
+        return await PositionCodes(db, codes, 1000, progress, token);
     }
     /// <summary>
     /// Bulk look-ups of 100 postcodes a request. Found centres go into geo; postcodes without one go
