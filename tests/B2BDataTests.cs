@@ -13,15 +13,6 @@ namespace ProjectTests;
 // that replace it run in this one class, one after another.
 public class B2BDataTests
 {
-    sealed class FakeHttp(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<string> Requests { get; } = [];
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-        {
-            Requests.Add(request.Method + " " + request.RequestUri + (request.Content is null ? "" : " " + await request.Content.ReadAsStringAsync(token)));
-            return answer(request);
-        }
-    }
     static FakeHttp Serve(Func<HttpRequestMessage, HttpResponseMessage> answer) { var fake = new FakeHttp(answer); Sources.Http = new HttpClient(fake); return fake; }
     static HttpResponseMessage Text(string body, HttpStatusCode status = HttpStatusCode.OK) => new(status) { Content = new StringContent(body, Encoding.UTF8) };
     static string Temp() => Directory.CreateTempSubdirectory("b2bdata-").FullName;

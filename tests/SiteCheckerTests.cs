@@ -12,10 +12,7 @@ namespace ProjectTests;
 /// <summary>Site Checker jobs through its own engine classes, with websites answered by a fake handler.</summary>
 public class SiteCheckerTests
 {
-    sealed class Web(Func<Uri, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) => Task.FromResult(answer(request.RequestUri!));
-    }
+    static FakeHttp Web(Func<Uri, HttpResponseMessage> answer) => new(request => answer(request.RequestUri!));
     static HttpResponseMessage Page(string body, string type = "text/html", HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, type) };
     const string Printer = "<footer>Acorn Print Ltd, company number 00654321</footer><p>Commercial printing services for businesses across Leeds and Yorkshire since 1990.</p>";
@@ -38,7 +35,7 @@ public class SiteCheckerTests
     [Fact]
     public async Task WebsiteBatchIsCheckedAssessedAndGrouped()
     {
-        using var checker = new Checker(new Web(u => u.Host == "printer.example" ? Page(Printer) : Page("down", status: HttpStatusCode.ServiceUnavailable)));
+        using var checker = new Checker(Web(u => u.Host == "printer.example" ? Page(Printer) : Page("down", status: HttpStatusCode.ServiceUnavailable)));
         var reference = new CompanyReference(Snapshot.Value); var delivered = new List<Finding>();
         // Joined as MainWindow.Run joins them: check, assess, then classify on delivery.
         await WorkerPool.Run(["printer.example", "https://broken.example/"], 2, () => 10, async (s, ct) => { var f = await checker.Check(s, 5, 10, ct); reference.Assess(f); return f; },
@@ -54,7 +51,7 @@ public class SiteCheckerTests
     public async Task PdfWhoseHelperCannotStartFailsOnlyThatSite()
     {
         // No SiteChecker.exe helper sits beside the test program.
-        using var checker = new Checker(new Web(_ => new(HttpStatusCode.OK) { Content = new ByteArrayContent([37, 80, 68, 70]) { Headers = { ContentType = new("application/pdf") } } }));
+        using var checker = new Checker(Web(_ => new(HttpStatusCode.OK) { Content = new ByteArrayContent([37, 80, 68, 70]) { Headers = { ContentType = new("application/pdf") } } }));
         var f = await checker.Check("https://fixture.example/legal.pdf", 2, 5);
         Assert.Equal("Failed", f.FetchStatus);
         Assert.Contains("helper could not start", f.FailureReasons);
@@ -64,7 +61,7 @@ public class SiteCheckerTests
     public async Task CompanyNumberFindsRegistryNameAndCandidateSite()
     {
         const string rss = "<rss><channel><item><link>https://find-and-update.company-information.service.gov.uk/company/00654321</link></item><item><link>https://printer.example/</link></item></channel></rss>";
-        using var checker = new Checker(new Web(u => u.Host switch { "find-and-update.company-information.service.gov.uk" when u.AbsolutePath == "/company/00654321" => Page("<h1>ACORN PRINT LTD</h1>"), "www.bing.com" => Page(rss, "application/rss+xml"), "printer.example" => Page(Printer), _ => Page("", status: HttpStatusCode.NotFound) }));
+        using var checker = new Checker(Web(u => u.Host switch { "find-and-update.company-information.service.gov.uk" when u.AbsolutePath == "/company/00654321" => Page("<h1>ACORN PRINT LTD</h1>"), "www.bing.com" => Page(rss, "application/rss+xml"), "printer.example" => Page(Printer), _ => Page("", status: HttpStatusCode.NotFound) }));
         var (name, registry, candidates) = await checker.Lookup("654321", 10, default);
         Assert.Equal(("ACORN PRINT LTD", "https://find-and-update.company-information.service.gov.uk/company/00654321"), (name, registry));
         Assert.Equal(["https://printer.example/"], candidates);
@@ -75,7 +72,7 @@ public class SiteCheckerTests
     public async Task DiscoveryPausesOnChallengeThenResumesAndSaves()
     {
         int calls = 0;
-        using var discovery = new Discovery(new Web(u => Page(Interlocked.Increment(ref calls) == 1 ? "<p>Our systems have detected unusual traffic</p>" : "<a href='/url?q=https://www.printer.example/about'><h3>Printer</h3></a><a href='/url?q=https://www.yell.com/x'><h3>Directory</h3></a>")));
+        using var discovery = new Discovery(Web(u => Page(Interlocked.Increment(ref calls) == 1 ? "<p>Our systems have detected unusual traffic</p>" : "<a href='/url?q=https://www.printer.example/about'><h3>Printer</h3></a><a href='/url?q=https://www.yell.com/x'><h3>Directory</h3></a>")));
         var run = new DiscoveryRun { Queries = Discovery.Plan("printers", "Leeds; York") };
         await discovery.Run(run, () => { }, default, 0);
         Assert.Equal(("Paused", 2), (run.Pages.Single().Status, run.RemainingAreas.Count));

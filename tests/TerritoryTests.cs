@@ -22,18 +22,11 @@ public class TerritoryTests
 
     static string[] Cells(string line) => Regex.Matches(line, "\"((?:[^\"]|\"\")*)\"").Select(m => m.Groups[1].Value.Replace("\"\"", "\"")).ToArray();
 
-    // A fictional site served from memory; every requested path is recorded.
-    sealed class Site(Dictionary<string, string> pages) : HttpMessageHandler
-    {
-        public List<string> Requested { get; } = [];
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Requested.Add(request.RequestUri!.AbsolutePath);
-            return Task.FromResult(pages.TryGetValue(request.RequestUri.AbsolutePath, out var html)
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(html, Encoding.UTF8, "text/html") }
-                : new HttpResponseMessage(HttpStatusCode.NotFound));
-        }
-    }
+    // A fictional site served from memory, by path.
+    static FakeHttp Site(Dictionary<string, string> pages) => new(request => pages.TryGetValue(request.RequestUri!.AbsolutePath, out var html)
+        ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(html, Encoding.UTF8, "text/html") }
+        : new HttpResponseMessage(HttpStatusCode.NotFound));
+    static string[] Paths(FakeHttp site) => [.. site.Requests.Select(r => new Uri(r.Split(' ')[1]).AbsolutePath)];
 
     [Fact]
     public void OfflineSelfChecksPass()
@@ -47,7 +40,7 @@ public class TerritoryTests
     [Fact]
     public async Task MineReadsTheCompanySiteAndSkipsAnUnrelatedListing()
     {
-        var site = new Site(new()
+        var site = Site(new()
         {
             ["/"] = "<title>Westmere Print</title><a href='/contact-us'>Contact</a><a href='/about'>About</a><a href='https://partner.example/contact'>Partner</a>",
             ["/contact-us"] = "<title>Contact</title><p>Call 01632 960123</p><a href='mailto:sales@westmere.example'>Email us</a><address>48 Fictional Road, Westmere, WF1 1AA</address><footer>WESTMERE PRINT LIMITED. Company number: 00123456.</footer>",
@@ -60,12 +53,12 @@ public class TerritoryTests
         Assert.Contains(found.Addresses, a => a.StartsWith("48 Fictional Road"));
         Assert.Equal("Company number appears in operator evidence", found.Identity);
         Assert.Equal("Commercial printing and signs for Westmere.", found.Description);
-        Assert.Equal(["/", "/contact-us", "/about"], site.Requested);
+        Assert.Equal(["/", "/contact-us", "/about"], Paths(site));
         // A directory listing whose heading names another business gives nothing, and its links are not followed.
-        site.Requested.Clear();
+        site.Requests.Clear();
         var listing = await TerritoryWeb.Mine(Westmere, "https://directory.example/business/westmere-print", CancellationToken.None, site);
         Assert.Empty(listing.Phones);
-        Assert.Equal(["/business/westmere-print"], site.Requested);
+        Assert.Equal(["/business/westmere-print"], Paths(site));
         await Assert.ThrowsAsync<ArgumentException>(() => TerritoryWeb.Mine(Westmere, "https://www.tripadvisor.co.uk/Westmere", CancellationToken.None, site));
     }
 
