@@ -53,7 +53,7 @@ public class BrowserTests
     {
         var broker = new BrowserMiningBroker(Folder());
         var plan = new BrowserMiningPlan { MasterId = Guid.NewGuid().ToString("N"), Connection = "VPN ON", NoMine = ["creditsafe.com"], Jobs = [new() { Url = "http://alba-print.example/" }, new() { Url = "http://gone-print.example/" }] };
-        broker.Prepare(plan); broker.Pause(false);
+        broker.Prepare(plan);
         var (server, address) = Serve(r => (r.UserHostName, r.Url!.AbsolutePath) switch {
             ("alba-print.example", "/") => "<title>Alba Print</title><a href=\"/contact-us\">Contact</a><a href=\"/gallery\">Gallery</a>",
             ("alba-print.example", "/contact-us") => "<footer>Alba Print Limited. Company number 00123456</footer>",

@@ -37,14 +37,28 @@ public class SiteCheckerTests
     {
         using var checker = new Checker(Web(u => u.Host == "printer.example" ? Page(Printer) : Page("down", status: HttpStatusCode.ServiceUnavailable)));
         var reference = new CompanyReference(Snapshot.Value); var delivered = new List<Finding>();
-        // Joined as MainWindow.Run joins them: check, assess, then classify on delivery.
-        await WorkerPool.Run(["printer.example", "https://broken.example/"], 2, () => 10, async (s, ct) => { var f = await checker.Check(s, 5, 10, ct); reference.Assess(f); return f; },
-            f => { ResearchOutput.Classify(f, ResearchOutput.DefaultTerms, ResearchOutput.DefaultSics); delivered.Add(f); return Task.CompletedTask; }, _ => { }, default, 10);
+        using var window = new OneThread(); var workThreads = new System.Collections.Concurrent.ConcurrentBag<int>(); var deliverThreads = new List<int>();
+        // Joined as MainWindow.Run joins them, on a one-thread context as the window's: check, assess, then classify on delivery.
+        await window.Run(() => WorkerPool.Run(["printer.example", "https://broken.example/"], 2, () => 10, async (s, ct) => { workThreads.Add(Environment.CurrentManagedThreadId); var f = await checker.Check(s, 5, 10, ct); reference.Assess(f); workThreads.Add(Environment.CurrentManagedThreadId); return f; },
+            f => { ResearchOutput.Classify(f, ResearchOutput.DefaultTerms, ResearchOutput.DefaultSics); delivered.Add(f); deliverThreads.Add(Environment.CurrentManagedThreadId); return Task.CompletedTask; }, _ => { }, default, 10));
+        Assert.DoesNotContain(window.Thread.ManagedThreadId, workThreads);
+        Assert.All(deliverThreads, id => Assert.Equal(window.Thread.ManagedThreadId, id));
         var printer = delivered.Single(f => f.Input == "printer.example"); var broken = delivered.Single(f => f.Input != "printer.example");
         Assert.Equal(("Loaded", "00654321", "Research list"), (printer.FetchStatus, printer.Numbers, printer.OutputGroup));
         Assert.StartsWith("Number matched", printer.RegistryStatus);
         Assert.Equal(("Failed", "Discard"), (broken.FetchStatus, broken.OutputGroup));
         Assert.StartsWith("Not assessed", broken.RegistryStatus);
+    }
+
+    /// <summary>A synchronization context with one thread of its own, as a window's dispatcher has.</summary>
+    sealed class OneThread : SynchronizationContext, IDisposable
+    {
+        readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> queue = [];
+        public Thread Thread { get; }
+        public OneThread() { Thread = new(() => { SetSynchronizationContext(this); foreach (var (call, state) in queue.GetConsumingEnumerable()) call(state); }); Thread.Start(); }
+        public override void Post(SendOrPostCallback call, object? state) => queue.Add((call, state));
+        public Task Run(Func<Task> start) { var done = new TaskCompletionSource(); Post(async _ => { try { await start(); done.SetResult(); } catch (Exception e) { done.SetException(e); } }, null); return done.Task; }
+        public void Dispose() => queue.CompleteAdding();
     }
 
     [Fact]

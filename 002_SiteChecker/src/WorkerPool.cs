@@ -21,7 +21,8 @@ public static class WorkerPool
         {
             // One CPU sample per poll interval, so completions arriving sooner do not speed up the ramp.
             if (!stop.IsCancellationRequested && next < items.Count && (first || sampled.ElapsedMilliseconds >= pollMs)) { load = cpu(); allowed = policy.Update(load); sampled.Restart(); first = false; Report(); }
-            while (!stop.IsCancellationRequested && next < items.Count && active.Count < allowed) active.Add(work(items[next++], CancellationToken.None));
+            // Work runs on the thread pool, so an async work item does not resume on the caller's context.
+            while (!stop.IsCancellationRequested && next < items.Count && active.Count < allowed) { var item = items[next++]; active.Add(Task.Run(() => work(item, CancellationToken.None))); }
             var waits = new List<Task>(active);
             // While inputs remain, the wait also ends at the next poll or at Stop.
             if (!stop.IsCancellationRequested && next < items.Count) waits.Add(Task.Delay(Math.Max(1, pollMs - (int)sampled.ElapsedMilliseconds), stop));

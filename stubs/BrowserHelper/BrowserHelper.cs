@@ -61,12 +61,13 @@ public sealed class BrowserHelper(Uri? route = null) : IDisposable {
         return run;
     }
     /// <summary>
-    /// Claims as many leases as the broker gives (its worker limit), crawls them together, submits,
-    /// and repeats until no claim is given. Returns the number of results the broker accepted; a
+    /// Starts the queue, as the extension's Start does, then claims as many leases as the broker
+    /// gives (its worker limit), crawls them together, submits, and repeats until no claim is
+    /// given. Returns the number of results the broker accepted; a
     /// refused submission (say, leases cleared for a VPN change) is dropped.
     /// </summary>
     public async Task<int> Mine(BrowserMiningBroker broker, CancellationToken token = default) {
-        int accepted = 0;
+        int accepted = 0; broker.Pause(false);
         while (true) {
             var claims = new List<JsonElement>();
             for (object? claim; (claim = broker.Claim()) != null;) claims.Add(JsonSerializer.SerializeToElement(claim));

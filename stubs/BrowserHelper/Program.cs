@@ -1,6 +1,6 @@
 // Console start of the browser-helper stand-in (BrowserHelper.cs):
 //   discover [--profile <folder>] [--base <address>]   hands the saved Chrome plan back as a run
-//   mine [--profile <folder>] [--base <address>]       serves the Chrome mining queue until it is empty or paused
+//   mine [--profile <folder>] [--base <address>]       starts the Chrome mining queue and serves it until it is empty or paused
 // The profile defaults to Site Checker's own; without --base the pages are fetched from their real addresses.
 using SiteChecker;
 string Option(string name) => Array.IndexOf(args, name) is var i and >= 0 && i + 1 < args.Length ? args[i + 1] : "";
