@@ -47,12 +47,18 @@ public class RollingTests
     public void SyncCopiesTheWindowAndSkipsUnchangedData()
     {
         var profile = Folder(); var db = new Database(Path.Combine(profile, "Data"), true); var source = new RollingSource(profile, "");
-        Collect(profile, "", ("00000001", 0, 0), ("00000002", 30, 0), ("00000003", 31, 0), ("00000004", -1, 0), ("00000005", 3, 1));
+        Collect(profile, "", ("00000001", 0, 0), ("00000002", 30, 0), ("00000003", 31, 0), ("00000004", -1, 0), ("00000005", 3, 1), ("00000006", 0, 0));
+        // The register's status words become the monthly file's wording that the status picker and the strike-off pin match.
+        Collect(profile, """
+            UPDATE stream_companies SET profile_json=json_set(profile_json,'$.company_status','voluntary-arrangement') WHERE company_number='00000002';
+            UPDATE stream_companies SET profile_json=json_set(profile_json,'$.company_status_detail','active-proposal-to-strike-off') WHERE company_number='00000006';
+            """);
         var first = source.Sync(db, Today, default);
         var rows = db.Query(new SearchSpec { Status = "Any" }, 10, default).Rows;
-        Assert.Equal(["00000001", "00000002"], rows.Select(r => r.Number));
+        Assert.Equal(["00000001", "00000006", "00000002"], rows.Select(r => r.Number));
+        Assert.Equal(["Active", "Active - Proposal to Strike off", "Voluntary Arrangement"], rows.Select(r => r.Status));
         var row = rows[0];
-        Assert.Equal(("Northern Code Ltd", "Active", "ltd", "62012 - Business and domestic software development | 12345", "LS27AB", 2, RollingSource.Iso(Today)),
+        Assert.Equal(("Northern Code Ltd", "Active", "ltd", "62012 - Business and domestic software development | 12345", "LS27AB", 3, RollingSource.Iso(Today)),
             (row.Name, row.Status, row.Type, row.Sic, row.Postcode, row.AddressCount, row.Incorporated));
         Assert.Equal("J Smith, Unit 2 Mill Lane, Floor 3, Leeds, West Yorkshire, ls2 7ab, England", row.Address);
         Assert.Contains("ages 0–30", first.Status);
@@ -66,7 +72,7 @@ public class RollingTests
         Assert.True(db.HasRollingRevision(first.Revision));
         Assert.NotEqual(first.Revision, source.Sync(db, Today, default).Revision);
         Assert.Null(db.Lookup("00000002"));
-        Assert.Equal(1, db.Current!.Rows);
+        Assert.Equal(2, db.Current!.Rows);
     }
 
     [Fact]
@@ -86,8 +92,14 @@ public class RollingTests
         var profile = Folder(); var db = new Database(Path.Combine(profile, "Data"), true);
         Collect(profile, "", ("00000001", 0, 0));
         new RollingSource(profile, "").Sync(db, Today, default);
+        var unsynced = new Database(Path.Combine(profile, "Unsynced"), true);
         App.Rolling = true;
-        try { Assert.Contains("developer registration", Assert.Throws<InvalidOperationException>(() => db.Lookup("00000001")).Message); }
+        try
+        {
+            Assert.Contains("developer registration", Assert.Throws<InvalidOperationException>(() => db.Lookup("00000001")).Message);
+            Assert.Contains("developer registration", Assert.Throws<InvalidOperationException>(() => new RollingSource(profile, "").Sync(unsynced, Today, default)).Message);
+        }
         finally { App.Rolling = false; }
+        Assert.Null(unsynced.Current);
     }
 }

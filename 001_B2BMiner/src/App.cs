@@ -31,7 +31,9 @@ public sealed partial class App : System.Windows.Application
         // this profile is the server it talks to. Refusals are written to the output file too.
         if (args.Contains("--call"))
         {
-            string output = Path.GetFullPath(Value("--output") ?? throw new ArgumentException("--call needs --output RESULT.json"));
+            // Without an output file the refusal goes to standard error.
+            if (Value("--output") is not { } named) { Console.Error.WriteLine("--call needs --output RESULT.json"); return 1; }
+            string output = Path.GetFullPath(named);
             try
             {
                 using var request = JsonDocument.Parse(File.ReadAllText(Value("--input") ?? throw new ArgumentException("--call needs --input REQUEST.json")));

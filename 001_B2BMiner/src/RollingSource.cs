@@ -42,6 +42,7 @@ public sealed class RollingSource(string profile, string collection)
     /// </summary>
     public RollingUpdate Sync(Database db, DateOnly today, CancellationToken token)
     {
+        if (db.Rolling && App.Rolling && !RollingAccess.HasDevelopment()) throw new InvalidOperationException("Check your developer registration before copying the live intake.");
         token.ThrowIfCancellationRequested();
         var rows = new List<string[]>(); var sic = Sic.Value;
         using (var c = Open())
@@ -60,7 +61,7 @@ public sealed class RollingSource(string profile, string collection)
     }
     /// <summary>
     /// Maps a company profile to the ten companies columns in table order, as the monthly import
-    /// fills them: status capitalised, SIC codes with their descriptions, address lines joined.
+    /// fills them: status in the monthly wording, SIC codes with their descriptions, address lines joined.
     /// </summary>
     static string[] Row(string number, string incorporated, string json, Dictionary<string, string> sic)
     {
@@ -69,7 +70,13 @@ public sealed class RollingSource(string profile, string collection)
         static IEnumerable<JsonElement> A(JsonElement e, string name) => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray() : [];
         var a = p.TryGetProperty("registered_office_address", out var o) ? o : default;
         var l1 = string.Join(" ", new[] { S(a, "premises"), S(a, "address_line_1") }.Where(x => x.Length > 0)); var l2 = S(a, "address_line_2"); var town = S(a, "locality"); var pc = S(a, "postal_code");
-        var status = S(p, "company_status"); if (status.Length > 0) status = char.ToUpperInvariant(status[0]) + status[1..];
+        // The two statuses of the monthly file's wording that capitalising alone would miss.
+        var status = (S(p, "company_status"), S(p, "company_status_detail")) switch
+        {
+            ("voluntary-arrangement", _) => "Voluntary Arrangement",
+            ("active", "active-proposal-to-strike-off") => "Active - Proposal to Strike off",
+            var (plain, _) => plain.Length > 0 ? char.ToUpperInvariant(plain[0]) + plain[1..] : plain
+        };
         var codes = A(p, "sic_codes").Select(x => x.GetString() ?? "").Where(x => x.Length > 0).Select(x => sic.TryGetValue(x, out var text) ? x + " - " + text : x);
         return [number, S(p, "company_name"), status, incorporated, S(p, "type"), string.Join(" | ", codes),
             string.Join(", ", new[] { S(a, "care_of"), l1, l2, town, S(a, "region"), pc, S(a, "country") }.Where(x => x.Length > 0)),
