@@ -61,7 +61,8 @@ public sealed class RollingSource(string profile, string collection)
     }
     /// <summary>
     /// Maps a company profile to the ten companies columns in table order, as the monthly import
-    /// fills them: status in the monthly wording, SIC codes with their descriptions, address lines joined.
+    /// fills them: status in the monthly wording, SIC codes with their descriptions, address lines
+    /// joined.
     /// </summary>
     static string[] Row(string number, string incorporated, string json, Dictionary<string, string> sic)
     {

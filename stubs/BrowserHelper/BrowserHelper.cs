@@ -63,8 +63,8 @@ public sealed class BrowserHelper(Uri? route = null) : IDisposable {
     /// <summary>
     /// Starts the queue, as the extension's Start does, then claims as many leases as the broker
     /// gives (its worker limit), crawls them together, submits, and repeats until no claim is
-    /// given. Returns the number of results the broker accepted; a
-    /// refused submission (say, leases cleared for a VPN change) is dropped.
+    /// given. Returns the number of results the broker accepted; a refused submission (say, leases
+    /// cleared for a VPN change) is dropped.
     /// </summary>
     public async Task<int> Mine(BrowserMiningBroker broker, CancellationToken token = default) {
         int accepted = 0; broker.Pause(false);
