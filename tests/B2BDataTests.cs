@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
@@ -48,6 +49,10 @@ public class B2BDataTests
         Assert.False(File.Exists(path));
         Serve(_ => Text("<a href=\"BasicCompanyData-part1.zip\">part</a>"));
         await Assert.ThrowsAsync<InvalidDataException>(() => Sources.Latest());
+        // A PC on the Thai Buddhist calendar still stores Gregorian incorporation dates.
+        var culture = CultureInfo.CurrentCulture; CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { Assert.Equal("2020-02-01", Installed(Temp(), "S63 0QZ").Query(new SearchSpec { Status = "Any" }, 10, CancellationToken.None).Rows[0].Incorporated); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]

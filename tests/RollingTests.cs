@@ -41,6 +41,8 @@ public class RollingTests
         var failed = Path.Combine(profile, "rolling-failed.json");
         Assert.True(result == 0, File.Exists(failed) ? File.ReadAllText(failed) : "no report");
         Assert.True(File.Exists(Path.Combine(profile, "rolling-verified.json")));
+        // A second check in the same profile passes as well.
+        Assert.Equal(0, RollingVerification.Run(profile, false));
     }
 
     [Fact]

@@ -93,8 +93,8 @@ public sealed class DateField : StackPanel
             try
             {
                 invalid=""; error.Text="";
-                if (string.IsNullOrWhiteSpace(value)) { Picker.SelectedDate=null; Picker.Text=""; return; }
-                if (TryDate(value,out var d)) { Picker.SelectedDate=d; Picker.Text=d.ToString("dd/MM/yyyy",System.Globalization.CultureInfo.InvariantCulture); }
+                if (string.IsNullOrWhiteSpace(value)) { Picker.SelectedDate=null; Picker.Text=""; }
+                else if (TryDate(value,out var d)) { Picker.SelectedDate=d; Picker.Text=d.ToString("dd/MM/yyyy",System.Globalization.CultureInfo.InvariantCulture); }
                 else { invalid = value; Picker.Text = value; error.Text = "Use DD/MM/YYYY or choose a calendar date."; }
             }
             finally { setting=false; }

@@ -72,7 +72,7 @@ public sealed class LeafletRoundWindow : Window{
         Column(targets,"Use",nameof(LeafletTarget.Include),true);Column(targets,"Area",nameof(LeafletTarget.Area));Column(targets,"Company",nameof(LeafletTarget.Name),false,true);
         Column(targets,"Address",nameof(LeafletTarget.Address),false,true);Column(targets,"Postcode",nameof(LeafletTarget.Postcode),false,true);Column(targets,"Position",nameof(LeafletTarget.Position),false,true);
         targetPage.Children.Add(targets);var targetMenu=new ContextMenu();targets.ContextMenu=targetMenu;
-        foreach(var include in new[]{true,false}){var item=new MenuItem{Header=include?"Include highlighted":"Exclude highlighted"};item.Click+=(_,_)=>{foreach(var selected in targets.SelectedItems.Cast<LeafletTarget>())selected.Include=include;};targetMenu.Items.Add(item);}
+        foreach(var include in new[]{true,false}){var item=new MenuItem{Header=include?"Include highlighted":"Exclude highlighted"};item.Click+=(_,_)=>{RememberSelection();grouping=true;try{foreach(var selected in targets.SelectedItems.Cast<LeafletTarget>())selected.Include=include;}finally{grouping=false;}};targetMenu.Items.Add(item);}
         tabs.Items.Add(new TabItem{Header="1 · Selected companies",Content=targetPage});
 
         tabs.Items.Add(new TabItem{Header="2 · Base, travel and costs",Content=new ScrollViewer{Content=options,VerticalScrollBarVisibility=ScrollBarVisibility.Auto}});
@@ -143,10 +143,11 @@ public sealed class LeafletRoundWindow : Window{
     /// </summary>
     void SelectionHistory(List<List<LeafletTarget>> from,List<List<LeafletTarget>> to){if(from.Count==0){status.Text="No selection changes to restore.";return;}to.Add(Files.Clone(round.Targets));round.Targets=from[^1];from.RemoveAt(from.Count-1);RefreshTargets();Changed();}
     /// <summary>
-    /// Snapshots belong to the previous round, so the history is emptied. Boxes are filled by
-    /// property name with invariant culture, so decimals always show a point.
+    /// Snapshots belong to the previous round, so the history is emptied, and the title drops the
+    /// previous round's name. Boxes are filled by property name with invariant culture, so
+    /// decimals always show a point.
     /// </summary>
-    void Apply(){undoSelection.Clear();redoSelection.Clear();applying=true;try{name.Text=round.Name;foreach(var(property,box)in fields)box.Text=Convert.ToString(typeof(LeafletSettings).GetProperty(property)!.GetValue(round.Settings),System.Globalization.CultureInfo.InvariantCulture)??"";
+    void Apply(){undoSelection.Clear();redoSelection.Clear();Title="Leaflet round — "+round.Name;applying=true;try{name.Text=round.Name;foreach(var(property,box)in fields)box.Text=Convert.ToString(typeof(LeafletSettings).GetProperty(property)!.GetValue(round.Settings),System.Globalization.CultureInfo.InvariantCulture)??"";
         // A null OfflineRoads selects the offline roads option, the same as true.
         style.SelectedItem=round.Settings.Style;travel.SelectedItem=round.Settings.LocalMode;distances.SelectedIndex=round.Settings.OfflineRoads!=false?1:0;ordering.SelectedItem=round.Settings.RouteOrder;RefreshTargets();RenderPlan();}finally{applying=false;}}
     /// <summary>
@@ -221,10 +222,10 @@ public sealed class LeafletRoundWindow : Window{
     /// </summary>
     bool Save(bool saveAs){Capture();var value=path;if(saveAs||value.Length==0){var dialog=new Microsoft.Win32.SaveFileDialog{Filter="Leaflet round|*.leafletround",FileName=round.Name+".leafletround"};if(dialog.ShowDialog(this)!=true)return false;value=dialog.FileName;}Files.Write(value,round);path=value;saved=State();Recover();Title="Leaflet round — "+round.Name;status.Text="Saved round and company snapshots: "+value;return true;}
     /// <summary>
-    /// Both Yes and No delete the draft. If the entries cannot be captured, the user may discard
-    /// the round or stay to correct it.
+    /// An unchanged round, Yes and No all delete the draft. If the entries cannot be captured, the
+    /// user may discard the round or stay to correct it.
     /// </summary>
-    bool CanLeave(){try{Capture();if(State()==saved)return true;var answer=ReviewInteraction.Show(this,"Save the leaflet round before closing or replacing it?","Unsaved leaflet round",MessageBoxButton.YesNoCancel);if(answer==MessageBoxResult.Cancel)return false;if(answer==MessageBoxResult.Yes&&!Save(false))return false;if(File.Exists(Recovery))File.Delete(Recovery);return true;}catch(Exception exception){status.Text=exception.Message;if(ReviewInteraction.Show(this,exception.Message+"\n\nDiscard the round with these invalid entries?","Unsaved leaflet round",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return false;if(File.Exists(Recovery))File.Delete(Recovery);return true;}}
+    bool CanLeave(){try{Capture();if(State()==saved){if(File.Exists(Recovery))File.Delete(Recovery);return true;}var answer=ReviewInteraction.Show(this,"Save the leaflet round before closing or replacing it?","Unsaved leaflet round",MessageBoxButton.YesNoCancel);if(answer==MessageBoxResult.Cancel)return false;if(answer==MessageBoxResult.Yes&&!Save(false))return false;if(File.Exists(Recovery))File.Delete(Recovery);return true;}catch(Exception exception){status.Text=exception.Message;if(ReviewInteraction.Show(this,exception.Message+"\n\nDiscard the round with these invalid entries?","Unsaved leaflet round",MessageBoxButton.YesNo)!=MessageBoxResult.Yes)return false;if(File.Exists(Recovery))File.Delete(Recovery);return true;}}
     /// <summary>
     /// Only one route email window exists at a time; closing it clears the field.
     /// </summary>

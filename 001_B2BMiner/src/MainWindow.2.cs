@@ -180,7 +180,7 @@ public sealed partial class MainWindow : Window
         var w = ReviewInteraction.Window(this, "Source snapshot date", 600, 290);
         var panel = new StackPanel { Margin = new Thickness(18) };
         panel.Children.Add(new TextBlock { Text = "Choose the source snapshot date. This is the register date, rather than the download date.", TextWrapping = TextWrapping.Wrap });
-        var date = new DateField { Text = DateTime.Today.ToString("yyyy-MM-dd") };
+        var date = new DateField { Text = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) };
         panel.Children.Add(date);
         string? result = null;
         // The dialog stays open until a valid date is chosen. Closing it leaves result null, and

@@ -91,11 +91,12 @@ public sealed partial class MainWindow : System.Windows.Window
             chosen.Text = selected.Length == 0 ? "No codes ticked." :
                 string.Join(", ", selected.Take(35).Select(c => c.Code))
                 + (selected.Length > 35 ? ", …" : "");
-            // The preview puts " OR " between the existing text and the ticked codes only when
-            // both are non-empty.
+            // The preview puts " OR " between the existing text and the ticked codes not already in
+            // it only when both are non-empty, as Add as alternatives does.
+            var added = selected.Select(c => c.Code).Where(c => !this.sic.Text.Contains(c, StringComparison.Ordinal)).ToArray();
             preview.Text = this.sic.Text.Trim()
-                + (this.sic.Text.Trim().Length > 0 && System.Linq.Enumerable.Any(selected) ? " OR " : "")
-                + string.Join(" OR ", selected.Select(c => c.Code));
+                + (this.sic.Text.Trim().Length > 0 && System.Linq.Enumerable.Any(added) ? " OR " : "")
+                + string.Join(" OR ", added);
         }
         void ApplyFilter()
         {
@@ -137,8 +138,8 @@ public sealed partial class MainWindow : System.Windows.Window
         // AddYears(-1) keeps the day of month, except that 29 February maps to 28 February. Both
         // ends use yyyy-MM-dd.
         Btn(strip, 
-            "Last 12 months", () => SetDateRange(System.DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd"),
-                System.DateTime.Today.ToString("yyyy-MM-dd")),
+            "Last 12 months", () => SetDateRange(System.DateTime.Today.AddYears(-1).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture),
+                System.DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)),
             "Set an inclusive incorporation range ending today. Results still come from the installed dated snapshot.");
         return strip;
     }

@@ -31,6 +31,7 @@ public sealed partial class MainWindow : Window
         if (argv.Contains("--verify-territory-ui")) { await VerifyTerritoryUi(); return; }
         if (argv.Contains("--large-ui")) { await VerifyLargeUi(); return; }
         List<string> checks = new();
+        DispatcherTimer? heart = null;
         // A failing check throws before its name is added, so the list written on failure holds
         // only the checks that passed before it.
         void Check(bool ok, string name)
@@ -90,7 +91,7 @@ public sealed partial class MainWindow : Window
             Files.Write(Path.Combine(profile, "pre-ai.json"), new { thread = Environment.CurrentManagedThreadId, context = SynchronizationContext.Current?.GetType().Name, owned = OwnedWindows.Cast<Window>().Select(w => w.Title).ToList(), IsEnabled });
             // Rewrites the snapshot every second while the pipe calls run. If a call stalls, the
             // file keeps the latest thread, context, owned windows and enabled state.
-            var heart = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            heart = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             heart.Tick += (_, _) => Files.Write(Path.Combine(profile, "pre-ai.json"), new { thread = Environment.CurrentManagedThreadId, context = SynchronizationContext.Current?.GetType().Name, owned = OwnedWindows.Cast<Window>().Select(w => w.Title).ToList(), IsEnabled });
             heart.Start();
             var inspected = await Automation.Call(profile, "b2b_inspect", JsonSerializer.SerializeToElement(new { }));
@@ -138,6 +139,7 @@ public sealed partial class MainWindow : Window
             try { await Automation.Call(profile, "b2b_inspect", JsonSerializer.SerializeToElement(new { })); }
             catch (InvalidOperationException) { rejected = true; }
             Check(rejected, "disabled access ends live connection");
+            heart.Stop();
             // The window is checked at this size rather than maximized.
             Width = 1120; Height = 780; // Qualify the practical minimum review width, not a maximized desktop.
             UpdateLayout(); await Task.Delay(200);
@@ -170,6 +172,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            heart?.Stop();
             Files.Write(Path.Combine(profile, "ui-failed.json"), new { checks, error = ex.ToString() });
             dirty = false; // The failed isolated profile is evidence, not a user project.
             Application.Current.Shutdown(1);

@@ -244,6 +244,8 @@ public static class RoadDataPack
                     }
                 }
                 catch (HttpRequestException) { }
+                // The client's ten-second timeout is a slow answer, not a stop: try again.
+                catch (OperationCanceledException) when (!token.IsCancellationRequested) { }
                 await Task.Delay(1000, token);
             }
             if (!ready) throw new IOException("The road engine did not become ready within two minutes.");

@@ -35,8 +35,10 @@ internal static class RollingVerification
                     rows.Total, earliest = rows.Rows.Last().Incorporated, latest = rows.Rows.First().Incorporated });
                 return 0;
             }
-            var research = Path.Combine(profile, "research"); Directory.CreateDirectory(research);
-            using (var s = new SqliteConnection("Data Source=" + Path.Combine(research, "new-companies.sqlite")))
+            // The fixture collection lies in the run's own folder, so a second check in the same
+            // profile starts from no tables.
+            var fixture = Path.Combine(db.Root, "new-companies.sqlite");
+            using (var s = new SqliteConnection("Data Source=" + fixture))
             {
                 s.Open();
                 Database.Exec(s, """
@@ -60,7 +62,7 @@ internal static class RollingVerification
                     cmd.Parameters["$number"].Value = n; cmd.Parameters["$date"].Value = RollingSource.Iso(today.AddDays(-age)); cmd.Parameters["$deleted"].Value = deleted; cmd.ExecuteNonQuery();
                 }
             }
-            var src = new RollingSource(profile, "");
+            var src = new RollingSource(profile, fixture);
             // This gives the fixture postcode a map position so that the area search below can
             // match it.
             db.PutPositions([("LS1 1AA",53.8,-1.55,"Fixture")]);
@@ -81,9 +83,9 @@ internal static class RollingVerification
             using (var cancellation = new CancellationTokenSource())
             {
                 // The token is cancelled before the call. The check is recorded only if the sync
-                // actually throws OperationCanceledException.
+                // actually throws OperationCanceledException; a sync that completes fails it.
                 cancellation.Cancel();
-                try { src.Sync(db, today.AddDays(1), cancellation.Token); }
+                try { src.Sync(db, today.AddDays(1), cancellation.Token); T(false, "Interrupted cache refresh cancelled"); }
                 catch (OperationCanceledException) { checks.Add("Interrupted cache refresh cancelled"); }
             }
             // The revision from the last complete sync must survive the interrupted refresh.

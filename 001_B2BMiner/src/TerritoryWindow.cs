@@ -1172,7 +1172,7 @@ public sealed class TerritoryWindow : Window
             contact.PhysicalAddress = editedAddress;
         }
         contact.Outcome = result;
-        contact.FollowUp = followUp.SelectedDate?.ToString("yyyy-MM-dd") ?? "";
+        contact.FollowUp = followUp.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
         // Email outcomes record the normalised address. Physical outcomes record no endpoint, and
         // other outcomes have no channel.
         var channel = result == "Email sent" || result == "Send email" ? "email" : TerritoryStore.IsPhysical(result) ? "physical" : "";
