@@ -32,7 +32,9 @@ public sealed class App : System.Windows.Application
         SharedRegistration.Brand.UseSystemProxy = false;
         string profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorvaRa", "DesktopPOCs", "SiteChecker");
         int profileIndex = Array.IndexOf(args, "--profile");
-        // --profile followed by a path replaces the default profile folder.
+        // --profile followed by a path replaces the default profile folder. A --profile without a
+        // path after it is reported.
+        if (profileIndex >= 0 && profileIndex == args.Length - 1) { System.Windows.MessageBox.Show("--profile needs a folder path after it."); return 1; }
         if (profileIndex >= 0) profile = Path.GetFullPath(args[profileIndex + 1]);
         Directory.CreateDirectory(profile);
         // Runs before the single-instance check, so it works beside an open window. It returns 0

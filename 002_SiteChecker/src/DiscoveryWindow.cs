@@ -184,7 +184,9 @@ public sealed class DiscoveryWindow:Window {
         OpenFileDialog d=new() {Filter="Discovery run|*.discovery"};if(d.ShowDialog(this)!=true)return;
         // Same order as Load Chrome results: load, archive the current run, then switch and record
         // the new one.
-        var loaded=DiscoveryRun.Load(d.FileName);Save();SetRun(loaded);Save();ShowReport(run.Report());
+        // A copy of a run already in the working folder gets an id of its own, so saving it never
+        // replaces that run's file.
+        var loaded=DiscoveryRun.Load(d.FileName);if(loaded.Id==run.Id||File.Exists(Path.Combine(folder,loaded.Id+".discovery")))loaded.Id=Guid.NewGuid().ToString("N");Save();SetRun(loaded);Save();ShowReport(run.Report());
     }
     void ImportAreas() {
         OpenFileDialog d=new() {Filter="Area list (one per line)|*.txt"};if(d.ShowDialog(this)!=true)return;
@@ -192,9 +194,11 @@ public sealed class DiscoveryWindow:Window {
         if(new FileInfo(d.FileName).Length>1_000_000)throw new InvalidDataException("Area list exceeds 1 MB.");
         // Lines are trimmed, blanks dropped and duplicates removed case-insensitively, keeping the
         // first spelling.
-        areas.Text=string.Join("\n",File.ReadAllLines(d.FileName).Select(s=>s.Trim()).Where(s=>s.Length>0).Distinct(StringComparer.OrdinalIgnoreCase));
-        // The 5,000 limit counts areas after cleaning, not raw lines.
-        if(areas.Text.Split('\n').Length>5000)throw new InvalidDataException("At most 5,000 areas.");
+        var list=string.Join("\n",File.ReadAllLines(d.FileName).Select(s=>s.Trim()).Where(s=>s.Length>0).Distinct(StringComparer.OrdinalIgnoreCase));
+        // The 5,000 limit counts areas after cleaning, not raw lines. A longer list leaves the
+        // areas box as it was.
+        if(list.Split('\n').Length>5000)throw new InvalidDataException("At most 5,000 areas.");
+        areas.Text=list;
         // The cleaned list is what Restore imported list brings back; the chosen file is only
         // read.
         File.WriteAllText(areaSourcePath,areas.Text);

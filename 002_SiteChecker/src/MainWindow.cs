@@ -96,7 +96,7 @@ public sealed class MainWindow : Window
         timeout.Children.Add(new TextBlock{Text="Crawl (s)",VerticalAlignment=VerticalAlignment.Center});
         timeout.Children.Add(crawl);timeout.Children.Add(new TextBlock{Text="Max workers",VerticalAlignment=VerticalAlignment.Center});
         timeout.Children.Add(workers);timeout.Children.Add(new TextBlock{Text="CPU target 60%",Margin=new Thickness(8),VerticalAlignment=VerticalAlignment.Center});
-        var examples=new ComboBox{ItemsSource=new[]{"Choose a synthetic example…","Company & contact evidence","No company & partial checks"},SelectedIndex=0,Width=255,Margin=new Thickness(7),ToolTip="Offline demonstrations. These never visit a live site."};examples.SelectionChanged+=(_,_)=>{if(examples.SelectedIndex>0){if(Idle()&&Leave())Example(examples.SelectedIndex);examples.SelectedIndex=0;}};timeout.Children.Add(examples);
+        var examples=new ComboBox{ItemsSource=new[]{"Choose a synthetic example…","Company & contact evidence","No company & partial checks"},SelectedIndex=0,Width=255,Margin=new Thickness(7),ToolTip="Offline demonstrations. These never visit a live site."};examples.SelectionChanged+=(_,_)=>{if(examples.SelectedIndex>0){try{if(Idle()&&Leave())Example(examples.SelectedIndex);}catch(Exception e){status.Text=e.Message;ReviewInteraction.Show(this,e.Message,"Needs attention");}examples.SelectedIndex=0;}};timeout.Children.Add(examples);
         var output=new WrapPanel{Margin=new Thickness(8,0,8,8)};AddOutputControls(output);Add(output);
         // These getters fall back to defaults on unparsable text, so saving workspace settings
         // never throws.
