@@ -286,7 +286,8 @@ public sealed partial class MainWindow : Window
             else if (drawMode.SelectedItem?.ToString() == "Move selected" && areas.SelectedItem is Area moving)
             {
                 var loc = Location(final);
-                // A rectangle, square or oval keeps its size: the second corner moves with the first.
+                // A rectangle, square or oval keeps its size: the second corner moves with the
+                // first.
                 Mutate(p => { var a = p.Search.Areas.Single(r => r.Id == moving.Id); if (a.Shape != "Circle") { a.Latitude2 += loc.Lat - a.Latitude; a.Longitude2 += loc.Lon - a.Longitude; } a.Latitude = loc.Lat; a.Longitude = loc.Lon; });
             }
             else if (!App.Rolling && tap && drawMode.SelectedItem?.ToString() == "Pan")
