@@ -9,7 +9,12 @@ using Xunit;
 
 namespace ProjectTests;
 
-/// <summary>Site Checker jobs through its own engine classes, with websites answered by a fake handler.</summary>
+/// <summary>
+/// Site Checker jobs through its own engine classes, with websites answered by a fake handler.
+/// RegistryTests stops a worker pool 70 ms after it starts, so these run alone, after the others.
+/// </summary>
+[CollectionDefinition(nameof(SiteCheckerTests), DisableParallelization = true)]
+[Collection(nameof(SiteCheckerTests))]
 public class SiteCheckerTests
 {
     static FakeHttp Web(Func<Uri, HttpResponseMessage> answer) => new(request => answer(request.RequestUri!));
