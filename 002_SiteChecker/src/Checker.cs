@@ -145,10 +145,10 @@ public sealed class Checker : IDisposable
             // markup by the HTML extractors.
             return new Page(uri, "<p>" + WebUtility.HtmlEncode(text).Replace("\n", "<br>") + "</p>");
         }
-        Encoding e = Encoding.UTF8;
+        Encoding textEncoding = Encoding.UTF8;
         // Unknown charset names throw ArgumentException and leave UTF-8 in place.
-        try { var charset = response.Content.Headers.ContentType?.CharSet?.Trim('"'); if (charset != null) e = Encoding.GetEncoding(charset); } catch (ArgumentException) { }
-        return new Page(uri, e.GetString(ms.ToArray()));
+        try { var charset = response.Content.Headers.ContentType?.CharSet?.Trim('"'); if (charset != null) textEncoding = Encoding.GetEncoding(charset); } catch (ArgumentException) { }
+        return new Page(uri, textEncoding.GetString(ms.ToArray()));
         }
         }
         throw new IOException("Too many redirects.");
@@ -222,7 +222,7 @@ public sealed class Checker : IDisposable
         var viable = all.Where(m => !IsExcluded(m)).ToList();
         // A leading word such as "The" is dropped only when the shortened name also appears as a
         // separate mention, merging the two.
-        viable = viable.Select(m => { var a = Regex.Replace(m.Name, @"^(?:About|However,|The|If)\s+", "", RegexOptions.IgnoreCase); return a != m.Name && viable.Any(o => o.Name.Equals(a, StringComparison.OrdinalIgnoreCase)) ? m with { Name = a } : m; }).ToList();
+        viable = viable.Select(m => { var shortened = Regex.Replace(m.Name, @"^(?:About|However,|The|If)\s+", "", RegexOptions.IgnoreCase); return shortened != m.Name && viable.Any(o => o.Name.Equals(shortened, StringComparison.OrdinalIgnoreCase)) ? m with { Name = shortened } : m; }).ToList();
         // Once a named operator candidate exists, only operator mentions and mentions sharing an
         // operator's name are kept. Otherwise every viable mention counts.
         var candidates = viable.Any(m => m.Role == "Operator candidate" && m.Name.Length > 0) ? viable.Where(m => m.Role == "Operator candidate" || viable.Any(owner => owner.Role == "Operator candidate" && owner.Name == m.Name)).ToList() : viable;
