@@ -68,11 +68,11 @@ public static class HtmlEvidence
             string text=Regex.Replace(System.Net.WebUtility.HtmlDecode(segment),@"\s+"," ").Trim();
             if(text.Length==0)return;
             var ancestors=container.AncestorsAndSelf().Take(8).ToArray();
-            string placement=string.Join(" / ",ancestors.Take(4).Select(ct=>ct.Name+(ct.GetAttributeValue("class","").Length>0?"."+ct.GetAttributeValue("class",""):"")));
+            string placement=string.Join(" / ",ancestors.Take(4).Select(n=>n.Name+(n.GetAttributeValue("class","").Length>0?"."+n.GetAttributeValue("class",""):"")));
             // Precedence is testimonial, then bank, designer and named service provider, then the
             // configured provider list. Only a still-unresolved mention falls through to each
             // later test.
-            string role=TestimonialSection(container)||ancestors.Any(db=>db.Name=="blockquote"||Regex.IsMatch(db.GetAttributeValue("class","")+" "+db.GetAttributeValue("id",""),@"testimonial|customer-review|client-review",RegexOptions.IgnoreCase))||Regex.IsMatch(text,@"facilities manager|head of marketing|our (?:clients|customers) (?:include|say)|customer testimonial",RegexOptions.IgnoreCase)?"Customer/testimonial":"Unresolved mention";
+            string role=TestimonialSection(container)||ancestors.Any(n=>n.Name=="blockquote"||Regex.IsMatch(n.GetAttributeValue("class","")+" "+n.GetAttributeValue("id",""),@"testimonial|customer-review|client-review",RegexOptions.IgnoreCase))||Regex.IsMatch(text,@"facilities manager|head of marketing|our (?:clients|customers) (?:include|say)|customer testimonial",RegexOptions.IgnoreCase)?"Customer/testimonial":"Unresolved mention";
             if(role=="Unresolved mention"&&Regex.IsMatch(text,@"(?:base rate|interest|bank account|bankers|banking services)",RegexOptions.IgnoreCase))role="Bank/payment reference";
             else if(role=="Unresolved mention"&&Regex.IsMatch(text,@"(?:website|web|site)\s+(?:design(?:ed)?|develop(?:ed|ment)?|built|created)(?:\s+(?:and|&)\s+(?:online\s+)?\w+)?\s*(?:by|:)|(?:websites?|sites?|designed|developed|powered)\s+by",RegexOptions.IgnoreCase))role="Website designer/provider";
             else if(role=="Unresolved mention"&&Regex.IsMatch(text,@"(?:Google|Facebook|PayPal|Spotler|Mailchimp|Rocket Science Group).*(?:Ltd|Limited|Inc|LLC)",RegexOptions.IgnoreCase))role="Service provider";
