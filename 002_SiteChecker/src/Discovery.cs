@@ -140,7 +140,7 @@ public sealed class Discovery : IDisposable
         var tradeLines = SplitLines(trades); var areaLines = SplitLines(areas);
         if (tradeLines.Length == 0 || areaLines.Length == 0 || tradeLines.Any(s => s.Length > 100) || areaLines.Any(s => s.Length > 100) || areaLines.Length > 5000 || (long)tradeLines.Length * areaLines.Length > 20000)
             throw new ArgumentException("Enter trades and areas, one per line (max 100 characters each, 5,000 areas / 20,000 combinations).");
-        return areaLines.SelectMany(y => tradeLines.Select(x => new DiscoveryQuery(x, y))).ToList();
+        return areaLines.SelectMany(area => tradeLines.Select(trade => new DiscoveryQuery(trade, area))).ToList();
     }
     /// <summary>
     /// Splits on CR, LF and ';', trims, drops empties, and removes case-insensitive duplicates,
