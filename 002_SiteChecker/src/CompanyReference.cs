@@ -12,14 +12,14 @@ namespace SiteChecker;
 /// </summary>
 public sealed class CompanyReference
 {
-    readonly string connection;
+    readonly string connectionString;
     readonly Dictionary<string, List<string>> names = new(StringComparer.Ordinal);
     public string Source { get; }
     public CompanyReference(string sqlitePath)
     {
         if (!File.Exists(sqlitePath)) throw new FileNotFoundException("Companies House reference not found.", sqlitePath);
-        connection = new SqliteConnectionStringBuilder { DataSource = sqlitePath, Mode = SqliteOpenMode.ReadOnly }.ToString();
-        using (var c = new SqliteConnection(connection))
+        connectionString = new SqliteConnectionStringBuilder { DataSource = sqlitePath, Mode = SqliteOpenMode.ReadOnly }.ToString();
+        using (var c = new SqliteConnection(connectionString))
         {
             c.Open(); using var read = c.CreateCommand(); read.CommandText = "SELECT number,name FROM companies";
             using var r = read.ExecuteReader();
@@ -33,7 +33,7 @@ public sealed class CompanyReference
     /// <summary>Each lookup uses its own pooled connection, so parallel workers share nothing.</summary>
     RegistryCompany? Row(string number, string match = "")
     {
-        using var c = new SqliteConnection(connection); c.Open();
+        using var c = new SqliteConnection(connectionString); c.Open();
         using var q = c.CreateCommand(); q.CommandText = "SELECT number,name,status,address,postcode,sic FROM companies WHERE number=$n"; q.Parameters.AddWithValue("$n", number);
         using var r = q.ExecuteReader(); if (!r.Read()) return null;
         string Text(int i) => r.IsDBNull(i) ? "" : r.GetString(i);
