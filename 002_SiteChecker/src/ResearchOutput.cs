@@ -90,9 +90,9 @@ public static class ResearchOutputTests
      f=Page("<p>Blueprint Financial Solutions Limited is registered in England &amp; Wales under No.05176438.</p>");
      A(f.Numbers=="05176438",c,"explicit England and Wales under-number wording recognised");
      // Registry-backed checks run only when a saved reference path is supplied.
-     var captures=Environment.GetEnvironmentVariable("SITECHECKER_REAL_REFERENCE");
-     if(!string.IsNullOrEmpty(captures))
-       {var reference=new CompanyReference(captures);
+     var referencePath=Environment.GetEnvironmentVariable("SITECHECKER_REAL_REFERENCE");
+     if(!string.IsNullOrEmpty(referencePath))
+       {var reference=new CompanyReference(referencePath);
         f=new Finding{Names="image and pulp ltd"};reference.Assess(f);A(f.RegistryStatus.StartsWith("Name matched")&&f.RegistryMatches.Contains("09666509")&&f.RegistryMatches.Contains("equivalent"),c,"unique and/ampersand variant resolves with recorded provenance");
         f=new Finding{Names="21 and co ltd"};reference.Assess(f);A(f.RegistryStatus.StartsWith("Multiple")&&f.RegistryMatches.Contains("11917325")&&f.RegistryMatches.Contains("08091292"),c,"real and/ampersand collision remains ambiguous");
         f=Page("<p>Bee cREATIVE Print lTD</p>");reference.Assess(f);A(f.RegistryStatus.StartsWith("Name matched")&&f.RegistryMatches.Contains("09746802"),c,"mixed case full name matches Companies House");}
@@ -128,7 +128,7 @@ public static class ResearchOutputTests
      // Both fixtures share the same Input, so Latest groups them together. The later date wins
      // even though that row now has no matches.
      var old=Relevant("18129","printing");old.CheckedAt="2026-10-01";plumbing.CheckedAt="2026-10-02";
-     A((object)ResearchOutput.Latest([old,plumbing]).Single()==plumbing,c,"newest failed recheck supersedes old success");
+     A(ResearchOutput.Latest([old,plumbing]).Single()==plumbing,c,"newest failed recheck supersedes old success");
      File.WriteAllLines(Path.Combine(AppContext.BaseDirectory,"RESEARCH-OUTPUT-PASS.txt"),c);}
      /// <summary>
      /// Builds a finding that passes Keep and the single-active-match checks, leaving SIC and About
@@ -211,8 +211,8 @@ public static class ReviewFixTests
      // shown as measured.
      A(!JsonSerializer.Deserialize<Finding>("{}")!.TrafficMeasured,c,"legacy records show unmeasured rather than invented zero usage");
      var reference=Environment.GetEnvironmentVariable("SITECHECKER_REAL_REFERENCE");
-     if(!string.IsNullOrEmpty(reference)){var all=new CompanyReference(reference);
-         f=new Finding{Numbers="01026167"};all.Assess(f);var barclays=JsonSerializer.Deserialize<List<RegistryCompany>>(f.RegistryMatches)!.Single();
+     if(!string.IsNullOrEmpty(reference)){var registry=new CompanyReference(reference);
+         f=new Finding{Numbers="01026167"};registry.Assess(f);var barclays=JsonSerializer.Deserialize<List<RegistryCompany>>(f.RegistryMatches)!.Single();
          A(barclays.Name=="BARCLAYS BANK PLC"&&barclays.SicCodes.Length>0&&barclays.SectorAssessment.StartsWith("Financial"),c,"SIC flags banking relevance while preserving authoritative identity");}
      var live=Environment.GetEnvironmentVariable("SITECHECKER_LIVE_SAMPLE");
      // Writes results.json for manual inspection only; nothing here is asserted. Each URL is
