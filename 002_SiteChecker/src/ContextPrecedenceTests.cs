@@ -92,8 +92,8 @@ public static class ContextPrecedenceTests
     /// </summary>
     internal static Finding Evidence(string html)
     {
-        var document = new Finding();
-        Checker.Analyse(document, [new Page(new Uri("https://fixture.example/contact"), html)]);
-        return document;
+        var finding = new Finding();
+        Checker.Analyse(finding, [new Page(new Uri("https://fixture.example/contact"), html)]);
+        return finding;
     }
 }

@@ -40,8 +40,8 @@ var addressOnly = Wrapped("<address>Scotland, Edinburgh</address><p>Company regi
 Check(addressOnly.Numbers == "00332192", "trading address never invents jurisdiction", checks);
 var explicitS = Wrapped("<p>Registered in Scotland No. SO123456.</p>");
 Check(explicitS.Numbers == "SO123456", "explicit non-SC prefix preserved", checks);
-var imageryOwner = Wrapped("<html><head><meta name='description' content='colourprint.co.uk is a premium domain name available for purchase. Make an offer or buy it now via Bee Internet Ltd.'></head><body><footer>Bee Internet Ltd</footer></body></html>");
-Check(imageryOwner.SiteClassification == "Domain for sale" && imageryOwner.Names == "" && imageryOwner.Emails == "", "domain-sale metadata prevents vendor attribution", checks);
+var domainSale = Wrapped("<html><head><meta name='description' content='colourprint.co.uk is a premium domain name available for purchase. Make an offer or buy it now via Bee Internet Ltd.'></head><body><footer>Bee Internet Ltd</footer></body></html>");
+Check(domainSale.SiteClassification == "Domain for sale" && domainSale.Names == "" && domainSale.Emails == "", "domain-sale metadata prevents vendor attribution", checks);
 // A vendor name alone is not enough; sale wording must also be present.
 Check(HtmlEvidence.NonBusiness("Bee Internet Ltd. Make an offer.") == "Domain for sale" && HtmlEvidence.NonBusiness("Website designed by GoDaddy. Acorn Print Ltd.") is null, "vendor list requires sale evidence", checks);
 foreach (var input in new[] { "TRADING CONDITIONS OF ALBA PRINTERS LTD", "Terms and conditions of ALBA PRINTERS LTD", "The Data Controller, ALBA PRINTERS LTD" })
