@@ -79,16 +79,16 @@ public static partial class BusinessEmailContent
         // HTML must contain both tags, because a missing "<body" makes IndexOf return -1 and the
         // next IndexOf call throws.
         int bodyStart = html.IndexOf('>', html.IndexOf("<body", StringComparison.Ordinal)) + 1, bodyEnd = html.IndexOf("</body>", StringComparison.Ordinal);
-        string fragment = html[..bodyStart] + "<!--StartFragment-->", end = "<!--EndFragment-->" + html[bodyEnd..];
+        string start = html[..bodyStart] + "<!--StartFragment-->", end = "<!--EndFragment-->" + html[bodyEnd..];
         const string header = "Version:0.9\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n";
         // CF_HTML offsets are UTF-8 byte counts from the start of the payload. The header is
         // measured with zeros because D10 pads every offset to ten digits, so its length does not
         // change when the real values go in. It is ASCII, so its character count equals its byte
         // count.
-        int size = string.Format(header, 0, 0, 0, 0).Length, startHtml = size, startFragment = startHtml + System.Text.Encoding.UTF8.GetByteCount(fragment), endFragment = startFragment + System.Text.Encoding.UTF8.GetByteCount(bodyHtml()), endHtml = endFragment + System.Text.Encoding.UTF8.GetByteCount(end);
+        int startHtml = string.Format(header, 0, 0, 0, 0).Length, startFragment = startHtml + System.Text.Encoding.UTF8.GetByteCount(start), endFragment = startFragment + System.Text.Encoding.UTF8.GetByteCount(bodyHtml()), endHtml = endFragment + System.Text.Encoding.UTF8.GetByteCount(end);
         // The trailing NUL lies past EndHTML. The fragment markers surround exactly the bytes
         // counted between StartFragment and EndFragment.
-        return System.Text.Encoding.UTF8.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, header, startHtml, endHtml, startFragment, endFragment) + fragment + bodyHtml() + end + "\0");
+        return System.Text.Encoding.UTF8.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, header, startHtml, endHtml, startFragment, endFragment) + start + bodyHtml() + end + "\0");
         string bodyHtml() => html[bodyStart..bodyEnd];
     }
 }
