@@ -234,8 +234,8 @@ Preferences control hover help and automatic draft recovery. Closing always save
     root.Children.Add(split);split.Children.Add(new ScrollViewer{Content=form,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
     var splitter=new GridSplitter{Width=6,HorizontalAlignment=HorizontalAlignment.Stretch};Grid.SetColumn(splitter,1);split.Children.Add(splitter);
     var previewPanel=new DockPanel();Grid.SetColumn(previewPanel,2);split.Children.Add(previewPanel);
-    var heading2=new TextBlock{Text="EMAIL PREVIEW — same HTML used for sending",Margin=new(12),FontWeight=FontWeights.SemiBold};
-    DockPanel.SetDock(heading2,Dock.Top);previewPanel.Children.Add(heading2);previewPanel.Children.Add(preview);
+    var previewHeading=new TextBlock{Text="EMAIL PREVIEW — same HTML used for sending",Margin=new(12),FontWeight=FontWeights.SemiBold};
+    DockPanel.SetDock(previewHeading,Dock.Top);previewPanel.Children.Add(previewHeading);previewPanel.Children.Add(preview);
     // CreationProperties only take effect if set before EnsureCoreWebView2Async runs in Loaded.
     // The browser profile then lives under this profile's Email folder.
     preview.CreationProperties=new(){UserDataFolder=Path.Combine(this.profile,"Email","PreviewBrowser")};
