@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window {
     ShowTitle();
   }
   // Redraws whenever a selection is switched.
-  void Refresh(object sender, SelectionChangedEventArgs e) { Draw(); settings?.Changed(); }
+  void Redraw(object sender, SelectionChangedEventArgs e) { Draw(); settings?.Changed(); }
   double IndexOf(Selector box) => box.SelectedIndex;
   /// <summary>
   /// The cast truncates toward zero, so 2.9 selects index 2.
@@ -125,10 +125,10 @@ public sealed partial class MainWindow : Window {
         await Run(() => Recover(profile));
       if (!App.Rolling) SetAutomation(File.Exists(Path.Combine(profile, "ai.enabled")));
       var args = Environment.GetCommandLineArgs();
-      var open = Array.IndexOf(args, "--open");
+      var openAt = Array.IndexOf(args, "--open");
       // An --open given as the last argument has no file after it and is ignored.
-      if (open >= 0 && open + 1 < args.Length) {
-        var file = args[open + 1];
+      if (openAt >= 0 && openAt + 1 < args.Length) {
+        var file = args[openAt + 1];
         await Run(() => Open(profile, file));
       }
       if (App.Rolling) {

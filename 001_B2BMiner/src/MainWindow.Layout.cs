@@ -267,11 +267,11 @@ public sealed partial class MainWindow : Window
 	        foreach (var spec in new[]{("Number","Number",90),("Company","Name",240),("Status","Status",150),("Incorporated","Incorporated",100),("Postcode","Postcode",85),("Research role","ResearchRole",120),("At address","AddressCount",80),("Address review","AddressReview",220),("SIC","Sic",220),("Registered office","Address",280),("Position source","PositionSource",220)})
             results.Columns.Add(new DataGridTextColumn { Header=spec.Item1, Binding=new Binding(spec.Item2), Width=spec.Item3 });
         results.SelectionChanged += (_,_) => ShowSelected();
-        var menu0 = new ContextMenu(); results.ContextMenu = menu0;
-        Context(menu0, "Copy company", CopySelected); Context(menu0, "Open official company record", OpenOfficial); Context(menu0, "Show companies sharing this address", () => _ = Run(SharedAddress)); Context(menu0, "Show selected company on map", ShowSelectedOnMap);
+        var rowMenu = new ContextMenu(); results.ContextMenu = rowMenu;
+        Context(rowMenu, "Copy company", CopySelected); Context(rowMenu, "Open official company record", OpenOfficial); Context(rowMenu, "Show companies sharing this address", () => _ = Run(SharedAddress)); Context(rowMenu, "Show selected company on map", ShowSelectedOnMap);
         // Each menu item captures its own tag, so "Mark selected as Supplier" always marks
         // Supplier.
-        foreach (var tag in new[]{"Supplier","Competitor","Customer","Professional services","Unclassified"}) { string chosen = tag; Context(menu0, "Mark selected as " + chosen, () => MarkSelected(chosen)); }
+        foreach (var tag in new[]{"Supplier","Competitor","Customer","Professional services","Unclassified"}) { Context(rowMenu, "Mark selected as " + tag, () => MarkSelected(tag)); }
         // The row under the pointer is selected before the context menu opens, so the menu acts on
         // the row that was right-clicked.
         results.PreviewMouseRightButtonDown += (_,e) => { Focus(); if (RowAt(e.OriginalSource) is { } row) row.IsSelected = true; };
@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
         // trigger a redraw.
         foreach (var text in new[] { words, sic, addressLimit, notes }) text.TextChanged += CheckpointSetting;
         foreach (var date in new[] { from, to }) date.Changed += CheckpointSetting;
-        status.SelectionChanged += CheckpointSetting; background.SelectionChanged += Refresh; pinMode.SelectionChanged += Refresh;
+        status.SelectionChanged += CheckpointSetting; background.SelectionChanged += Redraw; pinMode.SelectionChanged += Redraw;
 	        // View preferences carry their own ranges: background and pin style 0 to 2 (three
 	        // entries each), zoom 3 to 17, centre X and Y 0 to 256, sidebar width 160 to 700. An
 	        // unselected combo (index -1) is reported as 0, and restored values are rounded to
