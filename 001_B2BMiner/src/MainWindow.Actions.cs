@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     void LoadSelectedArea()
     {
-        bool was = loading;
+        bool wasLoading = loading;
         loading = true;
         try
         {
@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
                 if (area.Shape == "Circle") radius.Text = area.RadiusMiles.ToString(CultureInfo.InvariantCulture);
             }
         }
-        finally { loading = was; }
+        finally { loading = wasLoading; }
         Draw();
     }
 

@@ -35,7 +35,7 @@ public sealed partial class MainWindow
         db.PutPositions(Enumerable.Range(0, 40).Select(i => ($"ZZ{i:00} 1AA", 53.30 + (i % 8) * .045, -1.65 + (i / 8) * .18, "Synthetic postcode centre · example only")));
     }
 
-    internal static Task WriteSearch(string destination, Project snapshot, CancellationToken token = default(CancellationToken))
+    internal static Task WriteSearch(string destination, Project snapshot, CancellationToken token = default)
     {
         return Task.Run(delegate
         {
