@@ -326,21 +326,21 @@ public static class TerritoryWeb
             if ((!number && !exactPostcode && !exactTown)
                 && social && town.Length > 0 && tradingName.Length > 0
                 && Regex.IsMatch(hit.Snippet, Regex.Escape(tradingName) + @",\s*[\p{L} -]+,\s*(?:UK|United Kingdom|England|Scotland|Wales)\b", RegexOptions.IgnoreCase)) continue;
-            int words0 = companyWords.Count(words.Contains);
-            bool addressMatch = companyWords.Length > 0 && resultHost.Contains(string.Concat(companyWords), StringComparison.Ordinal);
+            int matchedWords = companyWords.Count(words.Contains);
+            bool hostMatch = companyWords.Length > 0 && resultHost.Contains(string.Concat(companyWords), StringComparison.Ordinal);
             // Without the number, the exact name or a host match, at least half the name words
             // must appear. A three-word name needs two.
-            if (!number && !exactName && !addressMatch && (words0 == 0 || words0 * 2 < companyWords.Length)) continue;
+            if (!number && !exactName && !hostMatch && (matchedWords == 0 || matchedWords * 2 < companyWords.Length)) continue;
             // Example: a website showing the exact postcode and exact name, with two name words,
             // scores 55 + 40 + 24 + 12 = 131. A social hit with only the number scores 90 + 15 =
             // 105.
-            int score = (number ? 90 : 0) + (exactPostcode ? 55 : exactTown ? 30 : 0) + (exactName ? 40 : 0) + (addressMatch ? 25 : 0) + words0 * 12 + (social ? 15 : listing ? 0 : 12);
+            int score = (number ? 90 : 0) + (exactPostcode ? 55 : exactTown ? 30 : 0) + (exactName ? 40 : 0) + (hostMatch ? 25 : 0) + matchedWords * 12 + (social ? 15 : listing ? 0 : 12);
             // A website is one result per host. A social result is one per host and path, because
             // one social host holds many profiles; "/profile.php" also keeps the query that tells
             // those profiles apart.
             string identity = uri.Host.ToLowerInvariant().Replace("www.", "") + (social ? uri.AbsolutePath.TrimEnd('/').ToLowerInvariant() + (uri.AbsolutePath == "/profile.php" ? uri.Query : "") : "");
             ranked.Add((new(uri.AbsoluteUri, hit.Title, social ? "Social profile" : listing ? "Business listing" : "Website",
-                number ? "Registration number in search result" : exactPostcode ? "Name and postcode match" : exactTown ? "Name and town match" : exactName ? "Company name in search result" : addressMatch ? "Business name resembles the address" : "Name words in search result", hit.Engine), identity, score));
+                number ? "Registration number in search result" : exactPostcode ? "Name and postcode match" : exactTown ? "Name and town match" : exactName ? "Company name in search result" : hostMatch ? "Business name resembles the address" : "Name words in search result", hit.Engine), identity, score));
         }
         // Rows are sorted by score before grouping, so each group's first row is its best hit. The
         // limit counts distinct identities, not raw hits. The engine column lists every engine
@@ -371,7 +371,7 @@ public static class TerritoryWeb
     public static async Task<TerritoryFinding> Mine(Company company, string url, CancellationToken token, HttpMessageHandler? handler = null, ISet<string>? blocked = null)
     {
         if (!Allowed(url, out Uri source, blocked)) throw new ArgumentException("Choose a public business website or social profile.");
-        using Checker checker = new(handler) { BlockWebsite = Website => !Allowed(Website, out _, blocked) };
+        using Checker checker = new(handler) { BlockWebsite = website => !Allowed(website, out _, blocked) };
         using CancellationTokenSource stop = CancellationTokenSource.CreateLinkedTokenSource(token);
         // One 30-second budget covers the first page and every linked page. The linked source
         // still carries the caller's cancellation.
@@ -439,7 +439,7 @@ public static class TerritoryWeb
         Checker.Analyse(finding, pages);
         HashSet<string> phones = new(StringComparer.OrdinalIgnoreCase), emails = new(StringComparer.OrdinalIgnoreCase), addresses = new(StringComparer.OrdinalIgnoreCase), evidence = new();
         string summary = "";
-        bool rendering = false;
+        bool needsRendering = false;
 
         // Each field keeps at most 30 distinct values of 1 to 750 characters. Phones, emails and
         // addresses compare case-insensitively. An evidence line is written only when a new value
@@ -487,9 +487,9 @@ public static class TerritoryWeb
             // A short heading or paragraph that starts with the registered street and holds its postcode is an address.
             string street = company.Address.Split(',')[0].Trim();
             if (!listing && street.Length > 0 && company.Postcode.Length > 0)
-                foreach (HtmlNode address in document.DocumentNode.SelectNodes("//h2|//h3|//h4|//p")?.AsEnumerable() ?? [])
+                foreach (HtmlNode element in document.DocumentNode.SelectNodes("//h2|//h3|//h4|//p")?.AsEnumerable() ?? [])
                 {
-                    string postal = Checker.Flat(address.InnerHtml);
+                    string postal = Checker.Flat(element.InnerHtml);
                     // A line of up to 180 characters counts only if it starts with the first
                     // address entry and contains the company's exact postcode.
                     if (postal.Length <= 180 && postal.StartsWith(street, StringComparison.OrdinalIgnoreCase) && Postcode.Matches(postal).Any(match => Compact(match.Value) == Compact(company.Postcode)))
@@ -535,12 +535,12 @@ public static class TerritoryWeb
                 document.DocumentNode.SelectSingleNode("//meta[@property='og:description' or @name='description']")?.GetAttributeValue("content", "") ?? "").Trim();
             // A "{{" placeholder marks a template that was never rendered. Its text is never used
             // as the summary.
-            rendering |= pageSummary.StartsWith("{{", StringComparison.Ordinal);
+            needsRendering |= pageSummary.StartsWith("{{", StringComparison.Ordinal);
             if (summary.Length == 0 && !pageSummary.StartsWith("{{", StringComparison.Ordinal)) summary = Checker.Flat(pageSummary);
         }
         // A machine-generated merge variable is not an operator summary. Keep
         // document metadata and contacts instead of promoting unrendered text.
-        if (summary.Length == 0 && !rendering)
+        if (summary.Length == 0 && !needsRendering)
         {
             // The fallback uses the analysed About text before its "\nSource:" part, and only if
             // that text has at least 45 characters.
@@ -548,7 +548,7 @@ public static class TerritoryWeb
             if (published.Length >= 45) summary = published;
         }
         // The rendering status replaces the read status only when no phone or email was found.
-        if (rendering && phones.Count == 0 && emails.Count == 0)
+        if (needsRendering && phones.Count == 0 && emails.Count == 0)
             status = "Page needs browser rendering. Open page in browser, then use Read contacts from this page.";
         // The page confirms the company only through its number or its legal name.
         bool numberMatch = company.Number.Length > 0 && finding.Numbers.Split(';', StringSplitOptions.TrimEntries).Contains(company.Number, StringComparer.OrdinalIgnoreCase);
