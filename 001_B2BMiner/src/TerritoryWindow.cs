@@ -817,8 +817,8 @@ public sealed class TerritoryWindow : Window
         }
         var expected = activeSearch;
         var loaded = browser.Source;
-        var loadedSearchResult = TerritoryWeb.PublicUrl(loaded?.AbsoluteUri ?? "", out var landed);
-        if (!loadedSearchResult || (landed!.Host.Replace("www.", "") != expected.Host.Replace("www.", "")
+        var loadedIsPublic = TerritoryWeb.PublicUrl(loaded?.AbsoluteUri ?? "", out var landed);
+        if (!loadedIsPublic || (landed!.Host.Replace("www.", "") != expected.Host.Replace("www.", "")
             && !(expected.Host == "www.google.co.uk" && landed.Host is "www.google.com" or "consent.google.com"))
         )
             await CompletePass(new TerritorySearchPage("This browser page is outside the chosen search engine.", [], false, 0, "", false));
@@ -1157,7 +1157,6 @@ public sealed class TerritoryWindow : Window
         if (outcome.SelectedItem is not string result) throw new ArgumentException("Choose a CRM outcome.");
         // A Phone back outcome is refused without a follow-up date.
         if (result == "Phone back" && followUp.SelectedDate is null) throw new ArgumentException("Choose a follow-up date for Phone back.");
-        var recorded = "";
         if (TerritoryStore.IsPhysical(result))
         {
             if (store.Blocked(contact.Company.Number, "physical", "")) throw new InvalidOperationException("This company is marked Never contact again.");
@@ -1168,7 +1167,7 @@ public sealed class TerritoryWindow : Window
             // The source changes only when the address was edited. An edit back to the registered
             // suggestion takes that suggestion's label.
             if (editedAddress != contact.PhysicalAddress)
-                contact.PhysicalAddressSource = editedAddress == registered.Item1 ? registered.Item2 : "Address entered on the form";
+                contact.PhysicalAddressSource = editedAddress == registered.Value ? registered.Source : "Address entered on the form";
             contact.PhysicalAddress = editedAddress;
         }
         contact.Outcome = result;
@@ -1176,7 +1175,7 @@ public sealed class TerritoryWindow : Window
         // Email outcomes record the normalised address. Physical outcomes record no endpoint, and
         // other outcomes have no channel.
         var channel = result == "Email sent" || result == "Send email" ? "email" : TerritoryStore.IsPhysical(result) ? "physical" : "";
-        recorded = channel == "email" ? TerritoryStore.EmailAddress(contact.Email) : "";
+        var recorded = channel == "email" ? TerritoryStore.EmailAddress(contact.Email) : "";
         store.Save(contact, new(DateTimeOffset.UtcNow, result, channel, recorded, contact.Note));
         DrawHistory();
         UpdateRestrictions();
