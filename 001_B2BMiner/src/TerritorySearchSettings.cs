@@ -99,14 +99,14 @@ sealed class TerritoryDiscovery
 
     public TerritorySearchPage Summary(bool stopped = false)
     {
-        var repeated = pending.Distinct().ToList();
+        var flagged = pending.Distinct().ToList();
         string message = stopped ? "Stopped. Results so far." :
-            repeated.Count > 0 ? $"Check {string.Join(", ", repeated)} in the browser if you need more results." : "";
+            flagged.Count > 0 ? $"Check {string.Join(", ", flagged)} in the browser if you need more results." : "";
         if (googleRewritten) message += " Google displayed a different search.";
         // The page counts as empty only when the search was not stopped, no engine is flagged and
         // there are no hits.
-        return new(message, hits.ToArray(), !stopped && repeated.Count == 0 && hits.Count == 0,
-            stopped ? 1 : repeated.Count, "", false);
+        return new(message, hits.ToArray(), !stopped && flagged.Count == 0 && hits.Count == 0,
+            stopped ? 1 : flagged.Count, "", false);
     }
 }
 

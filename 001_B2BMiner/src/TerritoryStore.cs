@@ -65,9 +65,9 @@ CREATE INDEX IF NOT EXISTS block_endpoint ON blocks(channel,endpoint);
         cmd.CommandText = "SELECT payload FROM contacts WHERE number=$number";
         cmd.Parameters.AddWithValue("$number", company.Number);
         // No saved row yields a fresh contact.
-        var find = cmd.ExecuteScalar() as string;
-        var contact = find == null ? new TerritoryContact() :
-            JsonSerializer.Deserialize<TerritoryContact>(find, Files.Json) ?? throw new IOException("The saved contact is empty.");
+        var payload = cmd.ExecuteScalar() as string;
+        var contact = payload == null ? new TerritoryContact() :
+            JsonSerializer.Deserialize<TerritoryContact>(payload, Files.Json) ?? throw new IOException("The saved contact is empty.");
         contact.Company = company;
         // An empty territory keeps the saved one.
         if (territory.Length > 0) contact.Territory = territory;

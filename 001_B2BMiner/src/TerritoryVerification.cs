@@ -234,11 +234,11 @@ public static partial class TerritoryVerification
 """);
             // The tel link carries an encoded space, which must be decoded before normalising.
             Expect(page.Phones.SequenceEqual(["+441632960123"]) && page.Emails.SequenceEqual(["sales@westmere.example"]) && page.Addresses.Any(a => a.Contains("48 Fictional Road")) && page.Description == "Commercial printing and signs.", "Extracts all four published contact fields and retains per-field source evidence");
-            var fixedPage = new ContactPagesFixture();
-            var fixedResult = TerritoryWeb.Mine(company, "https://westmere.example", CancellationToken.None, fixedPage).GetAwaiter().GetResult();
+            var contactPages = new ContactPagesFixture();
+            var minedResult = TerritoryWeb.Mine(company, "https://westmere.example", CancellationToken.None, contactPages).GetAwaiter().GetResult();
             // Two requests means the home page and the same-site contact link were fetched, and
             // the off-site link was not.
-            Expect(fixedPage.Requests == 2 && fixedResult.Phones.SequenceEqual(["+441632960123"]) && fixedResult.Evidence.Contains("https://westmere.example/contact"), "One-click mining visits the published same-site contact page and returns its evidence");
+            Expect(contactPages.Requests == 2 && minedResult.Phones.SequenceEqual(["+441632960123"]) && minedResult.Evidence.Contains("https://westmere.example/contact"), "One-click mining visits the published same-site contact page and returns its evidence");
             var social = TerritoryWeb.InspectHtml(company, new Uri("https://www.facebook.com/westmereprint"), """
 <html><head><meta property="og:description" content="Printing and signmaking"></head>
 <body><a href="mailto:office@westmere.example">Contact the business</a></body></html>
