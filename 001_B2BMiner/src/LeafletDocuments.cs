@@ -78,7 +78,7 @@ public static class LeafletDocuments
             var cells = new Row { RowIndex = ++row };
             int column = 0;
             foreach (var value in values)
-                cells.Append(new Cell(new InlineString(new Text(value) { Space = SpaceProcessingModeValues.Preserve })) { DataType = CellValues.InlineString, StyleIndex = row == 1 ? (UInt32Value)1U : 2U, CellReference = ((char)('A' + column++)).ToString() + row });
+                cells.Append(new Cell(new InlineString(new Text(value) { Space = SpaceProcessingModeValues.Preserve })) { DataType = CellValues.InlineString, StyleIndex = row == 1 ? 1U : 2U, CellReference = ((char)('A' + column++)).ToString() + row });
             if (row == 1) { cells.Height = 32; cells.CustomHeight = true; }
             data.Append(cells);
         }
