@@ -60,8 +60,8 @@ public static class LeafletOptimisation
                     var old = forward[j + 1] - forward[i - 1];
                     // The gain from reversing points i..j is the new joins i-1→j and i→j+1 plus
                     // the backward segment, minus the current span from i-1 to j+1.
-                    var revised = previous.Value + reverse[j] - reverse[i] + next.Value - old;
-                    if (double.IsFinite(revised) && revised < bestDelta) { bestDelta = revised; bestI = i; bestJ = j; }
+                    var delta = previous.Value + reverse[j] - reverse[i] + next.Value - old;
+                    if (double.IsFinite(delta) && delta < bestDelta) { bestDelta = delta; bestI = i; bestJ = j; }
                 }
             }
             if (bestI < 0) break;
