@@ -79,12 +79,11 @@ public static class LeafletPlanner
     result.Steps.Add(new() { Number = 1, Action = "Start at base", Place = currentName, Origin = currentName, Point = home, Time = settings.StartTime });
     void Step(LeafletPoint point, string place, string area, string action, string mode, List<Company>? companies = null)
     {
-      List<LeafletStep> steps = result.Steps;
       LeafletStep step = new() { Number = result.Steps.Count + 1, Point = point, Place = place, Origin = currentName,
                                  Area = area, Action = action, Mode = mode,
                                  Companies = companies ?? [], Miles = Miles(current, point), Geometry = [current, point],
                                  Drop = companies is null ? 0 : result.Steps.Count(s => s.Companies.Count > 0) + 1 };
-      steps.Add(step);
+      result.Steps.Add(step);
       current = point;
       currentName = place;
     }
@@ -244,8 +243,7 @@ public static class LeafletPlanner
       double speed = step.Mode == "Driving" ? settings.DrivingMph : settings.LocalMph;
       // Each drop adds the configured extra distance per door, and its time
       // includes the configured seconds spent at the door.
-      double extraMiles = step.Drop > 0 ? settings.ExtraMetresPerDoor / 1609.344 : 0;
-      step.Miles += extraMiles;
+      step.Miles += ExtraMiles(step);
       // For example, 0.5 miles at 3 mph is 10 min, and 30 s at the door makes it 10.5 min.
       step.Minutes = step.Miles / speed * 60 + (step.Drop > 0 ? settings.SecondsPerDoor / 60d : 0);
       elapsed += step.Minutes;
