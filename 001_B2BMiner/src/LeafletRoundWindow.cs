@@ -83,7 +83,7 @@ public sealed class LeafletRoundWindow : Window{
         void RefreshRoadStatus(){RoadDataPack.Available(out var roadStatusMessage);roadStatus.Text=roadStatusMessage;}
         RefreshRoadStatus();options.Children.Add(roadStatus);
         // A successful road data setup switches distances to the offline roads option.
-        Button(options,"UK road data setup…",()=>{var windowRoad=new RoadDataWindow(this);windowRoad.ShowDialog();RefreshRoadStatus();if(windowRoad.Ready)distances.SelectedIndex=1;});
+        Button(options,"UK road data setup…",()=>{var roadWindow=new RoadDataWindow(this);roadWindow.ShowDialog();RefreshRoadStatus();if(roadWindow.Ready)distances.SelectedIndex=1;});
         options.Children.Add(new TextBlock{Text="Driver and dropper: drive to each area's meeting point, make a local loop, return to the vehicle. Confirm parking. Person only: the chosen local mode covers the entire round. Other uses walking access and your entered speed; check suitability for skates or other equipment.",TextWrapping=TextWrapping.Wrap,Margin=new(4,6,4,10)});
         var costs=new WrapPanel();options.Children.Add(costs);foreach(var(property,label)in new[]{(nameof(LeafletSettings.DrivingMph),"Average driving mph"),(nameof(LeafletSettings.LocalMph),"Local travel mph"),(nameof(LeafletSettings.People),"Number of people"),(nameof(LeafletSettings.CostPerPersonHour),"£ per person per hour"),
             (nameof(LeafletSettings.CostPerVehicleMile),"£ per vehicle mile · includes fuel"),(nameof(LeafletSettings.FuelPencePerMile),"Fuel pence per driving mile · included"),(nameof(LeafletSettings.LeafletPence),"Pence per leaflet"),
