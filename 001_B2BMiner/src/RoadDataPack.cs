@@ -209,8 +209,7 @@ public static class RoadDataPack
         foreach (var a in new[] { "-Xmx3g", "-jar", Path.Combine(data.EngineRoot, "engine", "graphhopper-web-11.1.jar"), "server", "verify-config.yml" })
             info.ArgumentList.Add(a);
         using var process = Process.Start(info) ?? throw new IOException("The road engine did not start.");
-        using var logFile = new StreamWriter(Path.Combine(data.Directory, "install-engine.log")) { AutoFlush = true };
-        var log = logFile;
+        using var log = new StreamWriter(Path.Combine(data.Directory, "install-engine.log")) { AutoFlush = true };
         var gate = new object();
         // Output and error events arrive on separate threads, so writes to the one log are
         // serialised.
