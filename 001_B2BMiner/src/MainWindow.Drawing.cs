@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            for (int j = 0; (double)j < map.ActualWidth; j += 100)
+            for (int j = 0; j < map.ActualWidth; j += 100)
             {
                 Line line = new Line
                 {
@@ -90,9 +90,9 @@ public sealed partial class MainWindow : Window
                 };
                 map.Children.Add(line);
             }
-            for (int k = 0; (double)k < map.ActualHeight; k += 100)
+            for (int k = 0; k < map.ActualHeight; k += 100)
             {
-                Line line3 = new Line
+                Line line = new Line
                 {
                     X1 = 0.0,
                     X2 = map.ActualWidth,
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
                     Stroke = Brushes.LightGray,
                     IsHitTestVisible = false
                 };
-                map.Children.Add(line3);
+                map.Children.Add(line);
             }
         }
         foreach (Area area in project.Search.Areas)
@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         DrawLeafletRoute();
         // The 2-pixel margin keeps pins that sit on the edge. A NaN X marks a position that could
         // not be projected.
-        List<(Company Company, Point Position)> list = mapPoints
+        List<(Company Company, Point Position)> visible = mapPoints
             .Select(p => (Company: p.Company, Position: Pixel(p.World)))
             .Where(x => !double.IsNaN(x.Position.X) && x.Position.Y >= -2.0 && x.Position.Y <= map.ActualHeight + 2.0 && x.Position.X >= -2.0 && x.Position.X <= map.ActualWidth + 2.0)
             .ToList();
@@ -129,10 +129,10 @@ public sealed partial class MainWindow : Window
         // Pins are grouped by 45-pixel screen cells, so clusters change with zoom and pan. For
         // example, x = 44 and x = 46 fall in different cells. A cell holding one company is drawn
         // as a single pin.
-        foreach (IGrouping<(int, int), (Company Company, Point Position)> item in from x in list
+        foreach (IGrouping<(int, int), (Company Company, Point Position)> cell in from x in visible
             group x by ((int)(x.Position.X / 45.0), (int)(x.Position.Y / 45.0)))
         {
-            List<(Company Company, Point Position)> group = item.ToList();
+            List<(Company Company, Point Position)> group = cell.ToList();
             if (group.Count > 1)
             {
                 List<Company> companies = group.Select(x => x.Company).ToList();
@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
                     CornerRadius = new CornerRadius(12.0),
                     Background = (whole ? Brushes.DarkOrange : Brushes.Navy),
                     BorderBrush = (tuple.any ? Brushes.Gold : Brushes.White),
-                    BorderThickness = new Thickness((double)(tuple.any ? 3 : 1)),
+                    BorderThickness = new Thickness(tuple.any ? 3 : 1),
                     Child = new TextBlock
                     {
                         Text = (whole ? "✓ " : "") + ClusterCount(group.Count),
@@ -171,14 +171,14 @@ public sealed partial class MainWindow : Window
                 // In mode 0, strike-off is a diamond and other non-Active statuses are squares. In
                 // mode 1, a diamond means 10 or more companies at the address, and squares never
                 // appear. Mode 2 replaces both tests with research roles.
-                bool flag = pinMode.SelectedIndex == 1 ? (company.AddressCount >= 10) : company.Status.Contains("Strike", StringComparison.OrdinalIgnoreCase);
-                bool flag2 = pinMode.SelectedIndex == 0 && company.Status != "Active" && !flag;
+                bool diamond = pinMode.SelectedIndex == 1 ? (company.AddressCount >= 10) : company.Status.Contains("Strike", StringComparison.OrdinalIgnoreCase);
+                bool square = pinMode.SelectedIndex == 0 && company.Status != "Active" && !diamond;
                 if (pinMode.SelectedIndex == 2)
                 {
-                    flag = company.ResearchRole == "Competitor";
-                    flag2 = company.ResearchRole == "Supplier";
+                    diamond = company.ResearchRole == "Competitor";
+                    square = company.ResearchRole == "Supplier";
                 }
-                Shape shape = (flag ? new Polygon
+                Shape shape = (diamond ? new Polygon
                 {
                     Points = new PointCollection
                     {
@@ -187,11 +187,11 @@ public sealed partial class MainWindow : Window
                         new Point(8.0, 16.0),
                         new Point(0.0, 8.0)
                     }
-                } : ((!flag2) ? ((Shape)new Ellipse()) : ((Shape)new Rectangle())));
+                } : ((!square) ? new Ellipse() : new Rectangle()));
                 shape.Width = (shape.Height = 16.0);
-                shape.Fill = ((pinMode.SelectedIndex == 2 && company.ResearchRole == "Professional services") ? Brushes.RoyalBlue : (flag ? Brushes.DarkOrange : (flag2 ? Brushes.MediumPurple : Brushes.Teal)));
-                shape.Stroke = ((results.SelectedItem == (object)company) ? Brushes.Black : Brushes.White);
-                shape.StrokeThickness = ((results.SelectedItem == (object)company) ? 3.0 : 1.5);
+                shape.Fill = ((pinMode.SelectedIndex == 2 && company.ResearchRole == "Professional services") ? Brushes.RoyalBlue : (diamond ? Brushes.DarkOrange : (square ? Brushes.MediumPurple : Brushes.Teal)));
+                shape.Stroke = ((results.SelectedItem == company) ? Brushes.Black : Brushes.White);
+                shape.StrokeThickness = ((results.SelectedItem == company) ? 3.0 : 1.5);
                 shape.Cursor = Cursors.Hand;
                 shape.ToolTip = $"{company.Name} · {company.Number}\n{company.Status} · {company.ResearchRole}\n{company.AddressCount} companies at address\n{company.PositionSource}";
                 Place(shape, group[0].Position.X - 8.0, group[0].Position.Y - 8.0);
@@ -222,18 +222,18 @@ public sealed partial class MainWindow : Window
         Canvas.SetLeft(textBlock, 5.0);
         Canvas.SetBottom(textBlock, 4.0);
         map.Children.Add(textBlock);
-        TextBlock textBlock3 = new TextBlock();
-        textBlock3.Text = $"{Location(new Point(map.ActualWidth / 2.0, map.ActualHeight / 2.0)).Item1:F4}, {Location(new Point(map.ActualWidth / 2.0, map.ActualHeight / 2.0)).Item2:F4} · zoom {zoom}";
-        textBlock3.Background = Brushes.White;
-        textBlock3.FontSize = 11.0;
-        textBlock3.IsHitTestVisible = false;
-        Canvas.SetRight(textBlock3, 5.0);
-        Canvas.SetTop(textBlock3, 5.0);
-        map.Children.Add(textBlock3);
-        mapInfo.Text = $"{list.Count:N0} retained companies in view · teal ● active / amber ◆ strike-off / plum ■ other" + ((pinMode.SelectedIndex == 1) ? " · address mode: amber ◆ count ≥10" : "") + " · Registered-office pins; postcode centres are approximate. Radius is straight-line miles.";
+        TextBlock positionText = new TextBlock();
+        positionText.Text = $"{Location(new Point(map.ActualWidth / 2.0, map.ActualHeight / 2.0)).Item1:F4}, {Location(new Point(map.ActualWidth / 2.0, map.ActualHeight / 2.0)).Item2:F4} · zoom {zoom}";
+        positionText.Background = Brushes.White;
+        positionText.FontSize = 11.0;
+        positionText.IsHitTestVisible = false;
+        Canvas.SetRight(positionText, 5.0);
+        Canvas.SetTop(positionText, 5.0);
+        map.Children.Add(positionText);
+        mapInfo.Text = $"{visible.Count:N0} retained companies in view · teal ● active / amber ◆ strike-off / plum ■ other" + ((pinMode.SelectedIndex == 1) ? " · address mode: amber ◆ count ≥10" : "") + " · Registered-office pins; postcode centres are approximate. Radius is straight-line miles.";
         if (pinMode.SelectedIndex == 2)
         {
-            mapInfo.Text = $"Research roles: teal ● customer/unclassified · amber ◆ competitor · plum ■ supplier · blue ● professional services. {list.Count} retained companies in view; registered-office postcode centres.";
+            mapInfo.Text = $"Research roles: teal ● customer/unclassified · amber ◆ competitor · plum ■ supplier · blue ● professional services. {visible.Count} retained companies in view; registered-office postcode centres.";
         }
         if (preparingPins)
         {
@@ -277,13 +277,13 @@ public sealed partial class MainWindow : Window
         }
         else if (a.Shape == "Oval")
         {
-            double num = (a.Latitude + a.Latitude2) / 2.0;
-            double num2 = (a.Longitude + a.Longitude2) / 2.0;
+            double midLat = (a.Latitude + a.Latitude2) / 2.0;
+            double midLon = (a.Longitude + a.Longitude2) / 2.0;
             for (int j = 0; j <= 360; j += 4)
             {
                 // The ellipse is inscribed in the box between the two corners, in degrees, not
                 // miles.
-                pointCollection.Add(Pixel(num + (a.Latitude2 - a.Latitude) / 2.0 * Math.Sin((double)j * Math.PI / 180.0), num2 + (a.Longitude2 - a.Longitude) / 2.0 * Math.Cos((double)j * Math.PI / 180.0)));
+                pointCollection.Add(Pixel(midLat + (a.Latitude2 - a.Latitude) / 2.0 * Math.Sin(j * Math.PI / 180.0), midLon + (a.Longitude2 - a.Longitude) / 2.0 * Math.Cos(j * Math.PI / 180.0)));
             }
         }
         else
@@ -317,15 +317,15 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        Point point2;
+        Point handle;
         if (a.Shape == "Circle")
         {
-            (double, double) tuple2 = Destination(a.Latitude, a.Longitude, a.RadiusMiles, 90.0);
-            point2 = Pixel(tuple2.Item1, tuple2.Item2);
+            (double, double) edge = Destination(a.Latitude, a.Longitude, a.RadiusMiles, 90.0);
+            handle = Pixel(edge.Item1, edge.Item2);
         }
         else
         {
-            point2 = Pixel(a.Latitude2, a.Longitude2);
+            handle = Pixel(a.Latitude2, a.Longitude2);
         }
         Rectangle rectangle = new Rectangle
         {
@@ -337,7 +337,7 @@ public sealed partial class MainWindow : Window
             Cursor = Cursors.SizeNWSE,
             ToolTip = "Drag to resize this area. One Undo step."
         };
-        Place(rectangle, point2.X - 6.0, point2.Y - 6.0);
+        Place(rectangle, handle.X - 6.0, handle.Y - 6.0);
         rectangle.MouseLeftButtonDown += delegate (object _, MouseButtonEventArgs e)
         {
             if (!busy)
