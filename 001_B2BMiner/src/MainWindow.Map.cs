@@ -137,12 +137,12 @@ public sealed partial class MainWindow : Window
         preparingPins = true;
         try
         {
-            var done = await Task.Run(() => rows.Where(c => c.Latitude is not null && c.Longitude is not null)
+            var points = await Task.Run(() => rows.Where(c => c.Latitude is not null && c.Longitude is not null)
                 .Select(c => new MapPoint(c, World((double)c.Latitude!, (double)c.Longitude!))).ToArray());
             // A newer PreparePins call has replaced mapRows while this one ran in the background,
             // so these points are stale and are dropped. The catch applies the same check.
             if (!ReferenceEquals(mapRows, rows)) return;
-            (mapPoints, preparingPins) = (done, false);
+            (mapPoints, preparingPins) = (points, false);
             Draw();
         }
         catch (Exception ex) { if (ReferenceEquals(mapRows, rows)) { preparingPins = false; Tell("Map positions need attention: " + ex.Message); } }
@@ -225,14 +225,14 @@ public sealed partial class MainWindow : Window
                 // Rebuilt from the saved original on each move, so changes do not accumulate.
                 var original = project.Search.Areas.Single(a => a.Id == resizeId);
                 draft = Files.Clone(original);
-                var l1 = Location(now);
-                if (original.Shape == "Circle") draft.RadiusMiles = Math.Clamp(Geo.Miles(original.Latitude, original.Longitude, l1.Lat, l1.Lon), .01, 1000);
+                var loc = Location(now);
+                if (original.Shape == "Circle") draft.RadiusMiles = Math.Clamp(Geo.Miles(original.Latitude, original.Longitude, loc.Lat, loc.Lon), .01, 1000);
                 else
                 {
                     // A square takes the larger of the x and y offsets on both axes, keeping the
                     // drag direction.
-                    if (original.Shape == "Square") { var o = Pixel(original.Latitude, original.Longitude); var d = Math.Max(Math.Abs(now.X - o.X), Math.Abs(now.Y - o.Y)); now = new(o.X + Math.Sign(now.X - o.X) * d, o.Y + Math.Sign(now.Y - o.Y) * d); l1 = Location(now); }
-                    draft.Latitude2 = l1.Lat; draft.Longitude2 = l1.Lon;
+                    if (original.Shape == "Square") { var o = Pixel(original.Latitude, original.Longitude); var d = Math.Max(Math.Abs(now.X - o.X), Math.Abs(now.Y - o.Y)); now = new(o.X + Math.Sign(now.X - o.X) * d, o.Y + Math.Sign(now.Y - o.Y) * d); loc = Location(now); }
+                    draft.Latitude2 = loc.Lat; draft.Longitude2 = loc.Lon;
                 }
                 Draw();
                 return;
