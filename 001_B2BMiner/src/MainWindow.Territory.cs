@@ -222,8 +222,8 @@ public sealed partial class MainWindow : System.Windows.Window
             criteria.Areas = [shape];
             // Limit is read into a local before the lambda, so the background query uses the value
             // at the time of the call.
-            var count = Limit;
-            selection = await System.Threading.Tasks.Task.Run(() => this.db.Query(criteria, count,
+            var limit = Limit;
+            selection = await System.Threading.Tasks.Task.Run(() => this.db.Query(criteria, limit,
                 this.work!.Token), this.work!.Token);
             source = selection.Rows;
         }
@@ -392,9 +392,9 @@ public sealed partial class MainWindow : System.Windows.Window
             var figure = new RenderTargetBitmap((int)territory.ActualWidth, (int)territory.ActualHeight, 96, 96,
                 System.Windows.Media.PixelFormats.Pbgra32);
             figure.Render(territory);
-            var file = new PngBitmapEncoder(); file.Frames.Add(BitmapFrame.Create(figure));
+            var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(figure));
             using (var stream = System.IO.File.Create(System.IO.Path.Combine(this.profile,
-                "territory-window.png"))) file.Save(stream);
+                "territory-window.png"))) encoder.Save(stream);
             territory.Close();
             if (!System.Linq.Enumerable.SequenceEqual(new TerritorySearchSettings(this.profile).Engines,
                     new[] { "Brave", "Google" }))
