@@ -60,7 +60,7 @@ public sealed class Database
         CREATE TABLE companies(number TEXT PRIMARY KEY,name TEXT,status TEXT,incorporated TEXT,type TEXT,sic TEXT,address TEXT,postcode TEXT,address_key TEXT,previous TEXT);
         CREATE TABLE counts(address_key TEXT PRIMARY KEY,n INTEGER);
         """);
-    sealed class Mod(Dictionary<string, int> index)
+    sealed class Columns(Dictionary<string, int> index)
     {
         public Dictionary<string, int> Index { get; } = index;
         /// <summary>
@@ -94,18 +94,18 @@ public sealed class Database
                     p.SetDelimiters(",");
                     // The BOM is trimmed, and header lookup ignores case. A repeated header name
                     // makes ToDictionary throw.
-                    var header=p.ReadFields()??throw new InvalidDataException("Missing CSV header.");var mod=new Mod(header.Select((h,i)=>(h.Trim().Trim('\uFEFF'),i)).ToDictionary(x=>x.Item1,x=>x.Item2,StringComparer.OrdinalIgnoreCase));
-                    foreach(var required in new[]{"CompanyNumber","CompanyName","CompanyStatus","IncorporationDate","RegAddress.AddressLine1","RegAddress.PostCode"})if(!mod.Index.ContainsKey(required))throw new InvalidDataException("Required column missing: "+required);
+                    var header=p.ReadFields()??throw new InvalidDataException("Missing CSV header.");var columns=new Columns(header.Select((h,i)=>(h.Trim().Trim('\uFEFF'),i)).ToDictionary(x=>x.Item1,x=>x.Item2,StringComparer.OrdinalIgnoreCase));
+                    foreach(var required in new[]{"CompanyNumber","CompanyName","CompanyStatus","IncorporationDate","RegAddress.AddressLine1","RegAddress.PostCode"})if(!columns.Index.ContainsKey(required))throw new InvalidDataException("Required column missing: "+required);
                     while(!p.EndOfData)
                     {
                         token.ThrowIfCancellationRequested();var r=p.ReadFields()!;if(r.Length!=header.Length)throw new InvalidDataException("CSV column count mismatch near company "+(rows+1));
-                        var number=mod.Value(r,"CompanyNumber").ToUpperInvariant();if(!Regex.IsMatch(number,"^[A-Z0-9]{8}$"))throw new InvalidDataException("Invalid eight-character company number near row "+(rows+1));
+                        var number=columns.Value(r,"CompanyNumber").ToUpperInvariant();if(!Regex.IsMatch(number,"^[A-Z0-9]{8}$"))throw new InvalidDataException("Invalid eight-character company number near row "+(rows+1));
                         // Dates are stored as yyyy-MM-dd so that text comparisons in Filters order
                         // them correctly. An empty date stays empty.
-                        var inc=mod.Value(r,"IncorporationDate");if(inc.Length>0){if(!DateTime.TryParseExact(inc,["dd/MM/yyyy","yyyy-MM-dd","d/M/yyyy"],CultureInfo.InvariantCulture,DateTimeStyles.None,out var d))throw new InvalidDataException("Invalid incorporation date for "+number);
-                        inc=d.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);}var l1=mod.Value(r,"RegAddress.AddressLine1");var l2=mod.Value(r,"RegAddress.AddressLine2");var town=mod.Value(r,"RegAddress.PostTown");var pc=mod.Value(r,"RegAddress.PostCode");var box=mod.Value(r,"RegAddress.POBox");
+                        var inc=columns.Value(r,"IncorporationDate");if(inc.Length>0){if(!DateTime.TryParseExact(inc,["dd/MM/yyyy","yyyy-MM-dd","d/M/yyyy"],CultureInfo.InvariantCulture,DateTimeStyles.None,out var d))throw new InvalidDataException("Invalid incorporation date for "+number);
+                        inc=d.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);}var l1=columns.Value(r,"RegAddress.AddressLine1");var l2=columns.Value(r,"RegAddress.AddressLine2");var town=columns.Value(r,"RegAddress.PostTown");var pc=columns.Value(r,"RegAddress.PostCode");var box=columns.Value(r,"RegAddress.POBox");
                         // The order must match the insert parameters and the table columns.
-                        object[] values={number,mod.Value(r,"CompanyName"),mod.Value(r,"CompanyStatus"),inc,mod.Value(r,"CompanyCategory"),string.Join(" | ",Enumerable.Range(1,4).Select(i=>mod.Value(r,$"SICCode.SicText_{i}")).Where(x=>x.Length>0)),string.Join(", ",new[]{mod.Value(r,"RegAddress.CareOf"),l1,l2,town,mod.Value(r,"RegAddress.County"),pc,mod.Value(r,"RegAddress.Country")}.Where(x=>x.Length>0)),Postcode(pc),AddressKey(l1,l2,town,pc,box),string.Join(" | ",Enumerable.Range(1,10).Select(i=>mod.Value(r,$"PreviousName_{i}.CompanyName")).Where(x=>x.Length>0))};
+                        object[] values={number,columns.Value(r,"CompanyName"),columns.Value(r,"CompanyStatus"),inc,columns.Value(r,"CompanyCategory"),string.Join(" | ",Enumerable.Range(1,4).Select(i=>columns.Value(r,$"SICCode.SicText_{i}")).Where(x=>x.Length>0)),string.Join(", ",new[]{columns.Value(r,"RegAddress.CareOf"),l1,l2,town,columns.Value(r,"RegAddress.County"),pc,columns.Value(r,"RegAddress.Country")}.Where(x=>x.Length>0)),Postcode(pc),AddressKey(l1,l2,town,pc,box),string.Join(" | ",Enumerable.Range(1,10).Select(i=>columns.Value(r,$"PreviousName_{i}.CompanyName")).Where(x=>x.Length>0))};
                         for(int i=0;i<values.Length;i++)insert.Parameters[i].Value=values[i];insert.ExecuteNonQuery();rows++;if(rows%25000==0)progress.Report(new($"Importing company records",rows,0));
                     }
                 }
@@ -286,17 +286,17 @@ public sealed class Database
     public List<Company> Refresh(Project p, int limit, CancellationToken token)
     {
         var fresh = Query(p.Search, limit, token);
-        var changed=fresh.Rows.Select(r=>r.Number).ToHashSet();var gone=new List<Company>();
+        var matching=fresh.Rows.Select(r=>r.Number).ToHashSet();var gone=new List<Company>();
         using var c=Open();using var q=c.CreateCommand();q.CommandText="SELECT c.number,c.name,c.status,c.incorporated,c.type,c.sic,c.address,c.postcode,coalesce(a.n,0),g.lat,g.lon,g.source FROM companies c LEFT JOIN counts a ON a.address_key=c.address_key LEFT JOIN loc.geo g ON g.postcode=c.postcode WHERE c.number=$n";q.Parameters.AddWithValue("$n","");q.Prepare();
         var today=Rolling?RollingSource.Today:default;
         // This covers previously saved rows and earlier change entries, deduplicated by number,
         // that are absent from the fresh result.
-        foreach(var old in p.Data.Rows.Concat(p.Changes).DistinctBy(r=>r.Number).Where(r=>!changed.Contains(r.Number)))
+        foreach(var old in p.Data.Rows.Concat(p.Changes).DistinctBy(r=>r.Number).Where(r=>!matching.Contains(r.Number)))
         {
             token.ThrowIfCancellationRequested();
             // In rolling mode, companies that have aged out of the window are skipped rather than
             // reported as dropped.
-            if(Rolling&&!RollingSource.InWindow(old.Incorporated,today))continue;q.Parameters[0].Value=old.Number;var current=null as Company;using(var rr=q.ExecuteReader())current=rr.Read()?ReadCompany(rr,fresh.Snapshot):null;
+            if(Rolling&&!RollingSource.InWindow(old.Incorporated,today))continue;q.Parameters[0].Value=old.Number;Company? current;using(var rr=q.ExecuteReader())current=rr.Read()?ReadCompany(rr,fresh.Snapshot):null;
             if(current is null)
             {
                 var record=old.Copy();
