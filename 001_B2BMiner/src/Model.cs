@@ -49,13 +49,13 @@ public static class Geo {
             throw new ArgumentException("Coordinates must be finite latitude −85…85 and longitude −180…180.");
     }
     /// <summary>
-    /// Haversine distance between (a,b) and (c,d) in degrees. The constant is twice the earth
+    /// Haversine distance between (lat1,lon1) and (lat2,lon2) in degrees. The constant is twice the earth
     /// radius in miles. Clamp keeps rounding from pushing Asin outside its domain.
     /// </summary>
-    public static double Miles(double a, double b, double c, double d) {
+    public static double Miles(double lat1, double lon1, double lat2, double lon2) {
         const double rad = Math.PI / 180;
-        double s = Math.Sin((c - a) * rad / 2), t = Math.Sin((d - b) * rad / 2);
-        return 7917.5226 * Math.Asin(Math.Sqrt(Math.Clamp(s * s + Math.Cos(a * rad) * Math.Cos(c * rad) * t * t, 0, 1)));
+        double s = Math.Sin((lat2 - lat1) * rad / 2), t = Math.Sin((lon2 - lon1) * rad / 2);
+        return 7917.5226 * Math.Asin(Math.Sqrt(Math.Clamp(s * s + Math.Cos(lat1 * rad) * Math.Cos(lat2 * rad) * t * t, 0, 1)));
     }
 }
 public sealed class SearchSpec {
