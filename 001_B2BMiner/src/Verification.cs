@@ -107,7 +107,7 @@ public static class Verification
             // thread would be re-acquired there and the probe would pass wrongly.
             string lockProfile=Path.Combine(dir,"legacy-guard");using(var ready=new ManualResetEventSlim())using(var release=new ManualResetEventSlim())
             {var worker=new Thread(()=>{using var m=new Mutex(false,App.LegacyMutexName(lockProfile));m.WaitOne();ready.Set();release.Wait();m.ReleaseMutex();});worker.Start();ready.Wait();
-             try{using var left=new Mutex(false,App.LegacyMutexName(lockProfile));T(!left.WaitOne(0),"legacy 0.1.0 profile lock remains enforced during upgrade");}
+             try{using var probe=new Mutex(false,App.LegacyMutexName(lockProfile));T(!probe.WaitOne(0),"legacy 0.1.0 profile lock remains enforced during upgrade");}
              finally{release.Set();worker.Join();}}
             // Passing T lets spatial checks append to the same list and abort the run the same
             // way.
