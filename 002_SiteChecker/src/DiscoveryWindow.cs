@@ -46,9 +46,9 @@ public sealed class DiscoveryWindow:Window {
         }
         box(trades,"Trade phrases (editable)",0);box(areas,"Towns / postcode districts (editable)",1);add(setup);
         WrapPanel options=new() {Margin=new(8)};
-        void o(string label,TextBox box,string tip) {options.Children.Add(new TextBlock {Text=label,VerticalAlignment=VerticalAlignment.Center});box.Width=65;box.ToolTip=tip;options.Children.Add(box);controls.Add(box);}
-        o("Pages/query",pages,"1–10. Follows result-page links; stops a query if there are no next links or no new websites.");
-        o("HTTP budget MB",budget,"1–1000 decimal MB. Includes body bytes and estimated HTTP headers/requests, not provider billing overhead. Aborts current download at limit; bounded buffering can overshoot.");
+        void option(string label,TextBox box,string tip) {options.Children.Add(new TextBlock {Text=label,VerticalAlignment=VerticalAlignment.Center});box.Width=65;box.ToolTip=tip;options.Children.Add(box);controls.Add(box);}
+        option("Pages/query",pages,"1–10. Follows result-page links; stops a query if there are no next links or no new websites.");
+        option("HTTP budget MB",budget,"1–1000 decimal MB. Includes body bytes and estimated HTTP headers/requests, not provider billing overhead. Aborts current download at limit; bounded buffering can overshoot.");
         Add(options,"Import areas…",()=>{ImportAreas();return Task.CompletedTask;},"Import a UTF-8 text list, one town or postcode district per line. Original file unchanged.");
         Add(options,"Restore imported list",()=>{if(!File.Exists(areaSourcePath))throw new InvalidOperationException("Import an area list first.");areas.Text=File.ReadAllText(areaSourcePath);message.Text="Full imported list restored. Choose New run for a fresh queue.";return Task.CompletedTask;},"Reuse the saved source list without modifying the imported file.");
         add(options);
@@ -60,7 +60,7 @@ public sealed class DiscoveryWindow:Window {
         // Latest is read before anything is saved, so a failed load leaves the current run as it
         // was. The first Save archives the old run under its own id; the second stores the loaded
         // run and makes it the last run.
-        Add(actions,"Load Chrome results",()=>{var b=BrowserBridge.Latest(profile);Save();SetRun(b);Save();ShowReport(run.Report());message.Text="Browser candidates loaded. Review them, then Add candidates to Site Checker.";return Task.CompletedTask;},"Load the last run sent by the Chrome extension, retaining the previous discovery run.");
+        Add(actions,"Load Chrome results",()=>{var latest=BrowserBridge.Latest(profile);Save();SetRun(latest);Save();ShowReport(run.Report());message.Text="Browser candidates loaded. Review them, then Add candidates to Site Checker.";return Task.CompletedTask;},"Load the last run sent by the Chrome extension, retaining the previous discovery run.");
         Add(actions,"Start / resume",Start,"Run direct HTTP searches using the PC network route, with three seconds between requests. For browser searches use Chrome extension. Completed pages are not repeated.");
         stop=Add(actions,"Stop",()=>{work?.Cancel();message.Text="Stopping the active search request; received bytes will be saved.";return Task.CompletedTask;},"Cancel the active search and stop new requests. Existing results and partial traffic remain.",false);stop.IsEnabled=false;
         // Trades and areas are kept; only page depth and budget return to their defaults.
@@ -136,14 +136,14 @@ public sealed class DiscoveryWindow:Window {
         var queries=Discovery.Plan(trades.Text,areas.Text);
         // The budget is in decimal megabytes: 100 becomes 100,000,000 bytes. Both checks run
         // before the run is touched, so bad input changes nothing.
-        if(!int.TryParse(pages.Text,out var p)||p<1||p>10||!int.TryParse(budget.Text,out var mb)||mb<1||mb>1000)throw new ArgumentException("Pages must be 1–10 and measured budget 1–1000 MB.");
+        if(!int.TryParse(pages.Text,out var depth)||depth<1||depth>10||!int.TryParse(budget.Text,out var mb)||mb<1||mb>1000)throw new ArgumentException("Pages must be 1–10 and measured budget 1–1000 MB.");
         // Once any page has been attempted, the query set and page depth are fixed; only the
         // budget may change. Queries are compared as sets.
         if(run.Pages.Count>0) {
-            if(!run.Queries.ToHashSet().SetEquals(queries)||run.MaxPages!=p)throw new InvalidOperationException("Use New run before changing trades, areas or page depth. Existing attempts remain archived.");
+            if(!run.Queries.ToHashSet().SetEquals(queries)||run.MaxPages!=depth)throw new InvalidOperationException("Use New run before changing trades, areas or page depth. Existing attempts remain archived.");
         }else run.Queries=queries;
         // For example, 10 trades × 1 area at 3 pages gives 10 queries and at most 30 result pages.
-        run.MaxPages=p;run.BudgetBytes=mb*1_000_000L;Save();Refresh();message.Text=$"{queries.Count} queries; at most {queries.Count*p} result pages. Nothing starts until Start / resume.";
+        run.MaxPages=depth;run.BudgetBytes=mb*1_000_000L;Save();Refresh();message.Text=$"{queries.Count} queries; at most {queries.Count*depth} result pages. Nothing starts until Start / resume.";
     }
     async Task Start() {
         // Runs filled by the extension are never resumed over direct HTTP.
@@ -210,8 +210,7 @@ public sealed class DiscoveryWindow:Window {
     /// </summary>
     internal void VerifyLayout(string directory) {
         trades.Text="digital printers\nprint graphic designers";areas.Text="Wakefield\nLeeds";Prepare();
-        var result=run.Pages;
-        result.Add(new DiscoveryPage {Query=run.Queries[0].Text,Page=1,Status="Completed",BodyBytes=12_450,HeaderBytesEstimate=520,RequestBytesEstimate=190,NewWebsites=1,Results=[
+        run.Pages.Add(new DiscoveryPage {Query=run.Queries[0].Text,Page=1,Status="Completed",BodyBytes=12_450,HeaderBytesEstimate=520,RequestBytesEstimate=190,NewWebsites=1,Results=[
             new SearchHit("https://printer.example/","Fixture printer","https://printer.example/contact")
         ]});
         Refresh();ShowReport(run.Report());UpdateLayout();
