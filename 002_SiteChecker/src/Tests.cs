@@ -109,7 +109,7 @@ public static class ConcurrencyTests
         }
         Task record(Finding r) { results.Add(r); return Task.CompletedTask; }
         var gracefulItems = Enumerable.Range(0, 50).Select(i => i.ToString()).ToArray();
-        await WorkerPool.Run(gracefulItems, 3, () => (double?)10, graceful, record, _ => { }, stopping.Token, 20);
+        await WorkerPool.Run(gracefulItems, 3, () => 10, graceful, record, _ => { }, stopping.Token, 20);
         ok(results.Count > 0 && results.Count <= 3 && results.All(r => r.FetchStatus != "Cancelled"), "Graceful Stop starts no further work and drains active jobs without cancellation");
         var cpuProbe = new SystemCpu();
         // The first reading is discarded. Only the second, taken 150 ms later, must fall within
