@@ -41,8 +41,8 @@ public sealed class App : System.Windows.Application
         // for a 2xx status and 2 otherwise.
         if (args.Contains("--connection-test"))
         {
-            using var proof = new Discovery();
-            var result = proof.TestConnection("https://qualanix.com/").GetAwaiter().GetResult();
+            using var discovery = new Discovery();
+            var result = discovery.TestConnection("https://qualanix.com/").GetAwaiter().GetResult();
             result.Save(profile);
             return result.HttpStatus is >= 200 and < 300 ? 0 : 2;
         }

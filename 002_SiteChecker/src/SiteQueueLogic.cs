@@ -41,27 +41,27 @@ public static class SettingsMigration
     {
         string file = Path.Combine(profile, "Desktop", "desktop-preferences.json");
         if (!File.Exists(file)) return;
-        SharedDesktop.PreferenceState? st = JsonSerializer.Deserialize<SharedDesktop.PreferenceState>(File.ReadAllText(file));
-        if (st?.Workspace is null || !Upgrade(st.Workspace)) return;
+        SharedDesktop.PreferenceState? preferences = JsonSerializer.Deserialize<SharedDesktop.PreferenceState>(File.ReadAllText(file));
+        if (preferences?.Workspace is null || !Upgrade(preferences.Workspace)) return;
         // The GUID suffix gives every run its own backup name, so File.Copy, which does not
         // overwrite, cannot collide with a backup from an earlier run.
         string backup = file + ".before-0.1.4-" + Guid.NewGuid().ToString("N") + ".json";
         // The backup is taken before anything is written, so a failure below still leaves the
         // original file and its copy.
         File.Copy(file, backup);
-        if (st.StartupWorkspace.Length > 0 && File.Exists(st.StartupWorkspace))
+        if (preferences.StartupWorkspace.Length > 0 && File.Exists(preferences.StartupWorkspace))
         {
-            var startup = JsonSerializer.Deserialize<SharedDesktop.WorkspaceState>(File.ReadAllText(st.StartupWorkspace));
+            var startup = JsonSerializer.Deserialize<SharedDesktop.WorkspaceState>(File.ReadAllText(preferences.StartupWorkspace));
             if (startup != null && Upgrade(startup))
             {
                 string migrated = Path.Combine(profile, "Desktop", "migrated-default-0.1.4.siteworkspace");
                 SharedDesktop.DesktopSettings.AtomicSave(migrated, startup);
-                st.StartupWorkspace = migrated;
+                preferences.StartupWorkspace = migrated;
             }
         }
         // The preferences are written last, after any migrated workspace they refer to already
         // exists.
-        SharedDesktop.DesktopSettings.AtomicSave(file, st);
+        SharedDesktop.DesktopSettings.AtomicSave(file, preferences);
     }
 }
 
@@ -70,8 +70,8 @@ public static class SiteQueue
     public static string Key(string input)
     {
         // A company number takes precedence over reading the input as an address.
-        string company = Checker.Number(input);
-        if (company.Length > 0) return "company:" + company;
+        string number = Checker.Number(input);
+        if (number.Length > 0) return "company:" + number;
         try
         {
             Uri u = Checker.Address(input.Trim());

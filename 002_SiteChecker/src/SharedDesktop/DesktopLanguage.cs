@@ -139,7 +139,7 @@ public static class DesktopLanguage
         // Decorated labels reuse the plain phrase: "Open…" becomes the translation of "Open" plus
         // "…" when only "Open" has a row.
         foreach (string marker in new[] { "…", "...", " / F1", " *" })
-            if (source.EndsWith(marker) && phrases.TryGetValue(source[..^marker.Length], out var base_)) return base_[index] + marker;
+            if (source.EndsWith(marker) && phrases.TryGetValue(source[..^marker.Length], out var plain)) return plain[index] + marker;
         // Text without a row is shown unchanged.
         return source;
     }
